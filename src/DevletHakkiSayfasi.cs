@@ -122,7 +122,7 @@ namespace OcakBasiPro
             {
                 Ui.Kart(Ui.Tablo(
                     new[] { new TabloSutunu("Belge", false, "Auto", 0, false), new TabloSutunu("Tarih", false, "Auto", 0, false), new TabloSutunu("Açıklama", false, "2*", 0, false), new TabloSutunu("Tutar", true, "Auto", 0, false) }, payments,
-                    emptyText: yil.ToString(Inv) + " yılı için devlet hakkı ödemesi kaydı yok."),
+                    boşMetin: yil.ToString(Inv) + " yılı için devlet hakkı ödemesi kaydı yok."),
                     yil.ToString(Inv) + " devlet hakkı ödemeleri", action: odemeButonu),
                 Ui.Kart(tarihler, "Son tarihler"),
             }, 2, 16, 380));
@@ -167,7 +167,7 @@ namespace OcakBasiPro
                 }, 3, 16, 200),
                 Ui.Tablo(
                     new[] { new TabloSutunu("Ay", false, "*", 0, false), new TabloSutunu("Ton", true, "Auto", 0, false), new TabloSutunu("Rödovans", true, "Auto", 0, false), new TabloSutunu("Fatura", false, "2*", 0, false) }, rows,
-                    emptyText: "Bu yıl satış yok."));
+                    boşMetin: "Bu yıl satış yok."));
             if (aySecenek.Count > 0 && app.Kimlik.Izin("fatura", "yaz"))
             {
                 // The latest month still without an invoice is preselected; aySecenek is filled in
@@ -275,7 +275,7 @@ namespace OcakBasiPro
             if (kilit != null)
                 govde.Children.Add(Ui.Uyari(yil.ToString(Inv) + " dönemi kilitli (" + kilit + "): bu ocağın " + yil.ToString(Inv) + " yılına kantar fişi, stok fişi, patlatma ve patlayıcı kaydı girilemez.", "bilgi"));
             govde.Children.Add(Ui.Kart(
-                Ui.Tablo(new[] { new TabloSutunu(baslik[0], false, "*", 0, false), new TabloSutunu(baslik[1], false, "2*", 0, false), new TabloSutunu(baslik[2], true, "Auto", 0, false), new TabloSutunu(baslik[3], false, "Auto", 0, false) }, rows, emptyText: "Kayıt bulunamadı."),
+                Ui.Tablo(new[] { new TabloSutunu(baslik[0], false, "*", 0, false), new TabloSutunu(baslik[1], false, "2*", 0, false), new TabloSutunu(baslik[2], true, "Auto", 0, false), new TabloSutunu(baslik[3], false, "Auto", 0, false) }, rows, boşMetin: "Kayıt bulunamadı."),
                 "MAPEG yıllık işletme faaliyet raporu — " + ruhsatAdi + " · " + yil.ToString(Inv), excel));
             // Only managers can lock or unlock. The screen offers whichever action fits the
             // current lock state.

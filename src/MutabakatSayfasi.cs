@@ -56,7 +56,7 @@ public static class MutabakatSayfasi
         var zKosul = new Kosul { ["ikinci_tartim_zamani >="] = bas + " 00:00:00", ["ikinci_tartim_zamani <="] = bit + " 23:59:59" };
         if (ruhsatF != 0) zKosul["ruhsat_id"] = ruhsatF;
 
-        var iptalKutucugu = Ui.Buton("Şüpheli tartım raporu", "hayalet", "uyari", () => Gezgin.Rapor("supheli-tartim", new { Bas = bas, Bit = bit }));
+        var iptalKutucugu = Ui.Buton("Şüpheli tartım raporu", "hayalet", "uyari", () => Gezgin.Rapor("supheli-tartim", new { bas, bit }));
         var eylemler = new List<System.Windows.UIElement> { iptalKutucugu };
         switch (sekme)
         {
@@ -199,7 +199,7 @@ public static class MutabakatSayfasi
 
         var sutunlar = new[] { new TabloSutunu("Tür"), new TabloSutunu("Belge"), new TabloSutunu("Tarih"), new TabloSutunu("Cari", Genis: "1.4*"), new TabloSutunu("Açıklama", Genis: "2.4*", Wrap: true) };
         // At most 200 exceptions are rendered, while the card title still shows the full count.
-        govde.Children.Add(Ui.Kart(Ui.Tablo(sutunlar, ist.Take(200), bosMetin: "Bu dönemde zincirde istisna yok: her tartımın irsaliyesi, e-İrsaliyesi ve faturası tamam."), "İstisnalar (" + ist.Count + ")", hazirSecici.Count > 0 ? hazirSecici[0] : null));
+        govde.Children.Add(Ui.Kart(Ui.Tablo(sutunlar, ist.Take(200), boşMetin: "Bu dönemde zincirde istisna yok: her tartımın irsaliyesi, e-İrsaliyesi ve faturası tamam."), "İstisnalar (" + ist.Count + ")", hazirSecici.Count > 0 ? hazirSecici[0] : null));
 
         govde.Children.Add(Ui.Ipucu("e-İrsaliye ve e-Fatura doğrudan GİB'e gönderilmez: hazır veri entegratörün toplu yükleme ekranına aktarılır, ardından fişler \"aktarıldı\" işaretlenir ve ETTN fişe işlenir."));
         // The returned button is put first in the page actions by Ciz.
@@ -301,7 +301,7 @@ public static class MutabakatSayfasi
                                new TabloSutunu("Sayım farkı", true), new TabloSutunu("Fark (TL)", true), new TabloSutunu("Dönem sonu", true),
                                new TabloSutunu("m³", true) };
         var toplamSatiri = new object[] { Ui.Kalin("Toplam (ton)"), S1(toplamlar[0]), S1(toplamlar[1]), S1(toplamlar[2]), S1(toplamlar[3]), S1(toplamlar[4]), S1(toplamlar[5]), S1(toplamlar[6]), S1(toplamlar[7]), Ui.Kalin(S1(toplamlar[8])), S1(toplamlar[9]), para ? Tr.ParaBicim(toplamlar[10]) : "—", Ui.Kalin(S1(toplamlar[11])), null };
-        govde.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(sutunlar, satirlar, toplamSatiri, bosMetin: "Stoklu ürün yok."), 1500),
+        govde.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(sutunlar, satirlar, toplamSatiri, boşMetin: "Stoklu ürün yok."), 1500),
             "Ürün bazında stok hareketi (ton) — " + Tr.TarihBicim(bas) + " / " + Tr.TarihBicim(bit)));
         govde.Children.Add(Ui.Ipucu("Stok ton esaslıdır; m³ yığın yoğunluğuyla hesaplanır. Yalnızca onaylı stok fişleri ve tamamlanmış (iptal edilmemiş) tartımlar sayılır. Sayım farkının TL karşılığı son 30 günün ortalama ocak başı ton fiyatıyladır. Tolerans %" + Tr.SayiKisa(tol, 4) + "."));
     }
@@ -403,7 +403,7 @@ public static class MutabakatSayfasi
         var sutunlar = new[] { new TabloSutunu("Ay", Genis: "1.3*"), new TabloSutunu("Patlatılan (ton)", true), new TabloSutunu("Tüvenan girişi", true),
                                new TabloSutunu("Beslenen", true), new TabloSutunu("Üretilen", true), new TabloSutunu("Verim"),
                                new TabloSutunu("Satış", true), new TabloSutunu("İç kullanım", true), new TabloSutunu("Üretim − sevk", true) };
-        govde.Children.Add(Ui.Kart(Ui.Tablo(sutunlar, satirlar, bosMetin: "Dönemde kayıt yok.", vurgu: true), "Ocak dengesi"));
+        govde.Children.Add(Ui.Kart(Ui.Tablo(sutunlar, satirlar, boşMetin: "Dönemde kayıt yok.", vurgu: true), "Ocak dengesi"));
         govde.Children.Add(Ui.Ipucu("Patlatılan ton, atım kartındaki delik planından (delik × dilim × aralık × basamak × kaya yoğunluğu) hesaplanan tahmindir. Beslenen tüvenan girilmeyen vardiyalarda varsayılan verimle tahmin edilir."));
     }
 
@@ -514,9 +514,9 @@ public static class MutabakatSayfasi
         var sutunlar = new[] { new TabloSutunu("Fiş"), new TabloSutunu("Zaman"), new TabloSutunu("Plaka"), new TabloSutunu("Kantarcı", false, "*", 100),
                                new TabloSutunu("Nedenler", false, "1.6*", 150),
                                new TabloSutunu("Sapma (kg)", true), new TabloSutunu("Olası kayıp", true), new TabloSutunu("İnceleme") };
-        govde.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(sutunlar, satirlar, bosMetin: "Bu dönemde şüpheli tartım yok."), 1250),
+        govde.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(sutunlar, satirlar, boşMetin: "Bu dönemde şüpheli tartım yok."), 1250),
             "Şüpheli tartımlar (önce inceleme bekleyenler)"));
-        govde.Children.Add(Ui.Kart(Ui.Tablo([new TabloSutunu("Plaka", false, "*", 0), new TabloSutunu("Anlık dara", true), new TabloSutunu("Ort. sapma (kg)", true), new TabloSutunu("En büyük sapma (kg)", true), new TabloSutunu("Bayrak")], tablo, bosMetin: "Son 30 günde dara karşılaştırması yapılan araç yok."), "Son 30 günde dara sapması en yüksek araçlar"));
+        govde.Children.Add(Ui.Kart(Ui.Tablo([new TabloSutunu("Plaka", false, "*", 0), new TabloSutunu("Anlık dara", true), new TabloSutunu("Ort. sapma (kg)", true), new TabloSutunu("En büyük sapma (kg)", true), new TabloSutunu("Bayrak")], tablo, boşMetin: "Son 30 günde dara karşılaştırması yapılan araç yok."), "Son 30 günde dara sapması en yüksek araçlar"));
         govde.Children.Add(Ui.Ipucu("Dara güvenlik motoru her çıkış tartımında aracın şüpheli olmayan son 10 anlık darasının ortalamasıyla karşılaştırır; eşik ayarlardan (kg / %) gelir. Şüpheli fişi kantar operatörü kapatamaz; kapatma notu fişin işlem kaydına düşer."));
     }
 

@@ -248,7 +248,7 @@ public sealed class OcakBasiProSektoru : ArayuzSektoru
         // that has waited longest.
         Kayit? ilkTartim = app.Listele("tartim", new Kosul { ["durum"] = "ilk_tartim" }, "ilk_tartim_zamani ASC", 1, 0).FirstOrDefault();
         if (ilkTartim != null)
-            yield return new EkranSenaryosu("sayfa-kantar-cikis", "s:kantar", new { cikis = ilkTartim.Id });
+            yield return new EkranSenaryosu("sayfa-kantar-cikis", "s:kantar", new { id = ilkTartim.Id });
 
         // The most recent completed sale is used so the ticket screen shows its last weighing and
         // vehicle.
@@ -268,7 +268,7 @@ public sealed class OcakBasiProSektoru : ArayuzSektoru
         // each of the three kinds.
         string bas = Ocb.GunEkle(-60);
         foreach (string tur in new[] { "stok", "ocak", "dara" })
-            yield return new EkranSenaryosu("sayfa-mutabakat-" + tur, "s:mutabakat", new { tur, bas, bit = Tr.Bugun() });
+            yield return new EkranSenaryosu("sayfa-mutabakat-" + tur, "s:mutabakat", new { sekme = tur, bas, bit = Tr.Bugun() });
 
         // The lowest-id licence operated under the rodovans arrangement is chosen. The scenario
         // only appears when such a licence exists.

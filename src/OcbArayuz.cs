@@ -159,7 +159,7 @@ namespace OcakBasiPro
                 Tr.SayiBicim(t["dara_kg"], 0), Tr.SayiBicim(t["net_kg"], 0),
                 t.Tam("supheli") != 0 ? NedenRozetleri(t["supheli_nedenleri"]) : null
             }).ToList();
-            TabloGorunumu tablo = Ui.Tablo(new[] { new TabloSutunu("Fiş", false, "Auto"), new TabloSutunu("Zaman", false, "*"), new TabloSutunu("Dara (kg)", true, "Auto"), new TabloSutunu("Net (kg)", true, "Auto"), new TabloSutunu("Bayrak", false, "*") }, satirlar, secimDegisince: null, bosYazi: "Tartım yok.");
+            TabloGorunumu tablo = Ui.Tablo(new[] { new TabloSutunu("Fiş", false, "Auto"), new TabloSutunu("Zaman", false, "*"), new TabloSutunu("Dara (kg)", true, "Auto"), new TabloSutunu("Net (kg)", true, "Auto"), new TabloSutunu("Bayrak", false, "*") }, satirlar, secimDegisince: null, boşMetin: "Tartım yok.");
             // The tare average note is left out when the stored average is zero or missing.
             return Ui.Bolum("Son seferler ve dara geçmişi", Ui.Dikey(8, Ui.ZenginYazi("Azami yüklü ağırlık: ", (Tr.SayiBicim(Ocb.AzamiAgirlik(app, a), 0) + " kg", true), a.Tam("son_dara_ort_kg") > 0 ? " · son 10 dara ortalaması " + Tr.SayiBicim(a["son_dara_ort_kg"], 0) + " kg" : ""), tablo));
         }
@@ -194,8 +194,8 @@ namespace OcakBasiPro
             bool para = Ocb.ParaGorur(app);
             // Items whose issues and returns cancel out (|net| ≤ 0.0001) are hidden; cost is
             // masked with "—" for users without money rights.
-            var satirlar = Ocb.PatlatmaTuketim(app, p.Id).Where(x => Math.Abs(x.Value.net) > 0.0001M).Select(x => new object[] { Ocb.PatlayiciAdi(x.Key), Tr.SayiKisa(x.Value.net, 4) + " " + Ocb.PatlayiciBirimi(x.Key), para ? Tr.ParaBicim(x.Value.tutar, "₺") : "—" }).ToList();
-            Yigin icerik = Ui.Dikey(8, Ui.Tablo(new[] { new TabloSutunu("Patlayıcı", false, "*"), new TabloSutunu("Net tüketim (çıkış − iade)", true, "Auto"), new TabloSutunu("Maliyet", true, "Auto") }, satirlar, bosYazi: "Bu atıma henüz patlayıcı çıkışı yapılmadı."));
+            var satirlar = Ocb.PatlatmaTuketim(app, p.Id).Where(x => Math.Abs(x.Value.Miktar) > 0.0001M).Select(x => new object[] { Ocb.PatlayiciAdi(x.Key), Tr.SayiKisa(x.Value.Miktar, 4) + " " + Ocb.PatlayiciBirimi(x.Key), para ? Tr.ParaBicim(x.Value.Maliyet, "₺") : "—" }).ToList();
+            Yigin icerik = Ui.Dikey(8, Ui.Tablo(new[] { new TabloSutunu("Patlayıcı", false, "*"), new TabloSutunu("Net tüketim (çıkış − iade)", true, "Auto"), new TabloSutunu("Maliyet", true, "Auto") }, satirlar, boşMetin: "Bu atıma henüz patlayıcı çıkışı yapılmadı."));
             if (!p.Bos("uyarilar")) icerik.Children.Add(Ui.Uyari(p.Metin("uyarilar"), "uyari"));
             return Ui.Bolum("Defterden patlayıcı tüketimi", icerik);
         }
@@ -214,7 +214,7 @@ namespace OcakBasiPro
                 // "Yeterli".
                 return new object[] { Ui.Baglanti(u.Metin("ad"), () => Gezgin.Ac("urun", u.Id)), Tr.SayiBicim(ton, 1), yogunluk > 0 ? Tr.SayiBicim(ton / yogunluk, 0) : "—", kritik > 0 && ton < kritik ? Ui.Rozet("Kritik", "kirmizi", true) : Ui.Rozet("Yeterli", "yesil", true) };
             }).ToList();
-            return Ui.Tablo(new[] { new TabloSutunu("Ürün", false, "2*"), new TabloSutunu("Stok (ton)", true, "Auto"), new TabloSutunu("m³", true, "Auto"), new TabloSutunu("Durum", false, "Auto") }, satirlar, bosYazi: "Stoklu ürün yok.");
+            return Ui.Tablo(new[] { new TabloSutunu("Ürün", false, "2*"), new TabloSutunu("Stok (ton)", true, "Auto"), new TabloSutunu("m³", true, "Auto"), new TabloSutunu("Durum", false, "Auto") }, satirlar, boşMetin: "Stoklu ürün yok.");
         }
 
         public static UIElement PanoRisk(Uygulama app)
@@ -227,7 +227,7 @@ namespace OcakBasiPro
                 if (r.Durum == "yesil") continue;
                 satirlar.Add(new object[] { Ui.Baglanti(Tr.Kisalt(c.Metin("unvan"), 34), () => Gezgin.Ac("cari", c.Id)), Tr.ParaBicim(r.Toplam, "₺"), r.Kontrol ? Tr.ParaBicim(r.Limit, "₺") : "—", Ui.Yatay(6, RiskRozeti(r.Durum), Ui.Yazi(r.Neden, true, 11.5, false, false)) });
             }
-            return Ui.Tablo(new[] { new TabloSutunu("Müşteri", false, "2*"), new TabloSutunu("Toplam risk", true, "Auto"), new TabloSutunu("Limit", true, "Auto"), new TabloSutunu("Durum", false, "2*") }, satirlar, bosYazi: "Riskli müşteri yok.");
+            return Ui.Tablo(new[] { new TabloSutunu("Müşteri", false, "2*"), new TabloSutunu("Toplam risk", true, "Auto"), new TabloSutunu("Limit", true, "Auto"), new TabloSutunu("Durum", false, "2*") }, satirlar, boşMetin: "Riskli müşteri yok.");
         }
 
         public static UIElement PanoSaha(Uygulama app)
@@ -248,7 +248,7 @@ namespace OcakBasiPro
                 // the unit.
                 yaklasan.Add(new object[] { Ui.Baglanti(a.Bos("marka_model") ? a.Metin("kod") : a.Metin("marka_model"), () => Gezgin.Ac("arac", a.Id)), Tr.SayiKisa(kalan, 4) + " " + ((a.MetinVeyaNull("sayac_turu") ?? "saat") == "km" ? "km" : "saat"), kalan < 0 ? Ui.Rozet("Gecikti", "kirmizi", true) : Ui.Rozet("Yaklaştı", "sari", true) });
             }
-            Yigin panel = Ui.Dikey(10, Ui.UstBaslik("Bakım"), Ui.Tablo(new[] { new TabloSutunu("Makine", false, "2*"), new TabloSutunu("Bakıma kalan", true, "Auto"), new TabloSutunu("", false, "Auto") }, yaklasan, bosYazi: "Bakımı yaklaşan makine yok."));
+            Yigin panel = Ui.Dikey(10, Ui.UstBaslik("Bakım"), Ui.Tablo(new[] { new TabloSutunu("Makine", false, "2*"), new TabloSutunu("Bakıma kalan", true, "Auto"), new TabloSutunu("", false, "Auto") }, yaklasan, boşMetin: "Bakımı yaklaşan makine yok."));
             int arizali = app.Say("makine_kayit", new Kosul { ["tur"] = "ariza", ["ariza_durumu"] = "acik" });
             int sapma = app.Say("makine_kayit", new Kosul { ["sapma"] = 1, ["tarih >="] = ":-30gun" });
             panel.Children.Add(Ui.Yatay(6, Ui.Rozet(arizali.ToString(Inv) + " açık arıza", arizali > 0 ? "kirmizi" : "gri", true), Ui.Rozet(sapma.ToString(Inv) + " yakıt sapması (30 gün)", sapma > 0 ? "turuncu" : "gri", true)));

@@ -217,7 +217,7 @@ public static class OcbRaporlar
         // Stock cards show current depot stock for every type regardless of the chosen period.
         var kartlar = Ocb.Patlayici.Select(x => Ui.Istatistik(x.Value.Ad,
             Tr.SayiKisa(Ocb.PatlayiciStok(app, null, x.Key)) + " " + x.Value.Birim,
-            x.Value.Tur == "patlayici" ? "alev" : x.Value.Tur == "kapsul" ? "simsek" : "olcu", "turuncu", "Depo stoğu")).ToList();
+            x.Value.Grup == "patlayici" ? "alev" : x.Value.Grup == "kapsul" ? "simsek" : "olcu", "turuncu", "Depo stoğu")).ToList();
 
         // Movement codes missing from this map are shown as the raw code, both on screen and in
         // the export.

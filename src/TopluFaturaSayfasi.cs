@@ -290,7 +290,7 @@ public static class TopluFaturaSayfasi
             {
                 new TabloSutunu("Nakliyeci", false, "2*"), new TabloSutunu("Sefer", true), new TabloSutunu("Ton", true),
                 new TabloSutunu("Hakediş (KDV hariç)", true), new TabloSutunu(string.Empty),
-            }, ozet, bos: "Bu dönemde hakedişe girmemiş nakliye seferi yok."), "Hakediş bekleyen seferler"));
+            }, ozet, boşMetin: "Bu dönemde hakedişe girmemiş nakliye seferi yok."), "Hakediş bekleyen seferler"));
             return;
         }
 
@@ -364,7 +364,7 @@ public static class TopluFaturaSayfasi
             new TabloSutunu("Tutar", true),
         };
         govde.Children.Add(Ui.Kart(
-            Ui.Tablo(sutunlar, satirlar, bos: "Hakedişe girmemiş sefer yok.", sira: true),
+            Ui.Tablo(sutunlar, satirlar, boşMetin: "Hakedişe girmemiş sefer yok.", sira: true),
             (nak?.Metin("unvan") ?? string.Empty) + " — seferler", secili));
         govde.Children.Add(Ui.Ipucu("Birim fiyat şantiyenin \"nakliyeciye ödenen (₺/ton)\" değeridir; yoksa mesafe × ayardaki ₺/ton-km. Tevkifat oranı mükellef durumuna göre ayardan teyit edilmelidir."));
     }
