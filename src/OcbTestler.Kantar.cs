@@ -12,7 +12,7 @@ public static partial class OcbTestler
     {
         d.Test("kantar-giris-cikis", app =>
         {
-            Dogrula(app.Giris("kantarci@demo.local", "Demo1234"), "kantarcı girişi");
+            Giris(app, "kantarci");
             var id = app.Kaydet("tartim", KantarGiris(9, 4, 4, 13720)); // 16 BA 450, Bursa Asfalt, 12-19 mıcır (1,42 t/m³)
             var t = app.Bul("tartim", id)!;
             Dogrula(t.Metin("durum") == "ilk_tartim" && t.Metin("fis_no").StartsWith("KF", StringComparison.Ordinal) && t.Bos("net_kg"), "giriş tartımı ikinciyi bekler, fiş no host'tan");
@@ -25,16 +25,16 @@ public static partial class OcbTestler
 
         d.Test("kantar-kayitli-dara", app =>
         {
-            app.Giris("kantarci@demo.local", "Demo1234");
+            Giris(app, "kantarci");
             var id = app.Kaydet("tartim", KantarGiris(1, 4, 4, 30000, "kayitli")); // 16 KES 101: 13 420 kg, 10 günlük
             var t = app.Bul("tartim", id)!;
             Dogrula(t.Metin("durum") == "tamamlandi" && t.Tam("dara_kg") == 13420 && t.Tam("net_kg") == 16580 && t.Metin("ikinci_tartim_zamani") == t.Metin("ilk_tartim_zamani"), "kayıtlı darayla tek tartım");
-            Dogrula(KantarHata(() => app.Kaydet("tartim", KantarGiris(2, 4, 4, 30000, "kayitli"))).Contains("45 günlük (geçerlilik 30 gün)"), "süresi geçmiş dara reddedilir");
+            Dogrula(HataMesaji(() => app.Kaydet("tartim", KantarGiris(2, 4, 4, 30000, "kayitli"))).Contains("45 günlük (geçerlilik 30 gün)"), "süresi geçmiş dara reddedilir");
         });
 
         d.Test("kantar-fiyat", app =>
         {
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var g = KantarGiris(4, 2, 6, 11240); // Nilüfer Yapı, Görükle şantiyesi, PMT; nakliyeci Yılmaz
             g["santiye_id"] = 1L; g["teslim_sekli"] = "santiye_teslim"; g["nakliyeci_id"] = 8L;
             var id = app.Kaydet("tartim", g);
@@ -46,7 +46,7 @@ public static partial class OcbTestler
 
         d.Test("kantar-supheli", app =>
         {
-            app.Giris("kantarci@demo.local", "Demo1234");
+            Giris(app, "kantarci");
             var g = KantarGiris(9, 4, 4, 14700); // dara ortalaması 13 720 kg
             g["ilk_kaynak"] = "manuel"; g["manuel_gerekce"] = "indikatör arızası"; g["sifira_donmedi"] = 1; g["ilk_tartim_zamani"] = Tr.Bugun() + " 05:00:00";
             var id = app.Kaydet("tartim", g);
@@ -54,8 +54,8 @@ public static partial class OcbTestler
             var t = app.Bul("tartim", id)!;
             var n = Ocb.Nedenler(t["supheli_nedenleri"]);
             Dogrula(new[] { "manuel_agirlik", "sifira_donmedi", "mesai_disi", "dara_sapmasi", "dusuk_net" }.All(n.Contains) && t.Tam("dara_sapma_kg") == 980, "şüphe nedenleri: " + string.Join(",", n));
-            Dogrula(t.Metin("supheli_inceleme") == "bekliyor" && KantarHata(() => app.Kaydet("tartim", new Kayit { ["supheli_inceleme"] = "sorun_yok" }, id)).Contains("kantar operatörü kapatamaz"), "inceleme bekler, kantarcı kapatamaz");
-            app.Giris("ofis@demo.local", "Demo1234");
+            Dogrula(t.Metin("supheli_inceleme") == "bekliyor" && HataMesaji(() => app.Kaydet("tartim", new Kayit { ["supheli_inceleme"] = "sorun_yok" }, id)).Contains("kantar operatörü kapatamaz"), "inceleme bekler, kantarcı kapatamaz");
+            Giris(app, "ofis");
             app.Kaydet("tartim", new Kayit { ["supheli_inceleme"] = "sorun_yok", ["inceleme_notu"] = "indikatör servis kaydı görüldü" }, id);
             Dogrula(app.Bul("tartim", id)!.Metin("supheli_inceleme") == "sorun_yok", "ofis incelemeyi kapatır");
         });
@@ -66,13 +66,12 @@ public static partial class OcbTestler
             KantarCikis(app, id, 25000);
             var t = app.Bul("tartim", id)!;
             Dogrula(t.Tam("kilitli") == 1 && t.Metin("risk_durumu") == "kirmizi" && t.Metin("kilit_nedeni") == "Risk limiti / kara liste", "kırmızı risk fişi kilitler");
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var onay = new Kayit { ["yonetici_onay"] = 1, ["onay_gerekcesi"] = "peşin ödeme alındı" };
-            Dogrula(KantarHata(() => app.Kaydet("tartim", onay, id)).Contains("yalnızca yönetici"), "ofis kilidi açamaz");
-            var yonetici = app.KullaniciOlustur("Kantar Yöneticisi", "yonetici@x.local", "pw", "yonetici");
-            app.Giris("yonetici@x.local", "pw");
+            Dogrula(HataMesaji(() => app.Kaydet("tartim", onay, id)).Contains("yalnızca yönetici"), "ofis kilidi açamaz");
+            var yonetici = Giris(app, "yonetici");
             app.Kaydet("tartim", onay, id);
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             app.Kaydet("tartim", new Kayit { ["notlar"] = "teslim edildi" }, id);
             t = app.Bul("tartim", id)!;
             Dogrula(t.Tam("kilitli") == 0 && t.Tam("onaylayan") == yonetici && !t.Bos("onay_zamani"), "yönetici onayı, kilit nedeni aynı kaldıkça geçerli");
@@ -80,7 +79,7 @@ public static partial class OcbTestler
 
         d.Test("kantar-irsaliye", app =>
         {
-            app.Giris("kantarci@demo.local", "Demo1234");
+            Giris(app, "kantarci");
             var onek = "KKO" + Saat.Simdi.Year.ToString(System.Globalization.CultureInfo.InvariantCulture);
             var son = app.Db.DegerMetin("SELECT MAX(`irsaliye_no`) FROM `tartim` WHERE `irsaliye_no` LIKE ?", onek + "%");
             var id = app.Kaydet("tartim", KantarGiris(9, 4, 4, 13720));
@@ -96,18 +95,17 @@ public static partial class OcbTestler
 
         d.Test("kantar-tamamlanmis", app =>
         {
-            app.Giris("kantarci@demo.local", "Demo1234");
+            Giris(app, "kantarci");
             var id = app.Kaydet("tartim", KantarGiris(9, 4, 4, 13720));
             KantarCikis(app, id, 29700);
-            Dogrula(KantarHata(() => app.Kaydet("tartim", new Kayit { ["ikinci_agirlik_kg"] = 29000L }, id)).Contains("tartım bilgileri"), "ağırlık değişmez");
-            Dogrula(KantarHata(() => app.Sil("tartim", id)).Contains("silinemez"), "tamamlanmış fiş silinmez");
+            Dogrula(HataMesaji(() => app.Kaydet("tartim", new Kayit { ["ikinci_agirlik_kg"] = 29000L }, id)).Contains("tartım bilgileri"), "ağırlık değişmez");
+            Dogrula(HataMesaji(() => app.Sil("tartim", id)).Contains("silinemez"), "tamamlanmış fiş silinmez");
             app.Kaydet("tartim", new Kayit { ["durum"] = "iptal_talebi", ["iptal_gerekcesi"] = "yanlış müşteri" }, id);
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             app.Kaydet("tartim", new Kayit { ["cari_id"] = 1L }, id);
             var t = app.Bul("tartim", id)!;
             Dogrula(t.Metin("durum") == "iptal_talebi" && Ocb.Nedenler(t["supheli_nedenleri"]).Contains("fis_duzeltme") && t.Ondalik("birim_fiyat") == 345m, "ticari düzeltme işaretlenir, fiyat yeniden çözülür");
-            var yonetici = app.KullaniciOlustur("Kantar Yöneticisi", "yonetici@x.local", "pw", "yonetici");
-            app.Giris("yonetici@x.local", "pw");
+            var yonetici = Giris(app, "yonetici");
             app.Kaydet("tartim", new Kayit { ["durum"] = "iptal" }, id);
             app.Kaydet("tartim", new Kayit { ["cari_id"] = 2L, ["durum"] = "tamamlandi", ["notlar"] = "iptal edildi" }, id);
             t = app.Bul("tartim", id)!;
@@ -116,8 +114,8 @@ public static partial class OcbTestler
 
         d.Test("kantar-arac", app =>
         {
-            app.Giris("kantarci@demo.local", "Demo1234");
-            Dogrula(KantarHata(() => app.Kaydet("arac", new Kayit { ["tur"] = "kamyon_musteri", ["marka_model"] = "MAN TGS" })).Contains("plaka zorunludur"), "kamyonda plaka zorunlu");
+            Giris(app, "kantarci");
+            Dogrula(HataMesaji(() => app.Kaydet("arac", new Kayit { ["tur"] = "kamyon_musteri", ["marka_model"] = "MAN TGS" })).Contains("plaka zorunludur"), "kamyonda plaka zorunlu");
             var tank = app.Kaydet("arac", new Kayit { ["tur"] = "akaryakit_tanki", ["sayac_turu"] = "saat" });
             Dogrula(app.Bul("arac", tank)!.Metin("sayac_turu") == "yok", "akaryakıt tankında sayaç yok");
             var id = app.Kaydet("tartim", KantarGiris(9, 4, 4, 13900)); // önceki dokuz dara 13 720 kg
@@ -130,16 +128,16 @@ public static partial class OcbTestler
 
         d.Test("kantar-belgeler", app =>
         {
-            app.Giris("kantarci@demo.local", "Demo1234");
+            Giris(app, "kantarci");
             var id = app.Kaydet("tartim", KantarGiris(9, 4, 4, 13720));
-            Dogrula(KantarHata(() => app.BelgeYazdir("tartim", id, "kantar-fisi")).Contains("yazdırılamaz"), "ilk tartımdaki fiş basılmaz");
+            Dogrula(HataMesaji(() => app.BelgeYazdir("tartim", id, "kantar-fisi")).Contains("yazdırılamaz"), "ilk tartımdaki fiş basılmaz");
             KantarCikis(app, id, 29700);
             var t = app.Bul("tartim", id)!;
             var fis = app.BelgeYazdir("tartim", id, "kantar-fisi");
             Dogrula(Path.GetFileName(fis) == "kantar-fisi-" + id + ".html" && File.ReadAllText(fis).Contains("Doğrulama kodu: <b>" + Ocb.FisKodu(t) + "</b>"), "kantar fişi doğrulama koduyla");
             Dogrula(File.ReadAllText(app.BelgeYazdir("tartim", id, "sevk-irsaliyesi")).Contains(t.Metin("irsaliye_no")), "sevk irsaliyesi irsaliye numarasıyla");
             var giris = app.Listele("tartim", new Kosul { ["hareket_tipi"] = "tuvenan_giris", ["durum"] = "tamamlandi" }, null, 1)[0];
-            Dogrula(KantarHata(() => app.BelgeYazdir("tartim", giris.Id, "sevk-irsaliyesi")).Contains("yazdırılamaz"), "giriş hareketine irsaliye basılmaz");
+            Dogrula(HataMesaji(() => app.BelgeYazdir("tartim", giris.Id, "sevk-irsaliyesi")).Contains("yazdırılamaz"), "giriş hareketine irsaliye basılmaz");
         });
 
         d.Test("kantar-indikator", app =>
@@ -170,12 +168,4 @@ public static partial class OcbTestler
     /// <summary>Çıkış formunun gönderdiği alanlarla ikinci tartım (CikisFormu).</summary>
     static void KantarCikis(Uygulama app, long id, long agirlik, string? zaman = null) =>
         app.Kaydet("tartim", new Kayit { ["ikinci_agirlik_kg"] = agirlik, ["ikinci_kaynak"] = "indikator", ["ikinci_tartim_zamani"] = zaman ?? Tr.Simdi() }, id);
-
-    /// <summary>İşin verdiği Hata iletisi; hata yoksa boş.</summary>
-    static string KantarHata(Action is_)
-    {
-        try { is_(); }
-        catch (Hata h) { return h.Message; }
-        return string.Empty;
-    }
 }

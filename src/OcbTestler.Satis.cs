@@ -12,10 +12,10 @@ public static partial class OcbTestler
     {
         d.Test("satis-sozlesme", app =>
         {
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var id = app.Kaydet("sozlesme", new Kayit { ["cari_id"] = 2L, ["santiye_id"] = 1L, ["urun_id"] = 3L, ["fiyat_birimi"] = "ton", ["birim_fiyat"] = 300m, ["sozlesme_miktar"] = 100m });
-            Dogrula(SatisHata(() => app.Kaydet("sozlesme", new Kayit { ["durum"] = "aktif" }, id)).Contains("yönetici onayındadır"), "ofis sözleşmeyi aktifleştiremez");
-            var yonetici = SatisYonetici(app);
+            Dogrula(HataMesaji(() => app.Kaydet("sozlesme", new Kayit { ["durum"] = "aktif" }, id)).Contains("yönetici onayındadır"), "ofis sözleşmeyi aktifleştiremez");
+            var yonetici = Giris(app, "yonetici");
             app.Kaydet("sozlesme", new Kayit { ["durum"] = "aktif" }, id);
             Dogrula(app.Bul("sozlesme", id)!.Tam("onaylayan") == yonetici, "aktifleştiren yönetici onaylayan olarak işlenir");
             var sevk = Ocb.Yuvarla(app.Listele("tartim", new Kosul { ["sozlesme_id"] = 1L, ["durum"] = Ocb.Tamam }).Sum(t => t.Ondalik("net_ton")), 3);
@@ -28,11 +28,11 @@ public static partial class OcbTestler
 
         d.Test("satis-cari-risk", app =>
         {
-            app.Giris("kantarci@demo.local", "Demo1234");
+            Giris(app, "kantarci");
             var kara = app.ListeSatirlari("cari", new Kosul { ["id"] = 7L })[0];
             Dogrula(kara.Kayit["bakiye"] == null && kara.Kayit.Metin("risk_durumu") == "kirmizi" && kara.Renk == "kirmizi", "kantarcı bakiyeyi görmez; kara liste kırmızı");
             app.Cikis();
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var c = app.Kaydet("cari", new Kayit { ["unvan"] = "Risk Deneme", ["tur"] = "musteri", ["risk_limiti"] = 1000m });
             SatisFatura(app, c, Tr.Bugun(), 1000m, "onaylandi");
             var r = Ocb.CariRisk(app, app.Bul("cari", c));
@@ -44,7 +44,7 @@ public static partial class OcbTestler
 
         d.Test("satis-fatura-kaydet", app =>
         {
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var id = app.Kaydet("fatura", new Kayit { ["tur"] = "satis", ["cari_id"] = 1L, ["fatura_tarihi"] = Tr.Bugun(), ["iskonto"] = 100m, ["tevkifat"] = "5_10" }, null,
                 [new Kayit { ["aciklama"] = "Mıcır", ["miktar"] = 10.5m, ["birim"] = "ton", ["birim_fiyat"] = 333.33m }, new Kayit { ["aciklama"] = "Kum", ["miktar"] = 2m, ["birim"] = "ton", ["birim_fiyat"] = 50m }]);
             var f = app.Bul("fatura", id)!;
@@ -52,14 +52,14 @@ public static partial class OcbTestler
             Dogrula(f.Metin("vade_tarihi") == Tr.TarihEkle(Tr.Bugun(), 45) && f.Metin("belge_tipi") == "e_fatura", "45 gün vade, e-fatura mükellefi");
             app.Kaydet("fatura", new Kayit { ["durum"] = "onaylandi" }, id);
             Dogrula(app.Bul("fatura", id)!.Metin("e_belge_durum") == "aktarima_hazir", "onaylanan e-belge aktarımına hazır");
-            Dogrula(SatisHata(() => app.Kaydet("fatura", new Kayit { ["iskonto"] = 0m }, id)).Contains("yalnızca yönetici"), "ofis onaylı faturanın tutarını değiştiremez");
+            Dogrula(HataMesaji(() => app.Kaydet("fatura", new Kayit { ["iskonto"] = 0m }, id)).Contains("yalnızca yönetici"), "ofis onaylı faturanın tutarını değiştiremez");
             app.Kaydet("fatura", new Kayit { ["durum"] = "iptal" }, id);
-            Dogrula(SatisHata(() => app.Kaydet("fatura", new Kayit { ["durum"] = "taslak" }, id)).Contains("yeniden açılamaz"), "iptal fatura açılmaz");
+            Dogrula(HataMesaji(() => app.Kaydet("fatura", new Kayit { ["durum"] = "taslak" }, id)).Contains("yeniden açılamaz"), "iptal fatura açılmaz");
         });
 
         d.Test("satis-cari-kapama", app =>
         {
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var c = app.Kaydet("cari", new Kayit { ["unvan"] = "Kapama Deneme", ["tur"] = "musteri" });
             var yeni = SatisFatura(app, c, Tr.TarihEkle(Tr.Bugun(), -5), 800m, "onaylandi");
             var eski = SatisFatura(app, c, Tr.TarihEkle(Tr.Bugun(), -10), 1000m, "onaylandi");
@@ -71,7 +71,7 @@ public static partial class OcbTestler
 
         d.Test("satis-toplu-fatura", app =>
         {
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var bos = app.Listele("tartim", new Kosul { ["hareket_tipi"] = "satis", ["durum"] = "tamamlandi", ["fatura_id"] = null }, "ikinci_tartim_zamani ASC");
             var ilk = bos.First(t => t.Ondalik("nakliye_tutari") > 0 && t.Metin("fiyat_birimi") == "ton");
             var fisler = bos.Where(t => t.Tam("cari_id") == ilk.Tam("cari_id") && t.Tam("santiye_id") == ilk.Tam("santiye_id")).ToList();
@@ -88,7 +88,7 @@ public static partial class OcbTestler
 
         d.Test("satis-hakedis", app =>
         {
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var bekleyen = app.Listele("tartim", new Kosul { ["durum"] = Ocb.Tamam, ["hakedis_fatura_id"] = null, ["hakedis_tutari >"] = 0, ["nakliyeci_id !="] = null }, "ikinci_tartim_zamani ASC");
             var nak = bekleyen[0].Tam("nakliyeci_id");
             var seferler = bekleyen.Where(t => t.Tam("nakliyeci_id") == nak).ToList();
@@ -103,55 +103,40 @@ public static partial class OcbTestler
         {
             // The licence's first month with sales: the demo invoices only last month.
             var ay = Cevir.Tarih(app.Listele("tartim", new Kosul { ["ruhsat_id"] = 2L, ["hareket_tipi"] = "satis", ["durum"] = Ocb.Tamam }, "ikinci_tartim_zamani ASC", 1)[0]["ikinci_tartim_zamani"])!.Value;
-            app.Giris("kantarci@demo.local", "Demo1234");
-            Dogrula(SatisHata(() => DevletHakkiSayfasi.RodovansFaturasi(app, 2, ay.Year, ay.Month)).Contains("yetkiniz yok"), "kantarcı fatura oluşturamaz");
+            Giris(app, "kantarci");
+            Dogrula(HataMesaji(() => DevletHakkiSayfasi.RodovansFaturasi(app, 2, ay.Year, ay.Month)).Contains("yetkiniz yok"), "kantarcı fatura oluşturamaz");
             app.Cikis();
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var id = DevletHakkiSayfasi.RodovansFaturasi(app, 2, ay.Year, ay.Month);
             var dh = Ocb.DevletHakki(app, 2, ay.Year).Aylar[ay.Month];
             var kalem = app.Kalemler("fatura", id).Single();
             Dogrula(kalem.Ondalik("miktar") == Ocb.Yuvarla(dh.SatisTon + dh.IcTon, 3) && app.Bul("fatura", id)!.Ondalik("ara_toplam") == dh.Rodovans && dh.Rodovans > 0, "ay tonu × 35 ₺");
-            Dogrula(SatisHata(() => DevletHakkiSayfasi.RodovansFaturasi(app, 2, ay.Year, ay.Month)).Contains("zaten var"), "ayda bir rödovans faturası");
+            Dogrula(HataMesaji(() => DevletHakkiSayfasi.RodovansFaturasi(app, 2, ay.Year, ay.Month)).Contains("zaten var"), "ayda bir rödovans faturası");
         });
 
         d.Test("satis-tahsilat", app =>
         {
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var cek = app.Kaydet("tahsilat", new Kayit { ["yon"] = "tahsilat", ["tarih"] = Tr.Bugun(), ["cari_id"] = 4L, ["odeme_turu"] = "cek", ["tutar"] = 1000m });
             Dogrula(app.Bul("tahsilat", cek)!.Metin("cek_durum") == "portfoyde", "çek portföyde başlar");
             app.Kaydet("tahsilat", new Kayit { ["odeme_turu"] = "havale_eft" }, cek);
             Dogrula(app.Bul("tahsilat", cek)!.Bos("cek_durum"), "havalede çek durumu temizlenir");
-            Dogrula(SatisHata(() => app.Kaydet("tahsilat", new Kayit { ["yon"] = "tahsilat", ["cari_id"] = 13L, ["odeme_konusu"] = "devlet_hakki", ["tutar"] = 5m, ["ruhsat_id"] = 1L, ["beyan_yili"] = 2025L })).Contains("\"Ödeme\" yönünde"), "devlet hakkı ödeme yönünde");
+            Dogrula(HataMesaji(() => app.Kaydet("tahsilat", new Kayit { ["yon"] = "tahsilat", ["cari_id"] = 13L, ["odeme_konusu"] = "devlet_hakki", ["tutar"] = 5m, ["ruhsat_id"] = 1L, ["beyan_yili"] = 2025L })).Contains("\"Ödeme\" yönünde"), "devlet hakkı ödeme yönünde");
         });
 
         d.Test("satis-belgeler", app =>
         {
-            app.Giris("ofis@demo.local", "Demo1234");
+            Giris(app, "ofis");
             var ekstre = File.ReadAllText(app.BelgeYazdir("cari", 4, "cari-ekstre"));
             var mektup = File.ReadAllText(app.BelgeYazdir("cari", 4, "mutabakat-mektubu"));
             Dogrula(ekstre.Contains(Tr.ParaBicim(Ocb.CariBakiye(app, 4))) && mektup.Contains(Tr.ParaBicim(Ocb.CariBakiye(app, 4))), "ekstre ve mektup güncel bakiyeyi yazar");
             var sifir = app.Kaydet("cari", new Kayit { ["unvan"] = "Sıfır Bakiye", ["tur"] = "musteri" });
-            Dogrula(SatisHata(() => app.BelgeYazdir("cari", sifir, "mutabakat-mektubu")).Contains("yazdırılamaz"), "sıfır bakiyeye mektup yok");
+            Dogrula(HataMesaji(() => app.BelgeYazdir("cari", sifir, "mutabakat-mektubu")).Contains("yazdırılamaz"), "sıfır bakiyeye mektup yok");
             var t = app.Kaydet("tahsilat", new Kayit { ["yon"] = "tahsilat", ["tarih"] = Tr.Bugun(), ["cari_id"] = 4L, ["odeme_turu"] = "havale_eft", ["tutar"] = 250m });
             Dogrula(File.ReadAllText(app.BelgeYazdir("tahsilat", t, "tahsilat-makbuzu")).Contains("250,00"), "makbuz tutarı");
             var o = app.Kaydet("tahsilat", new Kayit { ["yon"] = "odeme", ["tarih"] = Tr.Bugun(), ["cari_id"] = 10L, ["odeme_turu"] = "havale_eft", ["tutar"] = 250m });
-            Dogrula(SatisHata(() => app.BelgeYazdir("tahsilat", o, "tahsilat-makbuzu")).Contains("yazdırılamaz"), "ödemeye makbuz yok");
+            Dogrula(HataMesaji(() => app.BelgeYazdir("tahsilat", o, "tahsilat-makbuzu")).Contains("yazdırılamaz"), "ödemeye makbuz yok");
         });
-    }
-
-    static string SatisHata(Action a)
-    {
-        try { a(); return string.Empty; }
-        catch (Hata h) { return h.Message; }
-    }
-
-    /// <summary>Yönetici kullanıcı yaratır ve onunla girer; kimliğini döner.</summary>
-    static long SatisYonetici(Uygulama app)
-    {
-        app.Cikis();
-        var id = app.KullaniciOlustur("Yönetici", "yonetici@satis.local", "Yonetici1", "yonetici");
-        app.Giris("yonetici@satis.local", "Yonetici1");
-        return id;
     }
 
     /// <summary>Tek kalemli satış faturası: net tutar %20 KDV ile.</summary>

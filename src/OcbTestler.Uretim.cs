@@ -11,7 +11,7 @@ public static partial class OcbTestler
     {
         d.Test("uretim-ruhsat", app =>
         {
-            UretimGiris(app, "yonetici");
+            Giris(app, "yonetici");
             app.AyarYaz("sektor_devlet_hakki_varsayilan", "3.5");
             var r = app.Bul("ruhsat", app.Kaydet("ruhsat", new Kayit { ["ad"] = "Öz denetim ocağı", ["alan_durumu"] = "mera", ["irsaliye_seri"] = "ab-c9dz", ["isletme_sekli"] = "ruhsat_sahibi", ["ruhsat_sahibi_cari_id"] = 1 }))!;
             Dogrula(r.Ondalik("devlet_hakki_orani") == 3.5m && r.Ondalik("ek_pay_orani") == 30m, "boş oranlar ayardan ve mera alanından gelir");
@@ -20,7 +20,7 @@ public static partial class OcbTestler
 
         d.Test("uretim-stok-fisi", app =>
         {
-            UretimGiris(app, "uretim");
+            Giris(app, "uretim");
             long kk = UretimId(app, "urun", "urun_kodu", "KK05"), m1 = UretimId(app, "urun", "urun_kodu", "MC1");
             var id = app.Kaydet("stok_fis", new Kayit { ["tarih"] = Tr.Bugun(), ["calisma_saat"] = 9, ["durus_saat"] = 3 }, null,
                 new[] { new Kayit { ["urun_id"] = kk, ["miktar_ton"] = 570 }, new Kayit { ["urun_id"] = m1, ["miktar_ton"] = 380 } });
@@ -39,7 +39,7 @@ public static partial class OcbTestler
 
         d.Test("uretim-urun-stogu", app =>
         {
-            UretimGiris(app, "yonetici");
+            Giris(app, "yonetici");
             var yok = app.Kaydet("urun", new Kayit { ["ad"] = "Öz hizmet", ["stoklu_mu"] = 0, ["kritik_stok_ton"] = 10 });
             var u = app.Kaydet("urun", new Kayit { ["ad"] = "Öz mıcır", ["yigin_yogunlugu"] = 1.6m, ["kritik_stok_ton"] = 200 });
             app.Kaydet("stok_fis", new Kayit { ["tur"] = "acilis", ["tarih"] = Tr.Bugun(), ["onay_durumu"] = "onaylandi" }, null, new[] { new Kayit { ["urun_id"] = u, ["miktar_ton"] = 160 } });
@@ -52,7 +52,7 @@ public static partial class OcbTestler
 
         d.Test("uretim-makine", app =>
         {
-            UretimGiris(app, "uretim");
+            Giris(app, "uretim");
             var tank = UretimId(app, "arac", "tur", "akaryakit_tanki");
             var tankStok = Ocb.TankStok(app, tank);
             var m = app.Kaydet("arac", new Kayit { ["tur"] = "loder", ["marka_model"] = "Öz loder", ["guncel_sayac"] = 1000, ["bakim_periyot"] = 100, ["son_bakim_sayac"] = 930 });
@@ -66,7 +66,7 @@ public static partial class OcbTestler
 
         d.Test("uretim-patlatma", app =>
         {
-            UretimGiris(app, "nezaretci");
+            Giris(app, "nezaretci");
             var p = app.Kaydet("patlatma", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["durum"] = "atim_yapildi", ["delik_sayisi"] = 20, ["ortalama_delik_boyu_m"] = 11, ["basamak_yuksekligi_m"] = 10, ["dilim_kalinligi_m"] = 3, ["delikler_arasi_m"] = 3.5m });
             app.Kaydet("patlayici_hareket", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["tur"] = "cikis_atim", ["patlayici_turu"] = "anfo", ["miktar"] = 500, ["patlatma_id"] = p, ["teslim_alan_id"] = UretimId(app, "personel", "ad_soyad", "Cemal Öztürk") });
             var b = app.Bul("patlatma", p)!;
@@ -79,7 +79,7 @@ public static partial class OcbTestler
 
         d.Test("uretim-patlayici-defteri", app =>
         {
-            UretimGiris(app, "nezaretci");
+            Giris(app, "nezaretci");
             var acik = app.Kaydet("patlatma", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["durum"] = "atim_yapildi" });
             var stok = Ocb.PatlayiciStok(app, 1, "anfo");
             UretimRet(() => app.Kaydet("patlayici_hareket", new Kayit { ["tur"] = "cikis_atim", ["miktar"] = 10, ["patlatma_id"] = acik, ["teslim_alan_id"] = UretimId(app, "personel", "ad_soyad", "Yusuf Kılıç") }), "geçerli ateşleyici yeterlilik belgesi yok");
@@ -95,16 +95,16 @@ public static partial class OcbTestler
         {
             var yil = Saat.Bugun.Year;
             var fis = new Kayit { ["ruhsat_id"] = 1, ["tarih"] = Tr.Bugun(), ["calisma_saat"] = 8 };
-            UretimGiris(app, "uretim");
+            Giris(app, "uretim");
             UretimRet(() => Ocb.DonemKilitle(app, 1, yil), "yalnızca yönetici kilitleyebilir");
-            UretimGiris(app, "yonetici");
+            Giris(app, "yonetici");
             Ocb.DonemKilitle(app, 1, yil);
             Dogrula(Ocb.DonemKilidi(app, 1, yil) != null && app.IslemKayitlari("ruhsat", 1).Last().Metin("ad") == "MAPEG dönemi kilitlendi", "kilit ayarı ve adlı işlem kaydı");
-            UretimGiris(app, "uretim");
+            Giris(app, "uretim");
             UretimRet(() => app.Kaydet("stok_fis", fis), "dönem kilitlendi");
-            UretimGiris(app, "yonetici");
+            Giris(app, "yonetici");
             Ocb.DonemKilidiAc(app, 1, yil);
-            UretimGiris(app, "uretim");
+            Giris(app, "uretim");
             Dogrula(app.Kaydet("stok_fis", fis) > 0 && app.IslemKayitlari("ruhsat", 1).Last().Metin("ad") == "MAPEG dönem kilidi açıldı", "kilit açılınca fiş girilir");
         });
 
@@ -114,7 +114,7 @@ public static partial class OcbTestler
             var dh = Ocb.DevletHakki(app, 1, yil);
             Dogrula(dh.Matrah > 0 && dh.MatrahBirim >= dh.Asgari && dh.Odenecek == dh.DevletHakki + dh.EkPay && dh.EkPay == Ocb.Yuvarla(dh.DevletHakki * 0.3m, 2), "matrah asgariden düşük olmaz, %30 ek pay");
             Dogrula(Math.Abs(dh.Aylar[12].Kumulatif - dh.Odenecek) < 1m, "aylık kümülatif yıl sonu ön hesabıyla uyuşur");
-            UretimGiris(app, "ofis");
+            Giris(app, "ofis");
             app.Kaydet("tahsilat", new Kayit { ["yon"] = "odeme", ["tarih"] = Tr.Bugun(), ["cari_id"] = UretimId(app, "cari", "unvan", "MAPEG — Devlet hakkı ve ruhsat harçları"), ["odeme_turu"] = "havale_eft", ["tutar"] = 1000, ["odeme_konusu"] = "devlet_hakki", ["ruhsat_id"] = 1, ["beyan_yili"] = yil });
             var sonra = Ocb.DevletHakki(app, 1, yil);
             Dogrula(sonra.Odenen == dh.Odenen + 1000 && sonra.Kalan == dh.Kalan - 1000, "ödeme kalanı düşürür");
@@ -124,21 +124,7 @@ public static partial class OcbTestler
         });
     }
 
-    /// <summary>Rolün demo kullanıcısıyla (yönetici için oluşturulanla) oturum açar.</summary>
-    static void UretimGiris(Uygulama app, string rol)
-    {
-        var eposta = rol + "@demo.local";
-        if (rol == "yonetici" && app.Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE `eposta` = ?", eposta) == 0)
-            app.KullaniciOlustur("Öz Yönetici", eposta, "Demo1234", "yonetici");
-        Dogrula(app.Giris(eposta, "Demo1234"), rol + " oturumu");
-    }
-
     static long UretimId(Uygulama app, string tablo, string alan, object deger) => app.Listele(tablo, new Kosul { [alan] = deger })[0].Id;
 
-    static void UretimRet(Action a, string parca)
-    {
-        try { a(); }
-        catch (Hata h) when (h.Message.Contains(parca)) { return; }
-        throw new InvalidOperationException("Öz denetim: \"" + parca + "\" reddi beklenirdi");
-    }
+    static void UretimRet(Action a, string parca) => Dogrula(HataMesaji(a).Contains(parca), "\"" + parca + "\" reddi beklenirdi");
 }

@@ -24,6 +24,24 @@ public static partial class OcbTestler
         if (!kosul) throw new InvalidOperationException("Öz denetim: " + mesaj);
     }
 
+    /// <summary>Rolün demo kullanıcısıyla oturum açar (demoda yönetici yok: ilk istendiğinde yaratılır); kullanıcı kimliğini döner.</summary>
+    static long Giris(Uygulama app, string rol)
+    {
+        var eposta = rol + "@demo.local";
+        if (rol == "yonetici" && app.Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE `eposta` = ?", eposta) == 0)
+            app.KullaniciOlustur("Öz Yönetici", eposta, "Demo1234", "yonetici");
+        Dogrula(app.Giris(eposta, "Demo1234"), rol + " oturumu");
+        return app.Kimlik.KullaniciId ?? 0;
+    }
+
+    /// <summary>İşin verdiği Hata iletisi; hata yoksa boş.</summary>
+    static string HataMesaji(Action islem)
+    {
+        try { islem(); }
+        catch (Hata h) { return h.Message; }
+        return string.Empty;
+    }
+
     /// <summary>Demo, OcbDemo.Yukle'nin yazdıklarını taşır: iki ruhsat, kantarda bekleyen üç araç, kalemli ve tutarlı onaylı faturalar.</summary>
     static void Demo(Uygulama app)
     {

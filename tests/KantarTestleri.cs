@@ -1,3 +1,5 @@
+using static OcakBasiPro.Testler.Ortam;
+
 namespace OcakBasiPro.Testler;
 
 /// <summary>Kantar ve araç işlerinin kuralları ve ret yolları: kantar sayfasının gönderdiği alanlarla, host üzerinden.</summary>
@@ -15,17 +17,6 @@ public class KantarTestleri
         if (ikinci != null) app.Kaydet("tartim", new Kayit { ["ikinci_agirlik_kg"] = ikinci, ["ikinci_kaynak"] = "indikator", ["ikinci_tartim_zamani"] = zaman ?? Tr.Simdi() }, id);
         return id;
     }
-
-    static void Rol(Uygulama app, string kim) => Assert.True(app.Giris(kim + "@demo.local", "Demo1234"));
-
-    static long Yonetici(Uygulama app)
-    {
-        var id = app.KullaniciOlustur("Yönetici", "yonetici@x.local", "pw", "yonetici");
-        Assert.True(app.Giris("yonetici@x.local", "pw"));
-        return id;
-    }
-
-    static string Red(Action is_) => Assert.Throws<Hata>(is_).Message;
 
     static List<string> Nedenler(Uygulama app, long id) => Ocb.Nedenler(app.Bul("tartim", id)!["supheli_nedenleri"]);
 
@@ -127,7 +118,7 @@ public class KantarTestleri
         var t = app.Bul("tartim", id)!;
         Assert.Equal((1L, 1L, "Aşırı yük"), (t.Tam("asiri_yuk"), t.Tam("kilitli"), t.Metin("kilit_nedeni")));
         Assert.Contains("yalnızca yönetici", Red(() => app.Kaydet("tartim", new Kayit { ["yonetici_onay"] = 1, ["onay_gerekcesi"] = "x" }, id)));
-        Yonetici(app);
+        Rol(app, "yonetici");
         Assert.Contains("gerekçe yazın", Red(() => app.Kaydet("tartim", new Kayit { ["yonetici_onay"] = 1 }, id)));
         app.Kaydet("tartim", new Kayit { ["yonetici_onay"] = 1, ["onay_gerekcesi"] = "fazla yük indirildi" }, id);
         Assert.Equal(0, app.Bul("tartim", id)!.Tam("kilitli"));
@@ -177,7 +168,7 @@ public class KantarTestleri
         Assert.Contains("yalnızca yönetici onaylayabilir", Red(() => app.Kaydet("tartim", new Kayit { ["durum"] = "iptal", ["iptal_gerekcesi"] = "x" }, id)));
         var faturali = app.Listele("tartim", new Kosul { ["fatura_id !="] = null }, null, 1)[0].Id;
         Assert.Contains("Faturaya bağlanmış fişin", Red(() => app.Kaydet("tartim", new Kayit { ["urun_id"] = 2L }, faturali)));
-        Yonetici(app);
+        Rol(app, "yonetici");
         Assert.Contains("Faturaya bağlı fiş iptal edilemez", Red(() => app.Kaydet("tartim", new Kayit { ["durum"] = "iptal", ["iptal_gerekcesi"] = "x" }, faturali)));
     }
 

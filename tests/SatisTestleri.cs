@@ -1,14 +1,14 @@
+using static OcakBasiPro.Testler.Ortam;
+
 namespace OcakBasiPro.Testler;
 
 /// <summary>Sözleşme, cari risk, fatura, kapama, toplu fatura, hakediş, rödovans, tahsilat ve cari belgelerinin kuralları.</summary>
 public class SatisTestleri
 {
-    static string Red(Action a) => Assert.Throws<Hata>(a).Message;
-
     static Uygulama Ofis()
     {
         var app = Ortam.Demo();
-        Assert.True(app.Giris("ofis@demo.local", "Demo1234"));
+        Rol(app, "ofis");
         return app;
     }
 
@@ -118,8 +118,7 @@ public class SatisTestleri
         app.Kaydet("fatura", new Kayit { ["notlar"] = "Sevk adresi düzeltildi" }, f);
 
         app.Cikis();
-        app.KullaniciOlustur("Yönetici", "yonetici@x.local", "pw", "yonetici");
-        app.Giris("yonetici@x.local", "pw");
+        Rol(app, "yonetici");
         app.Kaydet("fatura", new Kayit { ["cari_id"] = b }, f, [new Kayit { ["miktar"] = 2m, ["birim_fiyat"] = 1000m }]);
         // Both customers are settled again: the moved invoice is open at b, a's collection now pays g.
         Assert.Equal(2400m, app.Bul("fatura", f)!.Ondalik("genel_toplam"));
@@ -280,7 +279,7 @@ public class SatisTestleri
         var sifir = Tahsilat(app, 4, 0m);
         Assert.Contains("yazdırılamaz", Red(() => app.BelgeYazdir("tahsilat", sifir, "tahsilat-makbuzu")));
         app.Cikis();
-        app.Giris("kantarci@demo.local", "Demo1234");
+        Rol(app, "kantarci");
         Assert.Contains("yazdırılamaz", Red(() => app.BelgeYazdir("cari", 4, "mutabakat-mektubu")));
     }
 }

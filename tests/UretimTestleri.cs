@@ -1,18 +1,13 @@
 using OcakBasiPro;
 
+using static OcakBasiPro.Testler.Ortam;
+
 namespace OcakBasiPro.Testler;
 
 /// <summary>Üretim, stok, makine, patlatma, patlayıcı defteri, MAPEG dönem kilidi ve devlet hakkı kuralları.</summary>
 public class UretimTestleri
 {
-    static void Gir(Uygulama app, string rol)
-    {
-        if (rol == "yonetici" && app.Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE `eposta` = 'yonetici@demo.local'") == 0)
-            app.KullaniciOlustur("Yönetici", "yonetici@demo.local", "Demo1234", "yonetici");
-        Assert.True(app.Giris(rol + "@demo.local", "Demo1234"));
-    }
-
-    static void Ret(Action a, string parca) => Assert.Contains(parca, Assert.Throws<Hata>(a).Message);
+    static void Ret(Action a, string parca) => Assert.Contains(parca, Red(a));
 
     static long Id(Uygulama app, string tablo, string alan, object deger) => app.Listele(tablo, new Kosul { [alan] = deger })[0].Id;
 
@@ -27,7 +22,7 @@ public class UretimTestleri
     public void RuhsatVarsayilanlari()
     {
         var app = Ortam.Demo();
-        Gir(app, "yonetici");
+        Rol(app, "yonetici");
         var r = Kaydet(app, "ruhsat", new Kayit { ["ad"] = "A", ["irsaliye_seri"] = "k-1", ["isletme_sekli"] = "rodovans", ["ruhsat_sahibi_cari_id"] = 3 });
         Assert.Equal((4m, 0m), (r.Ondalik("devlet_hakki_orani"), r.Ondalik("ek_pay_orani")));
         Assert.True(r.Bos("irsaliye_seri"));
@@ -42,7 +37,7 @@ public class UretimTestleri
     public void VardiyaFisi_SureTahminVerim()
     {
         var app = Ortam.Demo();
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         var kk = Id(app, "urun", "urun_kodu", "KK05");
         Ret(() => app.Kaydet("stok_fis", new Kayit { ["tarih"] = Gun(0), ["calisma_saat"] = 10, ["durus_saat"] = 2.5m }), "vardiya süresini (12 saat) aşamaz");
         var f = Kaydet(app, "stok_fis", new Kayit { ["tarih"] = Gun(0), ["calisma_saat"] = 10, ["durus_saat"] = 2 }, null, Kalem(kk, "miktar_ton", 950));
@@ -63,16 +58,16 @@ public class UretimTestleri
     {
         var app = Ortam.Demo();
         var kk = Id(app, "urun", "urun_kodu", "KK05");
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         var bekleyen = app.Kaydet("stok_fis", new Kayit { ["tarih"] = Gun(0), ["onay_durumu"] = "onay_bekliyor" }, null, [Kalem(kk, "miktar_ton", 600)]);
-        Gir(app, "ofis");
+        Rol(app, "ofis");
         Ret(() => app.Kaydet("stok_fis", new Kayit { ["onay_durumu"] = "onaylandi" }, bekleyen), "üretim şefi ya da yönetici onaylar");
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         Ret(() => app.Kaydet("stok_fis", new Kayit { ["tur"] = "fire_duzeltme", ["tarih"] = Gun(0), ["onay_durumu"] = "onaylandi" }, null, [Kalem(kk, "miktar_ton", -5)]), "yalnızca yönetici onaylayabilir");
         app.Kaydet("stok_fis", new Kayit { ["onay_durumu"] = "onaylandi" }, bekleyen);
         Ret(() => app.Kaydet("stok_fis", new Kayit { ["calisma_saat"] = 5 }, bekleyen), "yalnızca yönetici değiştirebilir");
         Ret(() => app.Sil("stok_fis", bekleyen), "yalnızca yönetici silebilir");
-        Gir(app, "yonetici");
+        Rol(app, "yonetici");
         Assert.Equal(5m, Kaydet(app, "stok_fis", new Kayit { ["calisma_saat"] = 5 }, bekleyen).Ondalik("calisma_saat"));
         app.Sil("stok_fis", bekleyen);
         Assert.Null(app.Bul("stok_fis", bekleyen));
@@ -84,7 +79,7 @@ public class UretimTestleri
         var app = Ortam.Demo();
         long kk = Id(app, "urun", "urun_kodu", "KK05"), m1 = Id(app, "urun", "urun_kodu", "MC1");
         decimal sk = Ocb.UrunStok(app, kk), sm = Ocb.UrunStok(app, m1);
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         var fis = new Kayit { ["tur"] = "sayim", ["tarih"] = Gun(0), ["onay_durumu"] = "onay_bekliyor" };
         Ret(() => app.Kaydet("stok_fis", fis, null, [Kalem(kk, "olculen_ton", sk * 0.94m)]), "fark nedenini yazın");
         var f = Kaydet(app, "stok_fis", fis, null, Kalem(kk, "olculen_ton", sk - 100, "Yağmur kaybı"), Kalem(m1, "olculen_ton", sm + 20));
@@ -93,7 +88,7 @@ public class UretimTestleri
         Assert.Equal(-80m, f.Ondalik("fark_toplam_ton"));
         Assert.Equal(Ocb.Yuvarla(-100 * Ocb.OrtBirim(app, kk, Gun(0)) + 20 * Ocb.OrtBirim(app, m1, Gun(0)), 2), f.Ondalik("fark_tl"));
         Assert.Equal(sk, Ocb.UrunStok(app, kk));
-        Gir(app, "yonetici");
+        Rol(app, "yonetici");
         app.Kaydet("stok_fis", new Kayit { ["onay_durumu"] = "onaylandi" }, f.Id);
         Assert.Equal((sk - 100, sm + 20), (Ocb.UrunStok(app, kk), Ocb.UrunStok(app, m1)));
     }
@@ -120,7 +115,7 @@ public class UretimTestleri
     public void Makine_Retler()
     {
         var app = Ortam.Demo();
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         var m = app.Kaydet("arac", new Kayit { ["tur"] = "loder", ["marka_model"] = "L", ["guncel_sayac"] = 1000 });
         var tank = Id(app, "arac", "tur", "akaryakit_tanki");
         Ret(() => app.Kaydet("makine_kayit", new Kayit { ["arac_id"] = m, ["tur"] = "tank_dolum", ["yakit_lt"] = 10 }), "yalnızca akaryakıt tankı");
@@ -140,7 +135,7 @@ public class UretimTestleri
     public void Makine_YakitBakimRenk()
     {
         var app = Ortam.Demo();
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         var tank = app.Kaydet("arac", new Kayit { ["tur"] = "akaryakit_tanki", ["marka_model"] = "T", ["tank_kapasite_lt"] = 1000 });
         foreach (var (lt, fiyat) in new[] { (800m, 30m), (200m, 40m) })
             Assert.True(Kaydet(app, "makine_kayit", new Kayit { ["arac_id"] = tank, ["tur"] = "tank_dolum", ["yakit_lt"] = lt, ["yakit_birim_fiyat"] = fiyat }).Bos("uyari"));
@@ -166,7 +161,7 @@ public class UretimTestleri
     public void Patlatma_UyariKapanisSilme()
     {
         var app = Ortam.Demo();
-        Gir(app, "nezaretci");
+        Rol(app, "nezaretci");
         var cemal = Id(app, "personel", "ad_soyad", "Cemal Öztürk");
         var p = app.Kaydet("patlatma", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["durum"] = "atim_yapildi", ["delik_sayisi"] = 20, ["ortalama_delik_boyu_m"] = 9, ["basamak_yuksekligi_m"] = 10, ["dilim_kalinligi_m"] = 3, ["delikler_arasi_m"] = 3.5m });
         foreach (var (tur, miktar) in new[] { ("anfo", 200m), ("nonel_kapsul", 10m) })
@@ -189,7 +184,7 @@ public class UretimTestleri
     public void PatlayiciDefteri_Retler()
     {
         var app = Ortam.Demo();
-        Gir(app, "nezaretci");
+        Rol(app, "nezaretci");
         var acik = app.Kaydet("patlatma", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["durum"] = "atim_yapildi" });
         var gecerli = app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Geçerli", ["atesleyici_belge_bitis"] = Gun(0) });
         var suresiGecmis = app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Geçmiş", ["atesleyici_belge_bitis"] = Gun(-1) });
@@ -214,7 +209,7 @@ public class UretimTestleri
     public void PatlayiciDefteri_MaliyetStokKapasite()
     {
         var app = Ortam.Demo();
-        Gir(app, "nezaretci");
+        Rol(app, "nezaretci");
         var r = app.Kaydet("ruhsat", new Kayit { ["ad"] = "Depolu", ["patlayici_depo_kapasite_kg"] = 300 });
         Kayit H(string tur, string pt, decimal miktar, decimal? fiyat = null, long? atim = null) => Kaydet(app, "patlayici_hareket", new Kayit
         {
@@ -241,16 +236,16 @@ public class UretimTestleri
     {
         var app = Ortam.Demo();
         var yil = Saat.Bugun.Year;
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         var bekleyen = app.Kaydet("stok_fis", new Kayit { ["tarih"] = Gun(0), ["onay_durumu"] = "onay_bekliyor" });
         var acik = app.Kaydet("patlatma", new Kayit { ["tarih_saat"] = Tr.Simdi() });
         Ret(() => Ocb.DonemKilitle(app, 1, yil), "yalnızca yönetici kilitleyebilir");
-        Gir(app, "yonetici");
+        Rol(app, "yonetici");
         Ocb.DonemKilitle(app, 1, yil);
         Assert.Contains("Yönetici", app.Ayar("mapeg_kilit_1_" + yil));
-        Gir(app, "kantarci");
+        Rol(app, "kantarci");
         Ret(() => app.Kaydet("tartim", new Kayit { ["ruhsat_id"] = 1, ["plaka"] = "16 KES 101", ["ilk_agirlik_kg"] = 14000 }), yil + " yılı bu ocak için MAPEG");
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         Ret(() => Ocb.DonemKilidiAc(app, 1, yil), "yalnızca yönetici açabilir");
         Ret(() => app.Kaydet("stok_fis", new Kayit { ["tarih"] = Gun(0) }), "stok fişi girilemez");
         Ret(() => app.Kaydet("stok_fis", new Kayit { ["tarih"] = (yil + 1) + "-01-05" }, bekleyen), "stok fişi girilemez");
@@ -259,11 +254,11 @@ public class UretimTestleri
         Ret(() => app.Kaydet("patlayici_hareket", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["miktar"] = 5 }), "patlayıcı defter kaydı girilemez");
         app.Kaydet("stok_fis", new Kayit { ["ruhsat_id"] = 2, ["tarih"] = Gun(0) });
         app.Kaydet("patlayici_hareket", new Kayit { ["tarih_saat"] = (yil + 1) + "-01-05 10:00:00", ["miktar"] = 5 });
-        Gir(app, "yonetici");
+        Rol(app, "yonetici");
         Ocb.DonemKilidiAc(app, 1, yil);
         Assert.Null(Ocb.DonemKilidi(app, 1, yil));
         Assert.Equal(new[] { "MAPEG dönemi kilitlendi", "MAPEG dönemi kilitlendi", "MAPEG dönem kilidi açıldı" }, app.IslemKayitlari("ruhsat", 1).Select(k => k.Metin("ad")));
-        Gir(app, "uretim");
+        Rol(app, "uretim");
         app.Kaydet("stok_fis", new Kayit { ["notlar"] = "Kilit açıldı" }, bekleyen);
         app.Kaydet("patlatma", new Kayit { ["notlar"] = "Kilit açıldı" }, acik);
     }
