@@ -9,7 +9,7 @@ public record Imza(string Baslik, string Ad, string? Alt = null);
 
 public record KutuIcerigi(string Baslik, IReadOnlyList<string> Satirlar);
 
-public enum Hiza { Sol, Orta, Sag, IkiYana }
+public enum Hiza { Sol, IkiYana }
 
 public static partial class BelgeBicim
 {

@@ -103,7 +103,7 @@ public class BelgeYazici
 
     public void Paragraf(string metin, Hiza hiza = Hiza.Sol)
     {
-        var css = hiza switch { Hiza.Orta => "center", Hiza.Sag => "right", Hiza.IkiYana => "justify", _ => null };
+        var css = hiza == Hiza.IkiYana ? "justify" : null;
         g.Append(css is null ? "<p>" : $"<p style=\"text-align:{css}\">").Append(M(metin)).Append("</p>\n");
     }
 

@@ -17,18 +17,12 @@ public static class Tr
 
     public static string Simdi() => Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv);
 
-    /// <summary>Tarihe gün ("day"), ay ("month") ya da yıl ("year") ekler; sonuç yalnız tarihtir. Okunamayan tarih olduğu gibi döner.</summary>
+    /// <summary>Tarihe gün ("day") ekler; sonuç yalnız tarihtir. Okunamayan tarih olduğu gibi döner.</summary>
     public static string TarihEkle(string tarih, int miktar, string birim = "day")
     {
         if (Cevir.Tarih(tarih) is not DateTime t) return tarih;
-        t = birim switch
-        {
-            "day" => t.AddDays(miktar),
-            "month" => t.AddMonths(miktar),
-            "year" => t.AddYears(miktar),
-            _ => throw new ArgumentException("Bilinmeyen birim: " + birim, nameof(birim))
-        };
-        return t.ToString("yyyy-MM-dd", Inv);
+        if (birim != "day") throw new ArgumentException("Bilinmeyen birim: " + birim, nameof(birim));
+        return t.AddDays(miktar).ToString("yyyy-MM-dd", Inv);
     }
 
     public static DateTime? TarihCoz(string? metin) => Cevir.Tarih(metin);
