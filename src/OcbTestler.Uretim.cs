@@ -110,7 +110,8 @@ public static partial class OcbTestler
 
         d.Test("uretim-devlet-hakki", app =>
         {
-            var yil = Saat.Bugun.Year;
+            var gun = Saat.Bugun.AddDays(-7); // demo satışı olan son hafta: yılbaşında da geçen yıl
+            var yil = gun.Year;
             var dh = Ocb.DevletHakki(app, 1, yil);
             Dogrula(dh.Matrah > 0 && dh.MatrahBirim >= dh.Asgari && dh.Odenecek == dh.DevletHakki + dh.EkPay && dh.EkPay == Ocb.Yuvarla(dh.DevletHakki * 0.3m, 2), "matrah asgariden düşük olmaz, %30 ek pay");
             Dogrula(Math.Abs(dh.Aylar[12].Kumulatif - dh.Odenecek) < 1m, "aylık kümülatif yıl sonu ön hesabıyla uyuşur");
@@ -119,8 +120,8 @@ public static partial class OcbTestler
             var sonra = Ocb.DevletHakki(app, 1, yil);
             Dogrula(sonra.Odenen == dh.Odenen + 1000 && sonra.Kalan == dh.Kalan - 1000, "ödeme kalanı düşürür");
             Dogrula(Ocb.MapegPaketi(app, 1, yil).Any(s => s[1] == "Matrah" && s[2] == dh.Matrah.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',')), "MAPEG paketinde matrah");
-            var ay = Saat.Bugun.ToString("yyyy-MM");
-            Dogrula(Ocb.TonMaliyet(app, 1, ay, ay).Single().DevletHakki == dh.Aylar[Saat.Bugun.Month].Toplam, "ton maliyetinde ayın devlet hakkı");
+            var ay = gun.ToString("yyyy-MM");
+            Dogrula(Ocb.TonMaliyet(app, 1, ay, ay).Single().DevletHakki == sonra.Aylar[gun.Month].Toplam, "ton maliyetinde ayın devlet hakkı");
         });
     }
 

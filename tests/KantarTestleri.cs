@@ -169,6 +169,7 @@ public class KantarTestleri
         var faturali = app.Listele("tartim", new Kosul { ["fatura_id !="] = null }, null, 1)[0].Id;
         Assert.Contains("Faturaya bağlanmış fişin", Red(() => app.Kaydet("tartim", new Kayit { ["urun_id"] = 2L }, faturali)));
         Rol(app, "yonetici");
+        Ocb.DonemKilidiAc(app, 1, Saat.Bugun.Year - 1); // demo geçen yılı kilitler; fatura yılbaşından önceki fişte olabilir
         Assert.Contains("Faturaya bağlı fiş iptal edilemez", Red(() => app.Kaydet("tartim", new Kayit { ["durum"] = "iptal", ["iptal_gerekcesi"] = "x" }, faturali)));
     }
 
