@@ -347,7 +347,7 @@ public static class KantarSayfasi
         if (!yazabilir) { ic.Children.Add(Ui.Uyari("Kantar fişi girme yetkiniz yok.", "bilgi")); return Ui.Kart(ic, "Yeni tartım (giriş)"); }
         var varlik = app.Varlik("tartim");
         var kontroller = new List<AlanKontrolu>();
-        foreach (string id in new[] { "hareket_tipi", "arac_id", "plaka", "sofor_adi", "cari_id", "santiye_id", "urun_id", "teslim_sekli", "nakliyeci_id", "dara_turu", "ruhsat_id", "kantar_no" }) { var a = varlik.Alan(id); if (a is not null) kontroller.Add(Ui.AlanGirdisi(app, a, varsayilan.GetValueOrDefault(id))); }
+        foreach (string id in new[] { "hareket_tipi", "arac_id", "plaka", "sofor_adi", "sofor_telefon", "cari_id", "santiye_id", "urun_id", "teslim_sekli", "nakliyeci_id", "dara_turu", "ruhsat_id", "kantar_no" }) { var a = varlik.Alan(id); if (a is not null) kontroller.Add(Ui.AlanGirdisi(app, a, varsayilan.GetValueOrDefault(id))); }
         ic.Children.Add(Ui.Form(kontroller.Select(k => (k.Girdi, AlanGirdisi.Genislik(k.Alan))).ToArray()));
         var (agirlikAlani, g) = AgirlikAlani("Giriş ağırlığı", girdiler, dugmeler);
         ic.Children.Add(agirlikAlani);

@@ -952,11 +952,9 @@ public static class Ocb
         if (arac != null && !Cevir.NullVeyaBos(k["sayac_degeri"]) && tur != "tank_dolum")
         {
             var sayac = k.Ondalik("sayac_degeri");
-            // Önceki sayaç: bu tarihe kadarki en büyük sayaç, yoksa kaydın önceki sayacı,
-            // yoksa araç kartındaki güncel sayaç (yeni değeri aşmıyorsa)
-            var son = app.Db.Satir("SELECT `sayac_degeri`, `tarih` FROM `makine_kayit` WHERE `arac_id` = ? AND `id` <> ? AND `sayac_degeri` IS NOT NULL AND `tarih` <= ? ORDER BY `sayac_degeri` DESC LIMIT 1", arac.Id, ozId, tarih);
-            // The previous meter is the highest reading up to this date, then the record's old
-            // previous value, then the vehicle's current meter if it does not exceed the new one.
+            // Önceki sayaç: bu tarihe kadarki en son sayaç (tarih, sonra giriş sırası), yoksa kaydın
+            // önceki sayacı, yoksa araç kartındaki güncel sayaç (yeni değeri aşmıyorsa)
+            var son = app.Db.Satir("SELECT `sayac_degeri`, `tarih` FROM `makine_kayit` WHERE `arac_id` = ? AND `id` <> ? AND `sayac_degeri` IS NOT NULL AND `tarih` <= ? ORDER BY `tarih` DESC, `id` DESC LIMIT 1", arac.Id, ozId, tarih);
             decimal? oncekiSayac = son != null ? son.Ondalik("sayac_degeri")
                 : eski != null && eski["onceki_sayac"] != null ? eski.Ondalik("onceki_sayac")
                 : arac.Ondalik("guncel_sayac") > 0 && arac.Ondalik("guncel_sayac") <= sayac ? arac.Ondalik("guncel_sayac") : (decimal?)null;
@@ -1316,7 +1314,7 @@ public static class Ocb
             // the ticket as corrected.
             if (elle > 0)
             {
-                if (rol == "kantarci") throw new Hata("Kantar operatörü birim fiyatı değiştiremez.");
+                if (rol == "kantarci" && !Ayni(eski?["elle_fiyat"], elle)) throw new Hata("Kantar operatörü birim fiyatı değiştiremez.");
                 t["birim_fiyat"] = elle;
                 t["fiyat_kaynagi"] = "elle";
                 if (!Ayni(eski?["elle_fiyat"], elle) && !liste.Contains("fis_duzeltme")) liste.Add("fis_duzeltme");

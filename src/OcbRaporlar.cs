@@ -313,8 +313,8 @@ public static class OcbRaporlar
             satilanTon = aylar.Sum(m => m.SatisTon), tutar = aylar.Sum(m => m.OcakBasi);
         // Period averages are weighted by tonnage, not an average of monthly values. Example: 100
         // t costing 20000 and 300 t costing 36000 give 56000 / 400 = 140 per ton.
-        decimal? ortMaliyet = uretilen > 0 ? Ocb.Yuvarla(gider / uretilen) : null;
-        decimal? ortSatis = satilanTon > 0 ? Ocb.Yuvarla(tutar / satilanTon) : null;
+        decimal? ortMaliyet = uretilen > 0 ? Ocb.Yuvarla(gider / uretilen, 2) : null;
+        decimal? ortSatis = satilanTon > 0 ? Ocb.Yuvarla(tutar / satilanTon, 2) : null;
         // Profit per ton exists only when both cost and sale averages exist; otherwise a dash is
         // shown.
         decimal? kar = ortMaliyet is decimal a && ortSatis is decimal s ? s - a : null;

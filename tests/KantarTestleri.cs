@@ -72,6 +72,21 @@ public class KantarTestleri
     }
 
     [Fact]
+    public void OfisinElleFiyatiKantarciCikisindaKalir()
+    {
+        var app = Ortam.Demo();
+        Rol(app, "kantarci");
+        var id = app.Kaydet("tartim", Giris(9, 4, 4, 13720));
+        Rol(app, "ofis");
+        app.Kaydet("tartim", new Kayit { ["elle_fiyat"] = 255m }, id);
+        Rol(app, "kantarci");
+        Assert.Contains("birim fiyatı değiştiremez", Red(() => app.Kaydet("tartim", new Kayit { ["elle_fiyat"] = 260m }, id)));
+        app.Kaydet("tartim", new Kayit { ["ikinci_agirlik_kg"] = 30000L, ["ikinci_kaynak"] = "indikator", ["ikinci_tartim_zamani"] = Tr.Simdi() }, id);
+        var t = app.Bul("tartim", id)!;
+        Assert.Equal(("tamamlandi", "elle", 255m), (t.Metin("durum"), t.Metin("fiyat_kaynagi"), t.Ondalik("birim_fiyat")));
+    }
+
+    [Fact]
     public void NakliyeDahilFiyattaOcakBasiVeSozlesmeMiktari()
     {
         var app = Ortam.Demo();

@@ -132,6 +132,18 @@ public class UretimTestleri
     }
 
     [Fact]
+    public void Makine_SayacDegistiktenSonraSonOkumaEsasAlinir()
+    {
+        var app = Ortam.Demo();
+        Rol(app, "uretim");
+        var jen = Id(app, "arac", "tur", "jenerator");
+        app.Kaydet("makine_kayit", new Kayit { ["arac_id"] = jen, ["tarih"] = Gun(0), ["sayac_degeri"] = 3410 });
+        app.Kaydet("makine_kayit", new Kayit { ["arac_id"] = jen, ["tarih"] = Gun(1), ["sayac_degeri"] = 6, ["sayac_degisti"] = 1, ["calisma_saat"] = 4 });
+        var k = Kaydet(app, "makine_kayit", new Kayit { ["arac_id"] = jen, ["tarih"] = Gun(2), ["sayac_degeri"] = 18 });
+        Assert.Equal((6m, 12m), (k.Ondalik("onceki_sayac"), k.Ondalik("calisma_saat")));
+    }
+
+    [Fact]
     public void Makine_YakitBakimRenk()
     {
         var app = Ortam.Demo();
