@@ -1,4 +1,5 @@
-// The example host: opens the stand-in app on a SQLite file, loads the sector and, on a new database, its demo.
+// The example host: opens the stand-in app on a SQLite file, loads the sector and, on a new database, its demo;
+// the Windows build then opens the stand-in's main window.
 using CY.Veri;
 using OcakBasiPro;
 
@@ -14,3 +15,6 @@ if (app.Yeni)
 else Console.WriteLine("Veritabanı mevcut: demo yeniden yüklenmedi.");
 foreach (var tablo in app.Tablolar)
     Console.WriteLine($"  {tablo,-20}{app.Say(tablo, new Kosul()),8}");
+#if WINDOWS
+CY.Arayuz.Gezgin.Kabuk();
+#endif

@@ -196,10 +196,10 @@ public class UretimTestleri
     public void PatlayiciDefteri_Retler()
     {
         var app = Ortam.Demo();
-        Rol(app, "nezaretci");
-        var acik = app.Kaydet("patlatma", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["durum"] = "atim_yapildi" });
         var gecerli = app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Geçerli", ["atesleyici_belge_bitis"] = Gun(0) });
         var suresiGecmis = app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Geçmiş", ["atesleyici_belge_bitis"] = Gun(-1) });
+        Rol(app, "nezaretci");
+        var acik = app.Kaydet("patlatma", new Kayit { ["tarih_saat"] = Tr.Simdi(), ["durum"] = "atim_yapildi" });
         var stok = Ocb.PatlayiciStok(app, 1, "anfo");
         Kayit H(string tur, decimal miktar, long? atim = null, long? alan = null) =>
             new() { ["tarih_saat"] = Tr.Simdi(), ["tur"] = tur, ["miktar"] = miktar, ["patlatma_id"] = atim, ["teslim_alan_id"] = alan };
@@ -221,8 +221,8 @@ public class UretimTestleri
     public void PatlayiciDefteri_MaliyetStokKapasite()
     {
         var app = Ortam.Demo();
-        Rol(app, "nezaretci");
         var r = app.Kaydet("ruhsat", new Kayit { ["ad"] = "Depolu", ["patlayici_depo_kapasite_kg"] = 300 });
+        Rol(app, "nezaretci");
         Kayit H(string tur, string pt, decimal miktar, decimal? fiyat = null, long? atim = null) => Kaydet(app, "patlayici_hareket", new Kayit
         {
             ["ruhsat_id"] = r, ["tarih_saat"] = Tr.Simdi(), ["tur"] = tur, ["patlayici_turu"] = pt, ["miktar"] = miktar, ["birim_maliyet"] = fiyat,

@@ -45,6 +45,9 @@ public static class Gezgin
         Ileti.Baglanti(yol);
     }
 
+    /// <summary>Windows kabuğu: ana pencereyi açar, kapanınca döner.</summary>
+    public static void Kabuk() => Pencereler.Kabuk(App);
+
     /// <summary>Pano: kayıtlı pano parçaları sırayla (Windows kabuğu çağırır).</summary>
     public static void Pano() => Pencereler.Pano(App);
 }

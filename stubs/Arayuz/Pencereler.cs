@@ -24,15 +24,46 @@ internal static class Pencereler
 
     static Window Pencere(string baslik, UIElement icerik) => new()
     {
-        Title = baslik, Width = 1200, Height = 800,
+        Title = baslik, Width = 1200, Height = 800, Resources = { ["WarnBrush"] = Ui.Firca("turuncu") },
         Content = new ScrollViewer { Content = icerik, Padding = new Thickness(16), HorizontalScrollBarVisibility = ScrollBarVisibility.Auto },
     };
+
+    /// <summary>Ana pencere (STA iş parçacığında): pano, sayfalar, raporlar, listeler ve son bildirim; kapanınca döner.</summary>
+    internal static void Kabuk(Uygulama app)
+    {
+        var ui = new Thread(() => new Application { ShutdownMode = ShutdownMode.OnMainWindowClose }.Run(Ana(app)));
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ui.Join();
+    }
+
+    static Window Ana(Uygulama app)
+    {
+        var bildirim = Ui.Yazi("Hazır.");
+        app.Bildirildi += (tur, mesaj) => bildirim.Text = tur + ": " + mesaj;
+        UIElement Bolum(string baslik, IEnumerable<(string Ad, Action Ac)> ogeler)
+        {
+            var p = new WrapPanel();
+            foreach (var (ad, ac) in ogeler) p.Children.Add(new Border { Margin = new Thickness(0, 0, 8, 8), Child = Ui.Buton(ad, "ikincil", null, ac) });
+            return Ui.Kart(p, baslik);
+        }
+        var d = app.Davranis;
+        var pencere = Pencere(app.Sektor.Marka.Ad, Ui.Dikey(12, bildirim, Ui.Buton("Pano", "ana", null, Gezgin.Pano),
+            Bolum("Sayfalar", d.Sayfalar.Keys.Select(kod => (kod, (Action)(() => Gezgin.Git("s:" + kod))))),
+            Bolum("Raporlar", d.Raporlar.Keys.Select(kod => (kod, (Action)(() => Gezgin.Rapor(kod))))),
+            Bolum("Listeler", app.Tablolar.Select(t => (t, (Action)(() => Gezgin.Liste(t)))))));
+        pencere.Width = 900;
+        return pencere;
+    }
 
     internal static void Kayit(Uygulama app, string tablo, long id)
     {
         var k = app.Bul(tablo, id);
         if (k is null) { app.Bildir("uyari", "Kayıt bulunamadı."); return; }
-        var dugmeler = Ui.Yatay(8);
+        Window pencere = null!;
+        var dugmeler = Ui.Yatay(8,
+            Ui.Buton("Düzenle", "ikincil", null, () => { if (YeniKayit(app, tablo, new(), id) != null) { pencere.Close(); Kayit(app, tablo, id); } }),
+            Ui.Buton("Sil", "tehlike", null, () => { if (KayitIslemleri.Dene(app, () => app.Sil(tablo, id))) { KayitIslemleri.Duyur(tablo); pencere.Close(); } }));
         foreach (var ((t, n), kosul) in app.Davranis.IslemKosullari)
             if (t == tablo && Islemler.TryGetValue((t, n), out var islem) && kosul(k, app))
                 dugmeler.Children.Add(Ui.Buton(islem.Etiket, "ana", null, () => Gezgin.Git(islem.Sayfa, new { id })));
@@ -43,8 +74,8 @@ internal static class Pencereler
         var alanlar = Ui.TanimListesi(app.Varlik(tablo).Alanlar.Values.Where(a => a.Tur != "pk")
             .Select(a => (a.Etiket, (object?)app.Goster(tablo, a.Ad, k[a.Ad]))).ToArray());
         var detay = app.Davranis.Detaylar.TryGetValue(tablo, out var f) ? f(k, app) as UIElement : null;
-        var govde = Ui.Dikey(16, dugmeler.Children.Count > 0 ? dugmeler : null, alanlar, detay);
-        Pencere(app.GorunumAdi(tablo, id), govde).Show();
+        pencere = Pencere(app.GorunumAdi(tablo, id), Ui.Dikey(16, dugmeler, alanlar, detay));
+        pencere.Show();
     }
 
     /// <summary>Liste: sanal alanlı, renkli satırlar; tablo değişince (KayitIslemleri.Duyur) yenilenir.</summary>
@@ -55,7 +86,7 @@ internal static class Pencereler
             .Concat(app.Davranis.Sanallar.GetValueOrDefault(tablo)?.Keys.Where(s => varlik.Alan(s) is null) ?? []).ToList();
         var sutunlar = alanlar.Select(a => new TabloSutunu(varlik.Alan(a)?.Etiket ?? a)).ToList();
         var icerik = new ContentControl();
-        var pencere = Pencere(tablo, icerik);
+        var pencere = Pencere(tablo, Ui.Dikey(12, Ui.Buton("Yeni kayıt", "ana", null, () => Gezgin.YeniKayit(tablo)), icerik));
         void Ciz()
         {
             var satirlar = app.ListeSatirlari(tablo, kosul, "id DESC", 500);
@@ -84,22 +115,24 @@ internal static class Pencereler
         Pencere(baslik, icerik).Show();
     }
 
-    internal static long? YeniKayit(Uygulama app, string tablo, Dictionary<string, string?> varsayilan)
+    /// <summary>Kayıt formu: id verilirse kayıtla dolar ve yalnızca değişen alanları o kayda yazar.</summary>
+    internal static long? YeniKayit(Uygulama app, string tablo, Dictionary<string, string?> varsayilan, long? id = null)
     {
         var varlik = app.Varlik(tablo);
+        var eski = id is { } i ? app.Bul(tablo, i) : null;
         var kontroller = varlik.Alanlar.Values.Where(a => a.Tur != "pk" && a.Hesap is null && !varlik.Numara.ContainsKey(a.Ad))
-            .Select(a => Ui.AlanGirdisi(app, a, varsayilan.GetValueOrDefault(a.Ad) ?? a.Varsayilan)).ToList();
+            .Select(a => Ui.AlanGirdisi(app, a, eski is null ? varsayilan.GetValueOrDefault(a.Ad) ?? a.Varsayilan : eski[a.Ad])).ToList();
         long? yeni = null;
         Window pencere = null!;
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
         {
             var k = new Kayit();
-            foreach (var c in kontroller) if (c.HesapDegeri() is { } v) k[c.Anahtar] = v;
-            if (!KayitIslemleri.Dene(app, () => yeni = app.Kaydet(tablo, k))) return;
+            foreach (var c in kontroller) if (c.HesapDegeri() is var v && Cevir.Metin(v) != Cevir.Metin(eski?[c.Anahtar])) k[c.Anahtar] = v;
+            if (!KayitIslemleri.Dene(app, () => yeni = app.Kaydet(tablo, k, id))) return;
             KayitIslemleri.Duyur(tablo);
             pencere.DialogResult = true;
         });
-        pencere = Pencere("Yeni kayıt: " + tablo, Ui.Dikey(12,
+        pencere = Pencere((id is null ? "Yeni kayıt: " : "Düzenle: ") + tablo, Ui.Dikey(12,
             Ui.Form(kontroller.Select(c => (c.Girdi, AlanGirdisi.Genislik(c.Alan))).ToArray()),
             Ui.Yatay(8, kaydet, Ui.Buton("Vazgeç", "hayalet", null, () => pencere.DialogResult = false))));
         pencere.Width = 800;

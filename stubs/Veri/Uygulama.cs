@@ -24,6 +24,8 @@ public class Uygulama
     public bool Yeni { get; }
     /// <summary>Gösterilen bildirimler (tür, mesaj).</summary>
     public List<(string Tur, string Mesaj)> Bildirimler { get; } = new();
+    /// <summary>Her bildirimde (tür, mesaj); Windows kabuğu gösterir.</summary>
+    public event Action<string, string>? Bildirildi;
 
     readonly Dictionary<string, VarlikTanimi> varliklar = new();
     /// <summary>Şemadaki tablolar.</summary>
@@ -243,6 +245,7 @@ public class Uygulama
                 foreach (var (baslik, kolon) in kt.Toplam) k[baslik] = satirlar.Sum(s => s.Ondalik(kolon));
             }
             foreach (var f in Davranis.Onceler.GetValueOrDefault(tablo) ?? []) k = f(k, eski, this, satirlar);
+            if (secenek?.Denetim != false) YazmaIzni(tablo);
             Hesapla(v, k);
             if (eski == null)
             {
@@ -263,6 +266,12 @@ public class Uygulama
         });
         if (secenek?.Sessiz != true) Bildir("basari", "Kaydedildi.");
         return yeniId;
+    }
+
+    /// <summary>Oturumdaki rol tabloya yazamıyorsa reddeder (sistem yolu ve yönetici serbest); sektörün kendi retleri önce gelir.</summary>
+    void YazmaIzni(string tablo)
+    {
+        if (!Kimlik.Izin(tablo, "yaz")) throw new Hata("Rolünüzün \"" + tablo + "\" kayıtlarına yazma yetkisi yok.");
     }
 
     static void Hesapla(VarlikTanimi v, Kayit k)
@@ -293,6 +302,7 @@ public class Uygulama
         {
             var k = Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı: " + tablo + " #" + id);
             foreach (var f in Davranis.SilOnceler.GetValueOrDefault(tablo) ?? []) f(k, this);
+            YazmaIzni(tablo);
             if (v.Kalem is { } kt) Db.Sorgu($"DELETE FROM `{kt.Tablo}` WHERE `{kt.Anahtar}` = ?", id);
             Db.Sorgu($"DELETE FROM `{tablo}` WHERE `id` = ?", id);
             foreach (var f in Davranis.SilSonralar.GetValueOrDefault(tablo) ?? []) f(k, this);
@@ -321,7 +331,11 @@ public class Uygulama
         Db.Satirlar("SELECT * FROM `islem_kaydi` WHERE `tablo` = ? AND `kayit_id` = ? ORDER BY `id`", tablo, id)
             .Select(k => { k["ad"] = Davranis.IslemAdlari.GetValueOrDefault(k.Metin("islem"), k.Metin("islem")); return k; }).ToList();
 
-    public void Bildir(string tur, string mesaj) => Bildirimler.Add((tur, mesaj));
+    public void Bildir(string tur, string mesaj)
+    {
+        Bildirimler.Add((tur, mesaj));
+        Bildirildi?.Invoke(tur, mesaj);
+    }
 
     // ------------------------------------------------------------------ belgeler
 
