@@ -48,12 +48,10 @@ internal static class Pencereler
             return Ui.Kart(p, baslik);
         }
         var d = app.Davranis;
-        var pencere = Pencere(app.Sektor.Marka.Ad, Ui.Dikey(12, bildirim, Ui.Buton("Pano", "ana", null, Gezgin.Pano),
+        return Pencere(app.Sektor.Marka.Ad, Ui.Dikey(12, bildirim, Ui.Buton("Pano", "ana", null, Gezgin.Pano),
             Bolum("Sayfalar", d.Sayfalar.Keys.Select(kod => (kod, (Action)(() => Gezgin.Git("s:" + kod))))),
             Bolum("Raporlar", d.Raporlar.Keys.Select(kod => (kod, (Action)(() => Gezgin.Rapor(kod))))),
             Bolum("Listeler", app.Tablolar.Select(t => (t, (Action)(() => Gezgin.Liste(t)))))));
-        pencere.Width = 900;
-        return pencere;
     }
 
     internal static void Kayit(Uygulama app, string tablo, long id)
