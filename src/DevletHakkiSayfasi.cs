@@ -103,7 +103,7 @@ namespace OcakBasiPro
             govde.Children.Add(Ui.Kart(
                 Ui.GenisTablo(Ui.Tablo(cols, rows, totals), 1400),
                 ruhsatAdi + " — " + yil.ToString(Inv) + " aylık devlet hakkı karşılığı",
-                Ui.Buton("Excel'e aktar", "ikincil", "excel", () => HesapAktar(app, d, ruhsatAdi))));
+                Ui.Buton("Excel'e aktar", "ikincil", "excel", () => HesapAktar(app, d, ruhsatAdi, paraGorur))));
             govde.Children.Add(Ui.Ipucu("Matrah birimi = max(ocak başı ortalama birim, asgari birim). Ocak başı tutar KDV ve nakliye hariçtir; nakliye dahil fiyatlı satışlarda şantiyenin nakliyeci birim fiyatı (yoksa mesafe × ₺/ton-km) düşülür. İç kullanım max(emsal, asgari) bedelle matraha eklenir. Aylık satırlar karşılık takibi içindir; yıllık matrah yıllık ortalamayla hesaplanır."));
             // devlet hakkı ödemeleri + son tarihler
             var payments = app.Listele("tahsilat", new Kosul { ["yon"] = "odeme", ["odeme_konusu"] = "devlet_hakki", ["ruhsat_id"] = rid, ["beyan_yili"] = yil.ToString(Inv) }, "tarih ASC")
@@ -243,19 +243,20 @@ namespace OcakBasiPro
         }
 
         /// <summary>Devlet hakkı ön hesabını tüm aylar ve yıllık toplamla (rödovans dahil) Excel'e verir.</summary>
-        private static void HesapAktar(Uygulama app, Ocb.DhSonuc d, string ruhsatAdi)
+        private static void HesapAktar(Uygulama app, Ocb.DhSonuc d, string ruhsatAdi, bool paraGorur)
         {
+            object P(decimal x) => paraGorur ? x : "—";
             var rows = new List<IReadOnlyList<object>>();
             for (var i = 1; i <= 12; i++)
             {
                 var r = d.Aylar[i];
                 // The export keeps raw decimal values; only the unit and base fields are rounded
-                // to 2 decimals. The lease column is included here even though the screen table
+                // to 2 decimals, and amounts are a dash for users who see them so on screen. The lease column is included here even though the screen table
                 // leaves it out.
-                rows.Add(new object[] { Ocb.AyAdlari[i], r.SatisTon, r.Mal, r.Mal - r.Ocak, r.Ocak, Ocb.Yuvarla(r.Ort, 2), Ocb.Yuvarla(r.MatrahBirim, 2), r.IcTon, Ocb.Yuvarla(r.IcMatrah, 2), r.Matrah, r.Dh, r.Ek, r.Kumulatif, r.Rodovans });
+                rows.Add(new object[] { Ocb.AyAdlari[i], r.SatisTon, P(r.Mal), P(r.Mal - r.Ocak), P(r.Ocak), P(Ocb.Yuvarla(r.Ort, 2)), P(Ocb.Yuvarla(r.MatrahBirim, 2)), r.IcTon, P(Ocb.Yuvarla(r.IcMatrah, 2)), P(r.Matrah), P(r.Dh), P(r.Ek), P(r.Kumulatif), P(r.Rodovans) });
             }
             var t = d.Toplam;
-            rows.Add(new object[] { "Yıllık (ön hesap)", t.SatisTon, t.Mal, t.Mal - t.Ocak, t.Ocak, d.OrtBirim, d.MatrahBirim, t.IcTon, Ocb.Yuvarla(t.IcMatrah, 2), d.Matrah, d.DevletHakki, d.EkPay, d.Odenecek, d.Rodovans });
+            rows.Add(new object[] { "Yıllık (ön hesap)", t.SatisTon, P(t.Mal), P(t.Mal - t.Ocak), P(t.Ocak), P(d.OrtBirim), P(d.MatrahBirim), t.IcTon, P(Ocb.Yuvarla(t.IcMatrah, 2)), P(d.Matrah), P(d.DevletHakki), P(d.EkPay), P(d.Odenecek), P(d.Rodovans) });
             DisaAktar.Tablo(app, "devlet-hakki-on-hesap-" + Tr.KisaAdYap(ruhsatAdi) + "-" + d.Yil.ToString(Inv), "Devlet hakkı " + d.Yil.ToString(Inv),
                 new List<string> { "Ay", "Satış (ton)", "Mal tutarı (KDV hariç)", "Nakliye payı", "Ocak başı tutar", "Ortalama birim", "Matrah birimi", "İç kullanım (ton)", "İç kullanım matrahı", "Matrah", "Devlet hakkı", "Ek pay", "Kümülatif", "Rödovans" },
                 rows);

@@ -333,7 +333,7 @@ public static class Ocb
             var bit = Tarih(ayinSonu);
             var m = new MaliyetAy { Ay = ay, Personel = personel };
             m.Uretilen = db.DegerOndalik("SELECT COALESCE(SUM(`uretilen_toplam_ton`),0) FROM `stok_fis` WHERE `ruhsat_id` = ? AND `tur` = 'vardiya_uretim' AND `onay_durumu` = 'onaylandi' AND `tarih` >= ? AND `tarih` <= ?", ruhsatId, bas, bit);
-            m.Elektrik = Yuvarla(db.DegerOndalik("SELECT COALESCE(SUM(`elektrik_kwh`),0) FROM `stok_fis` WHERE `ruhsat_id` = ? AND `tur` = 'vardiya_uretim' AND `tarih` >= ? AND `tarih` <= ?", ruhsatId, bas, bit) * elFiyat, 2);
+            m.Elektrik = Yuvarla(db.DegerOndalik("SELECT COALESCE(SUM(`elektrik_kwh`),0) FROM `stok_fis` WHERE `ruhsat_id` = ? AND `tur` = 'vardiya_uretim' AND `onay_durumu` = 'onaylandi' AND `tarih` >= ? AND `tarih` <= ?", ruhsatId, bas, bit) * elFiyat, 2);
             m.Yakit = db.DegerOndalik("SELECT COALESCE(SUM(m.`yakit_tutari`),0) FROM `makine_kayit` m JOIN `arac` a ON a.`id` = m.`arac_id` WHERE a.`ruhsat_id` = ? AND m.`tur` = 'yakit_ikmal' AND m.`tarih` >= ? AND m.`tarih` <= ?", ruhsatId, bas, bit);
             m.Bakim = db.DegerOndalik("SELECT COALESCE(SUM(m.`parca_iscilik_tutari`),0) FROM `makine_kayit` m JOIN `arac` a ON a.`id` = m.`arac_id` WHERE a.`ruhsat_id` = ? AND m.`tur` IN ('bakim','ariza') AND m.`tarih` >= ? AND m.`tarih` <= ?", ruhsatId, bas, bit);
             m.Patlatma = db.DegerOndalik("SELECT COALESCE(SUM(`toplam_maliyet`),0) FROM `patlatma` WHERE `ruhsat_id` = ? AND `durum` <> 'plan' AND `tarih_saat` >= ? AND `tarih_saat` <= ?", ruhsatId, bas + " 00:00:00", bit + " 23:59:59");

@@ -1,3 +1,5 @@
+using System.Reflection;
+using ClosedXML.Excel;
 using OcakBasiPro;
 
 using static OcakBasiPro.Testler.Ortam;
@@ -303,5 +305,12 @@ public class UretimTestleri
         var m = Ocb.TonMaliyet(app, r, Saat.Bugun.ToString("yyyy-MM"), Saat.Bugun.ToString("yyyy-MM")).Single();
         Assert.Equal((50m, 320m, d.Aylar[Saat.Bugun.Month].Toplam, 90m), (m.Uretilen, m.Elektrik, m.DevletHakki, m.SatisBirim));
         Assert.Equal(Ocb.Yuvarla((320m + m.DevletHakki) / 50, 2), m.TonBasi);
+        // Parayı görmeyen kullanıcının Excel'e aktardığı ön hesapta tutarlar ekrandaki gibi tiredir
+        app.KullaniciOlustur("Kantarcı", "kantarci@demo.local", "Demo1234", "kantarci");
+        Rol(app, "kantarci");
+        typeof(DevletHakkiSayfasi).GetMethod("HesapAktar", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [app, d, "R", Ocb.ParaGorur(app)]);
+        using var kitap = new XLWorkbook(Directory.GetFiles(app.Klasor, "*.xlsx").Single());
+        var yillik = kitap.Worksheets.First().Row(14);
+        Assert.Equal((10m, "—", "—"), (yillik.Cell(2).GetValue<decimal>(), yillik.Cell(3).GetString(), yillik.Cell(10).GetString()));
     }
 }
