@@ -302,7 +302,7 @@ public static class Ocb
         s.Add(["Patlatma", "Kapsül tüketimi", (pat?.Tam("k") ?? 0).ToString(Inv), "adet"]);
         var motorin = db.DegerOndalik("SELECT COALESCE(SUM(m.`yakit_lt`),0) FROM `makine_kayit` m JOIN `arac` a ON a.`id` = m.`arac_id` WHERE a.`ruhsat_id` = ? AND m.`tur` = 'yakit_ikmal' AND m.`tarih` >= ? AND m.`tarih` <= ?", ruhsatId, bas, bit);
         s.Add(["Enerji", "Motorin tüketimi", Virgul(motorin, 0), "lt"]);
-        var elk = db.DegerOndalik("SELECT COALESCE(SUM(`elektrik_kwh`),0) FROM `stok_fis` WHERE `ruhsat_id` = ? AND `tarih` >= ? AND `tarih` <= ?", ruhsatId, bas, bit);
+        var elk = db.DegerOndalik("SELECT COALESCE(SUM(`elektrik_kwh`),0) FROM `stok_fis` WHERE `ruhsat_id` = ? AND `onay_durumu` = 'onaylandi' AND `tarih` >= ? AND `tarih` <= ?", ruhsatId, bas, bit);
         s.Add(["Enerji", "Elektrik tüketimi (tesis)", Virgul(elk, 0), "kWh"]);
         s.Add(["Devlet hakkı (ön hesap)", "Asgari ocak başı birim fiyat" + (dh.AsgariTahmini ? " (tahmini)" : ""), Virgul(dh.Asgari, 2), "TL/ton"]);
         s.Add(["Devlet hakkı (ön hesap)", "Gerçek ortalama ocak başı birim", Virgul(dh.OrtBirim, 2), "TL/ton"]);
@@ -1614,9 +1614,9 @@ public static class Ocb
         return Yuvarla(satis - diger - tahsil + odeme, 2);
     }
 
-    /// <summary>Henüz faturalanmamış tamamlanmış satış fişlerinin toplamı.</summary>
+    /// <summary>Henüz onaylı faturaya bağlanmamış (faturasız ya da taslak faturalı) tamamlanmış satış fişlerinin toplamı.</summary>
     public static decimal CariFaturasiz(Uygulama app, long cariId, long? haricId = null) =>
-        app.Db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam`),0) FROM `tartim` WHERE `cari_id` = ? AND `hareket_tipi` = 'satis' AND `durum` IN ('tamamlandi','iptal_talebi') AND `fatura_id` IS NULL AND `id` <> ?", cariId, haricId ?? 0);
+        app.Db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam`),0) FROM `tartim` WHERE `cari_id` = ? AND `hareket_tipi` = 'satis' AND `durum` IN ('tamamlandi','iptal_talebi') AND (`fatura_id` IS NULL OR `fatura_id` NOT IN (SELECT `id` FROM `fatura` WHERE `durum` = 'onaylandi')) AND `id` <> ?", cariId, haricId ?? 0);
 
     /// <summary>Portföydeki / tahsildeki çek ve senetler.</summary>
     public static decimal CariCek(Uygulama app, long cariId) =>

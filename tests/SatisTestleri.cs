@@ -193,7 +193,10 @@ public class SatisTestleri
         fisler[1]["fiyat_birimi"] = "m3";
         fisler[1]["birim_fiyat"] = 310m;
         fisler[0]["kdv_orani"] = 10m;
+        var cari = app.Bul("cari", fisler[0].Tam("cari_id"));
+        var risk = Ocb.CariRisk(app, cari).Toplam;
         var id = Ocb.SatisFaturasi(app, fisler);
+        Assert.Equal(risk, Ocb.CariRisk(app, cari).Toplam); // taslak faturadaki fişler onaylanana dek faturasız sayılır
         var f = app.Bul("fatura", id)!;
         var k = app.Kalemler("fatura", id).ToList();
         Assert.Equal(2, k.Count);
