@@ -251,8 +251,8 @@ namespace OcakBasiPro
             {
                 var r = d.Aylar[i];
                 // The export keeps raw decimal values; only the unit and base fields are rounded
-                // to 2 decimals, and amounts are a dash for users who see them so on screen. The lease column is included here even though the screen table
-                // leaves it out.
+                // to 2 decimals, and amounts are a dash for users who see them so on screen. The
+                // lease column is included here even though the screen table leaves it out.
                 rows.Add(new object[] { Ocb.AyAdlari[i], r.SatisTon, P(r.Mal), P(r.Mal - r.Ocak), P(r.Ocak), P(Ocb.Yuvarla(r.Ort, 2)), P(Ocb.Yuvarla(r.MatrahBirim, 2)), r.IcTon, P(Ocb.Yuvarla(r.IcMatrah, 2)), P(r.Matrah), P(r.Dh), P(r.Ek), P(r.Kumulatif), P(r.Rodovans) });
             }
             var t = d.Toplam;
