@@ -68,7 +68,7 @@ public static class Ocb
     /// <summary>Bir yıllık devlet hakkı ön hesabı.</summary>
     public sealed class DhSonuc
     {
-        public CY.Veri.Kayit Ruhsat = new();
+        public Kayit Ruhsat = new();
         public int Yil;
         public decimal Oran, EkOran, Asgari, OrtBirim, MatrahBirim, Matrah;
         public decimal DevletHakki, EkPay, Odenecek, Odenen, Kalan;
@@ -126,7 +126,7 @@ public static class Ocb
     public sealed record Fiyat(long? SozlesmeId, string FiyatBirimi, decimal BirimFiyat, decimal? NakliyeBirim, int NakliyeDahil, string Kaynak);
 
     /// <summary>Asgari ocak başı birim fiyat; ruhsattaki yıl hesap yılı değilse yıllık artışla tahmin edilir.</summary>
-    public static (decimal, bool) AsgariBirim(Uygulama app, CY.Veri.Kayit? r, int yil)
+    public static (decimal, bool) AsgariBirim(Uygulama app, Kayit? r, int yil)
     {
         var birim = r?.Ondalik("asgari_birim_fiyat") ?? 0m;
         var birimYili = (int)(r?.Tam("asgari_yil") ?? 0);
@@ -149,7 +149,7 @@ public static class Ocb
     public static DhSonuc DevletHakki(Uygulama app, long ruhsatId, int yil)
     {
         var db = app.Db;
-        var r = app.Bul("ruhsat", ruhsatId) ?? new CY.Veri.Kayit();
+        var r = app.Bul("ruhsat", ruhsatId) ?? new Kayit();
         var c = new DhSonuc
         {
             Ruhsat = r,
@@ -358,16 +358,16 @@ public static class Ocb
 
     /// <summary>Fatura kaydetme ön bağlamı: vade/belge tipi/tevkifat hesabı —
     /// onaylı faturanın cari/matrah/KDV alanları yalnızca yönetici tarafından değişebilir.</summary>
-    public static CY.Veri.Kayit FaturaOnce(CY.Veri.Kayit f, CY.Veri.Kayit? eski, Uygulama app)
+    public static Kayit FaturaOnce(Kayit f, Kayit? eski, Uygulama app)
     {
         // A cancelled invoice stays cancelled; reopening is refused.
         if (eski != null && eski.Metin("durum") == "iptal" && f.Metin("durum") != "iptal")
-            throw new CY.Veri.Hata("İptal edilen fatura yeniden açılamaz.");
+            throw new Hata("İptal edilen fatura yeniden açılamaz.");
         // On an approved invoice, only a manager may change the customer or any field that drives
         // the totals.
         if (eski != null && eski.Metin("durum") == "onaylandi" && !Yonetici(app))
             foreach (var k in new[] { "cari_id", "ara_toplam", "iskonto", "kdv_orani", "tevkifat" })
-                if (!Ayni(eski[k], f[k])) throw new CY.Veri.Hata("Onaylanmış faturanın tutarlarını yalnızca yönetici değiştirebilir; gerekirse iptal edip yeniden düzenleyin.");
+                if (!Ayni(eski[k], f[k])) throw new Hata("Onaylanmış faturanın tutarlarını yalnızca yönetici değiştirebilir; gerekirse iptal edip yeniden düzenleyin.");
 
         var cari = !f.Bos("cari_id") ? app.Bul("cari", f.Tam("cari_id")) : null;
         if (f.Bos("vade_tarihi") && !f.Bos("fatura_tarihi"))
@@ -387,7 +387,7 @@ public static class Ocb
     }
 
     /// <summary>Fatura kaydedildikten sonra: iptal serbest bırakma, cari kapama.</summary>
-    public static void FaturaSonra(CY.Veri.Kayit f, CY.Veri.Kayit? eski, Uygulama app)
+    public static void FaturaSonra(Kayit f, Kayit? eski, Uygulama app)
     {
         // Ticket links are released only on the save that cancels the invoice, not on later saves
         // of a cancelled one.
@@ -399,7 +399,7 @@ public static class Ocb
     }
 
     /// <summary>Fatura silme ön bağlamı: onaylanmış faturaya dokunulmaz; tahsilatlı fatura da silinemez.</summary>
-    public static void FaturaSilOnce(CY.Veri.Kayit f, Uygulama app)
+    public static void FaturaSilOnce(Kayit f, Uygulama app)
     {
         if (f.Metin("durum") == "onaylandi") throw new Hata("Onaylanmış fatura silinemez; durumunu \"İptal\" yapın.");
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `tahsilat` WHERE `fatura_id` = ?", f.Id) > 0)
@@ -449,7 +449,7 @@ public static class Ocb
                 : toplam > 0 && odenen >= toplam - 0.01m ? "kapandi" : odenen > 0.01m ? "kismi" : "acik";
             // Rows are written only when amount or state changed, avoiding needless updates.
             if (!Ayni(f["odenen_tutar"], odenen) || f.MetinVeyaNull("tahsil_durumu") != durum)
-                db.Guncelle("fatura", new CY.Veri.Kayit { ["odenen_tutar"] = odenen, ["tahsil_durumu"] = durum }, f.Id);
+                db.Guncelle("fatura", new Kayit { ["odenen_tutar"] = odenen, ["tahsil_durumu"] = durum }, f.Id);
         }
     }
 
@@ -457,7 +457,7 @@ public static class Ocb
 
     /// <summary>Seçili satış fişlerinden tek fatura: aynı ürün, birim ve birim fiyatlı kalemler toplanır;
     /// nakliye bedeli şantiye ve birim fiyata göre ayrı satırdır; dönem fişlerin ilk ve son günüdür.</summary>
-    public static long SatisFaturasi(Uygulama app, IReadOnlyList<CY.Veri.Kayit> tartimlar, string? tarih = null, string durum = "taslak")
+    public static long SatisFaturasi(Uygulama app, IReadOnlyList<Kayit> tartimlar, string? tarih = null, string durum = "taslak")
     {
         if (tartimlar.Count == 0) throw new Hata("Faturalanacak tartım yok.");
         var kalemler = new List<(string Kod, long Urun, string Birim, decimal Fiyat, decimal Miktar, int Sayi)>();
@@ -485,14 +485,14 @@ public static class Ocb
             var oi = oran.FindIndex(x => x.Oran == kdvOran);
             if (oi < 0) oran.Add((kdvOran, 1)); else oran[oi] = (kdvOran, oran[oi].Sayi + 1);
         }
-        var dizi = kalemler.Select(k => new CY.Veri.Kayit
+        var dizi = kalemler.Select(k => new Kayit
         {
             ["urun_id"] = k.Urun,
             ["aciklama"] = app.GorunumAdi("urun", k.Urun) + " (" + k.Sayi.ToString(Inv) + " sefer)",
             ["miktar"] = Yuvarla(k.Miktar, 3), ["birim"] = k.Birim, ["birim_fiyat"] = k.Fiyat
         }).ToList();
         foreach (var n in nak)
-            dizi.Add(new CY.Veri.Kayit
+            dizi.Add(new Kayit
             {
                 ["urun_id"] = null,
                 ["aciklama"] = "Nakliye bedeli — " + (n.Santiye != 0 ? app.GorunumAdi("santiye", n.Santiye) : "şantiye teslim") + " (" + n.Sayi.ToString(Inv) + " sefer)",
@@ -506,7 +506,7 @@ public static class Ocb
         var gunler = tartimlar.Select(t => Gun(t["ikinci_tartim_zamani"])).ToList();
         var santiyeler = tartimlar.Select(t => t.Tam("santiye_id")).Distinct().ToList();
         var ilk = tartimlar[0];
-        var id = app.Kaydet("fatura", new CY.Veri.Kayit
+        var id = app.Kaydet("fatura", new Kayit
         {
             ["tur"] = "satis",
             ["cari_id"] = ilk.Tam("cari_id"),
@@ -518,13 +518,13 @@ public static class Ocb
             ["kdv_orani"] = kdv, ["tevkifat"] = "yok", ["durum"] = durum,
             ["tartim_sayisi"] = tartimlar.Count,
             ["notlar"] = "Kantar fişleri: " + Tr.Kisalt(string.Join(", ", tartimlar.Select(t => t.Metin("fis_no"))), 900)
-        }, null, dizi, CY.Veri.KaydetSecenek.SessizSecenek);
+        }, null, dizi, KaydetSecenek.SessizSecenek);
         BagliTartimlar(app, "fatura_id", id, tartimlar);
         return id;
     }
 
     /// <summary>Fişleri faturaya bağlar (kolon: fatura_id ya da hakedis_fatura_id).</summary>
-    static void BagliTartimlar(Uygulama app, string kolon, long faturaId, IReadOnlyList<CY.Veri.Kayit> tartimlar)
+    static void BagliTartimlar(Uygulama app, string kolon, long faturaId, IReadOnlyList<Kayit> tartimlar)
     {
         var p = new List<object> { faturaId };
         p.AddRange(tartimlar.Select(t => (object)t.Id));
@@ -535,10 +535,10 @@ public static class Ocb
 
     /// <summary>Seçili seferlerden nakliyeci hakediş faturası: şantiye ve alış birim fiyatına göre
     /// gruplanır; fişler hakedis_fatura_id ile bağlanır.</summary>
-    public static long HakedisFaturasi(Uygulama app, long nakliyeciId, IReadOnlyList<CY.Veri.Kayit> tartimlar, string? tarih = null, string durum = "taslak")
+    public static long HakedisFaturasi(Uygulama app, long nakliyeciId, IReadOnlyList<Kayit> tartimlar, string? tarih = null, string durum = "taslak")
     {
         if (tartimlar.Count == 0) throw new Hata("Hakedişe girecek sefer yok.");
-        var dizi = new List<CY.Veri.Kayit>();
+        var dizi = new List<Kayit>();
         var gruplar = new List<(string Kod, long Santiye, decimal Birim, decimal Miktar, int Sayi)>();
         foreach (var t in tartimlar)
         {
@@ -550,7 +550,7 @@ public static class Ocb
             gruplar[i] = (g.Kod, g.Santiye, g.Birim, g.Miktar + t.Ondalik("net_ton"), g.Sayi + 1);
         }
         foreach (var g in gruplar)
-            dizi.Add(new CY.Veri.Kayit
+            dizi.Add(new Kayit
             {
                 ["urun_id"] = null,
                 ["aciklama"] = "Nakliye hizmeti — " + (g.Santiye != 0 ? app.GorunumAdi("santiye", g.Santiye) : "şantiye") + " (" + g.Sayi.ToString(Inv) + " sefer)",
@@ -558,7 +558,7 @@ public static class Ocb
             });
         var nakliyeci = app.Bul("cari", nakliyeciId);
         var gunler = tartimlar.Select(t => Gun(t["ikinci_tartim_zamani"])).ToList();
-        var id = app.Kaydet("fatura", new CY.Veri.Kayit
+        var id = app.Kaydet("fatura", new Kayit
         {
             ["tur"] = "nakliye_hakedis",
             ["cari_id"] = nakliyeciId,
@@ -569,14 +569,14 @@ public static class Ocb
             ["tevkifat"] = nakliyeci != null && nakliyeci.Tam("nakliye_tevkifat_uygula") != 0 ? AyarMetin(app, "nakliye_tevkifat", "2_10") : "yok",
             ["durum"] = durum, ["tartim_sayisi"] = tartimlar.Count,
             ["notlar"] = "Seferler: " + Tr.Kisalt(string.Join(", ", tartimlar.Select(t => t.Metin("fis_no"))), 900)
-        }, null, dizi, CY.Veri.KaydetSecenek.SessizSecenek);
+        }, null, dizi, KaydetSecenek.SessizSecenek);
         BagliTartimlar(app, "hakedis_fatura_id", id, tartimlar);
         return id;
     }
 
     /// <summary>Sözleşme kaydet ön denetimi: tarih aralığı ve şantiye/müşteri tutarlılığı; aktifleştirme
     /// ve aktif sözleşmenin fiyat/nakliye değişikliği yalnızca yönetici (onaylayan işaretlenir).</summary>
-    public static CY.Veri.Kayit SozlesmeOnce(CY.Veri.Kayit s, CY.Veri.Kayit? eski, Uygulama app)
+    public static Kayit SozlesmeOnce(Kayit s, Kayit? eski, Uygulama app)
     {
         if (!s.Bos("bitis") && !s.Bos("baslangic") && string.CompareOrdinal(s.Metin("bitis"), s.Metin("baslangic")) < 0)
             throw new Hata("Bitiş tarihi başlangıçtan önce olamaz.");
@@ -601,7 +601,7 @@ public static class Ocb
     /// <summary>Ruhsat ön bağlamı: boşsa varsayılan devlet hakkı oranı, boşsa ek pay oranı
     /// (hazine/orman/mera/karma alanda ayardaki kamu oranı, diğerlerinde 0), irsaliye serisi 3 harfe
     /// normalleşir; rodovans dışı işletmede ruhsat sahibi cari temizlenir.</summary>
-    public static CY.Veri.Kayit RuhsatOnce(CY.Veri.Kayit r, Uygulama app)
+    public static Kayit RuhsatOnce(Kayit r, Uygulama app)
     {
         if (Cevir.NullVeyaBos(r["devlet_hakki_orani"])) r["devlet_hakki_orani"] = AyarOndalik(app, "devlet_hakki_varsayilan", 4);
         var seri = Regex.Replace(r.Metin("irsaliye_seri"), "[^A-Za-z]", string.Empty).ToUpperInvariant();
@@ -616,7 +616,7 @@ public static class Ocb
     }
 
     /// <summary>Araç kaydet ön bağlamı: kamyon/çekici türünde plaka zorunlu; akaryakıt tankında sayaç yok.</summary>
-    public static CY.Veri.Kayit AracOnce(CY.Veri.Kayit a)
+    public static Kayit AracOnce(Kayit a)
     {
         // `&&` binds tighter than the pattern, but here the pattern is a whole `is … or …`
         // expression, so the plate check applies to all four types.
@@ -627,7 +627,7 @@ public static class Ocb
     }
 
     /// <summary>Tahsilat ön bağlamı: çek durumu yalnızca çek/senette, devlet hakkı ödemesinde ruhsat+yıl zorunlu.</summary>
-    public static CY.Veri.Kayit TahsilatOnce(CY.Veri.Kayit t)
+    public static Kayit TahsilatOnce(Kayit t)
     {
         if (t.Metin("odeme_turu") is "cek" or "senet")
         {
@@ -643,7 +643,7 @@ public static class Ocb
     }
 
     /// <summary>Tahsilat kaydı → ilgili cari faturalarını kapama.</summary>
-    public static void TahsilatSonra(CY.Veri.Kayit t, CY.Veri.Kayit? eski, Uygulama app)
+    public static void TahsilatSonra(Kayit t, Kayit? eski, Uygulama app)
     {
         CariKapama(app, t.Tam("cari_id"));
         if (eski != null && eski.Tam("cari_id") != t.Tam("cari_id")) CariKapama(app, eski.Tam("cari_id"));
@@ -653,7 +653,7 @@ public static class Ocb
 
     /// <summary>Stok fişi ön bağlamı: onaylanmış fiş yalnızca yönetici tarafından değişir; vardiya
     /// süresi ve verim denetimi, beslenen tüvenan tahmini, sayım farkı nedeni ve onay yetkisi.</summary>
-    public static CY.Veri.Kayit StokFisOnce(CY.Veri.Kayit f, CY.Veri.Kayit? eski, Uygulama app, IReadOnlyList<CY.Veri.Kayit>? kalemler)
+    public static Kayit StokFisOnce(Kayit f, Kayit? eski, Uygulama app, IReadOnlyList<Kayit>? kalemler)
     {
         var tur = f.MetinVeyaNull("tur") ?? "vardiya_uretim";
         var uyari = new List<string>();
@@ -733,7 +733,7 @@ public static class Ocb
     }
 
     /// <summary>Sayım fişi kaydedildikten sonra: kalem/fiş sistem stoğu, farkı ve fark TL maliyeti.</summary>
-    public static void StokFisSonra(CY.Veri.Kayit f, Uygulama app)
+    public static void StokFisSonra(Kayit f, Uygulama app)
     {
         if (f.Metin("tur") != "sayim") return;
         decimal farkTon = 0, farkTl = 0;
@@ -743,16 +743,16 @@ public static class Ocb
             // This sheet is excluded, so the count is compared with stock before its own effect.
             var sistem = UrunStok(app, k.Tam("urun_id"), f.Metin("tarih"), null, f.Id);
             var fark = Yuvarla(k.Ondalik("olculen_ton") - sistem, 3);
-            app.Db.Guncelle("stok_kalem", new CY.Veri.Kayit { ["sistem_ton"] = Yuvarla(sistem, 3), ["fark_ton"] = fark }, k.Id);
+            app.Db.Guncelle("stok_kalem", new Kayit { ["sistem_ton"] = Yuvarla(sistem, 3), ["fark_ton"] = fark }, k.Id);
             farkTon += fark;
             // The difference is valued at the 30-day average gate price for the product.
             farkTl += fark * OrtBirim(app, k.Tam("urun_id"), f.Metin("tarih"));
         }
-        app.Db.Guncelle("stok_fis", new CY.Veri.Kayit { ["fark_toplam_ton"] = Yuvarla(farkTon, 3), ["fark_tl"] = Yuvarla(farkTl, 2) }, f.Id);
+        app.Db.Guncelle("stok_fis", new Kayit { ["fark_toplam_ton"] = Yuvarla(farkTon, 3), ["fark_tl"] = Yuvarla(farkTl, 2) }, f.Id);
     }
 
     /// <summary>Stok fişi silme ön bağlamı: onaylanmış fiş yalnızca yönetici tarafından silinir.</summary>
-    public static void StokFisSilOnce(CY.Veri.Kayit f, Uygulama app)
+    public static void StokFisSilOnce(Kayit f, Uygulama app)
     {
         if (f.Metin("onay_durumu") == "onaylandi" && !Yonetici(app)) throw new Hata("Onaylanmış stok fişini yalnızca yönetici silebilir.");
         DonemKilidiDenetle(app, f["ruhsat_id"], f["tarih"], "stok fişi");
@@ -775,7 +775,7 @@ public static class Ocb
 
     /// <summary>Patlatma kaydet ön denetimi: tüketim defterden yazılır; özgül şarj, delik boyu ve kapsül
     /// uyarıları; kapatırken sonuç ve patlamayan delik notu zorunlu.</summary>
-    public static CY.Veri.Kayit PatlatmaOnce(CY.Veri.Kayit p, CY.Veri.Kayit? eski, Uygulama app)
+    public static Kayit PatlatmaOnce(Kayit p, Kayit? eski, Uygulama app)
     {
         DonemKilidiDenetle(app, p["ruhsat_id"], p.MetinVeyaNull("tarih_saat") ?? Tr.Simdi(), "patlatma kaydı");
         // A new blast has no ledger rows yet, so all totals start at 0.
@@ -824,7 +824,7 @@ public static class Ocb
     }
 
     /// <summary>Patlatma silinmeden önce bağlı patlayıcı hareketi var mı denetlenir.</summary>
-    public static void PatlatmaSilOnce(CY.Veri.Kayit p, Uygulama app)
+    public static void PatlatmaSilOnce(Kayit p, Uygulama app)
     {
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `patlayici_hareket` WHERE `patlatma_id` = ?", p.Id) > 0)
             throw new Hata("Patlayıcı defterinde hareketi olan atım silinemez.");
@@ -851,7 +851,7 @@ public static class Ocb
 
     /// <summary>Patlayıcı defteri ön denetimi: kayıtlar değiştirilemez (düzeltme = ters kayıt);
     /// stok, atım bağlantısı, ateşleyici belgesi, iade sınırı ve depo kapasitesi denetlenir.</summary>
-    public static CY.Veri.Kayit PatlayiciOnce(CY.Veri.Kayit h, CY.Veri.Kayit? eski, Uygulama app)
+    public static Kayit PatlayiciOnce(Kayit h, Kayit? eski, Uygulama app)
     {
         if (eski != null)
         {
@@ -862,7 +862,7 @@ public static class Ocb
         var tur = h.MetinVeyaNull("tur") ?? "giris_alim";
         var pt = h.MetinVeyaNull("patlayici_turu") ?? "anfo";
         var miktar = h.Ondalik("miktar");
-        System.Nullable<long> ruhsatId = h.Bos("ruhsat_id") ? null : h.Tam("ruhsat_id");
+        long? ruhsatId = h.Bos("ruhsat_id") ? null : h.Tam("ruhsat_id");
         var ad = PatlayiciAdi(pt);
         var birim = PatlayiciBirimi(pt);
         DonemKilidiDenetle(app, ruhsatId, h.MetinVeyaNull("tarih_saat") ?? Tr.Simdi(), "patlayıcı defter kaydı");
@@ -916,11 +916,11 @@ public static class Ocb
     }
 
     /// <summary>Patlayıcı kaydı kaydedildikten sonra bağlı atım yeniden kaydedilir (tüketimi güncellenir).</summary>
-    public static void PatlayiciSonra(CY.Veri.Kayit h, Uygulama app)
+    public static void PatlayiciSonra(Kayit h, Uygulama app)
     {
         // Saving the blast again runs its pre-save logic, which refreshes consumption from the
         // ledger.
-        if (!h.Bos("patlatma_id")) app.Kaydet("patlatma", new CY.Veri.Kayit(), h.Tam("patlatma_id"), null, new CY.Veri.KaydetSecenek { Sessiz = true, Denetim = false });
+        if (!h.Bos("patlatma_id")) app.Kaydet("patlatma", new Kayit(), h.Tam("patlatma_id"), null, new KaydetSecenek { Sessiz = true, Denetim = false });
     }
 
     /// <summary>Akaryakıt tankı stoğu — tank dolumu +, tanktan ikmal −.
@@ -940,7 +940,7 @@ public static class Ocb
 
     /// <summary>Makine kaydı ön denetimi: önceki sayaç ve çalışma saati, sayaç geri gitme ve günlük
     /// 24 saat sınırı, tank stoku ve kapasitesi, lt/saat sapması uyarısı.</summary>
-    public static CY.Veri.Kayit MakineOnce(CY.Veri.Kayit k, CY.Veri.Kayit? eski, Uygulama app)
+    public static Kayit MakineOnce(Kayit k, Kayit? eski, Uygulama app)
     {
         var arac = !k.Bos("arac_id") ? app.Bul("arac", k.Tam("arac_id")) : null;
         var tur = k.MetinVeyaNull("tur") ?? "gunluk_puantaj";
@@ -1016,18 +1016,18 @@ public static class Ocb
 
     /// <summary>Makine kaydı sonrası: araç kartındaki güncel sayaç ileri alınır (sayaç değişti
     /// işaretliyse geri de alınabilir); periyodik bakımda son bakım sayacı yazılır.</summary>
-    public static void MakineSonra(CY.Veri.Kayit k, Uygulama app)
+    public static void MakineSonra(Kayit k, Uygulama app)
     {
         if (k.Bos("arac_id") || k["sayac_degeri"] is null || k.Metin("tur") == "tank_dolum") return;
         var arac = app.Bul("arac", k.Tam("arac_id"));
         if (arac == null) return;
-        var g = new CY.Veri.Kayit();
+        var g = new Kayit();
         var sayac = k.Ondalik("sayac_degeri");
         // The vehicle meter only moves forward, unless the meter-replaced mark allows a lower
         // value.
         if (sayac > arac.Ondalik("guncel_sayac") || k.Tam("sayac_degisti") != 0) g["guncel_sayac"] = sayac;
         if (k.Metin("tur") == "bakim" && k.Metin("bakim_turu") == "periyodik") g["son_bakim_sayac"] = sayac;
-        if (g.Count > 0) app.Kaydet("arac", g, arac.Id, null, new CY.Veri.KaydetSecenek { Sessiz = true, Denetim = false });
+        if (g.Count > 0) app.Kaydet("arac", g, arac.Id, null, new KaydetSecenek { Sessiz = true, Denetim = false });
     }
 
     // --------------------------------------------------------------- kantar (tartım) fişi
@@ -1035,7 +1035,7 @@ public static class Ocb
     /// <summary>Kantar fişi ön bağlamı: tamamlanmış fişte ağırlık/zaman/araç/hareket tipi değişmez;
     /// sabit dara izni/geçerliliği; net ağırlık; şüphe nedenleri; hareket tipine göre fiyat, nakliye,
     /// KDV, risk ve kilit — yönetici onayı olmadan kilit açılmaz.</summary>
-    public static CY.Veri.Kayit TartimOnce(CY.Veri.Kayit t, CY.Veri.Kayit? eski, Uygulama app)
+    public static Kayit TartimOnce(Kayit t, Kayit? eski, Uygulama app)
     {
         var rol = app.Kimlik.Rol;
         var yonetici = Yonetici(app);
@@ -1228,7 +1228,7 @@ public static class Ocb
                 {
                     // Aynı plakanın önceki satış seferine göre çok hızlı tekrar
                     var onceSon = app.Db.DegerMetin("SELECT `ikinci_tartim_zamani` FROM `tartim` WHERE `plaka` = ? AND `hareket_tipi` = 'satis' AND `durum` IN ('tamamlandi','iptal_talebi') AND `ikinci_tartim_zamani` <= ? AND `id` <> ? ORDER BY `ikinci_tartim_zamani` DESC LIMIT 1", t.Metin("plaka"), t["ilk_tartim_zamani"], eski?.Id ?? 0L);
-                    if (!string.IsNullOrEmpty(onceSon) && CY.Veri.Cevir.Tarih(t["ilk_tartim_zamani"]) is { } ilkZaman && CY.Veri.Cevir.Tarih(onceSon) is { } oncekiZaman)
+                    if (!string.IsNullOrEmpty(onceSon) && Cevir.Tarih(t["ilk_tartim_zamani"]) is { } ilkZaman && Cevir.Tarih(onceSon) is { } oncekiZaman)
                     {
                         var gecen = (decimal)(ilkZaman - oncekiZaman).TotalMinutes;
                         var mesafe = santiye?.Ondalik("mesafe_km") ?? 0;
@@ -1442,18 +1442,18 @@ public static class Ocb
     }
 
     /// <summary>Fiş kaydedildikten sonra: son on sapmasız tartımın dara ortalaması → araç kartı.</summary>
-    public static void TartimSonra(CY.Veri.Kayit t, Uygulama app)
+    public static void TartimSonra(Kayit t, Uygulama app)
     {
         if (t.Bos("arac_id") || t.Metin("dara_turu") != "anlik" || !Tamam.Contains(t.Metin("durum"))) return;
         // The tare average uses the last ten instant-tare completed tickets that were not
         // themselves flagged for tare deviation, so one bad tare does not shift the baseline.
         var son = app.Db.Kolon("SELECT `dara_kg` FROM `tartim` WHERE `arac_id` = ? AND `dara_turu` = 'anlik' AND `durum` IN ('tamamlandi','iptal_talebi') AND `dara_kg` IS NOT NULL AND (`supheli_nedenleri` IS NULL OR `supheli_nedenleri` NOT LIKE ?) ORDER BY `ikinci_tartim_zamani` DESC LIMIT 10", t.Tam("arac_id"), "%dara_sapmasi%");
         if (son.Count > 0)
-            app.Db.Guncelle("arac", new CY.Veri.Kayit { ["son_dara_ort_kg"] = (long)Yuvarla(son.Sum(x => CY.Veri.Cevir.Ondalik(x)) / son.Count) }, t.Tam("arac_id"));
+            app.Db.Guncelle("arac", new Kayit { ["son_dara_ort_kg"] = (long)Yuvarla(son.Sum(x => Cevir.Ondalik(x)) / son.Count) }, t.Tam("arac_id"));
     }
 
     /// <summary>Yalnızca ilk tartımdaki fiş silinebilir.</summary>
-    public static void TartimSilOnce(CY.Veri.Kayit t)
+    public static void TartimSilOnce(Kayit t)
     {
         if (t.Metin("durum") != "ilk_tartim")
             throw new Hata("Tamamlanmış kantar fişi silinemez; iptal talebi açın (yönetici onaylar). Fiş numarası boşa düşmez, İPTAL damgasıyla listede kalır.");
@@ -1463,9 +1463,9 @@ public static class Ocb
 
     /// <summary>Kantar fişinin içerik imzası: fis_no, plaka, net, ikinci zaman ve kimliğin
     /// SHA-256 özetinin ilk 10 onaltılık hanesi.</summary>
-    public static string FisKodu(CY.Veri.Kayit t)
+    public static string FisKodu(Kayit t)
     {
-        var s = t.Metin("fis_no") + "|" + t.Metin("plaka") + "|" + t.Metin("net_kg") + "|" + t.Metin("ikinci_tartim_zamani") + "|" + t.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        var s = t.Metin("fis_no") + "|" + t.Metin("plaka") + "|" + t.Metin("net_kg") + "|" + t.Metin("ikinci_tartim_zamani") + "|" + t.Id.ToString(Inv);
         // The code is the first 10 hex characters of SHA-256 over the joined fields, so any change
         // to them changes the code.
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(s))).Substring(0, 10);
@@ -1479,12 +1479,12 @@ public static class Ocb
     /// <summary>Serinin ilk 10 hanesi — "yyyy-MM-dd HH:mm" biçimli zaman da gün olarak okunur.</summary>
     public static string Gun(object? s)
     {
-        var m = CY.Veri.Cevir.Metin(s);
+        var m = Cevir.Metin(s);
         return m.Length >= 10 ? m[..10] : m;
     }
 
     /// <summary>Kırpılmış metin; null ise boş.</summary>
-    public static string Metin(object? x) => x is null ? string.Empty : CY.Veri.Cevir.Metin(x).Trim();
+    public static string Metin(object? x) => x is null ? string.Empty : Cevir.Metin(x).Trim();
 
     public static object? Ayar(Uygulama app, string k, object? varsayilan = null)
     {
@@ -1493,10 +1493,10 @@ public static class Ocb
         return v is null or "" ? varsayilan : v;
     }
 
-    public static decimal AyarOndalik(Uygulama app, string k, decimal varsayilan) => CY.Veri.Cevir.Ondalik(Ayar(app, k, varsayilan));
+    public static decimal AyarOndalik(Uygulama app, string k, decimal varsayilan) => Cevir.Ondalik(Ayar(app, k, varsayilan));
 
-    public static long AyarTam(Uygulama app, string k, long varsayilan) => CY.Veri.Cevir.Tam(Ayar(app, k, varsayilan));
-    public static string AyarMetin(Uygulama app, string k, string? varsayilan) => CY.Veri.Cevir.Metin(Ayar(app, k, varsayilan));
+    public static long AyarTam(Uygulama app, string k, long varsayilan) => Cevir.Tam(Ayar(app, k, varsayilan));
+    public static string AyarMetin(Uygulama app, string k, string? varsayilan) => Cevir.Metin(Ayar(app, k, varsayilan));
 
     /// <summary>Oturumsuz sistem yolu.</summary>
     public static bool Sistem(Uygulama app) => !app.Kimlik.Girisli;
@@ -1510,15 +1510,15 @@ public static class Ocb
     public static bool Ayni(object? a, object? b)
     {
         if (Cevir.NullVeyaBos(a) && Cevir.NullVeyaBos(b)) return true;
-        if (CY.Veri.Cevir.SayisalMi(a) && CY.Veri.Cevir.SayisalMi(b)) return Math.Abs(CY.Veri.Cevir.Ondalik(a) - CY.Veri.Cevir.Ondalik(b)) < 0.0001m;
-        return CY.Veri.Cevir.Metin(a).Trim() == CY.Veri.Cevir.Metin(b).Trim();
+        if (Cevir.SayisalMi(a) && Cevir.SayisalMi(b)) return Math.Abs(Cevir.Ondalik(a) - Cevir.Ondalik(b)) < 0.0001m;
+        return Cevir.Metin(a).Trim() == Cevir.Metin(b).Trim();
     }
 
     /// <summary>İki tarih/zaman arasındaki gün farkı (ilk 10 hane okunur); okunamazsa 0.</summary>
     public static int GunFark(object? a, object? b)
     {
-        var da = CY.Veri.Tr.TarihCoz(Gun(a));
-        var db_ = CY.Veri.Tr.TarihCoz(Gun(b));
+        var da = Tr.TarihCoz(Gun(a));
+        var db_ = Tr.TarihCoz(Gun(b));
         // Differences are whole calendar days; an unreadable date gives 0.
         return da is null || db_ is null ? 0 : (int)Math.Round((db_.Value.Date - da.Value.Date).TotalDays, MidpointRounding.AwayFromZero);
     }
@@ -1623,7 +1623,7 @@ public static class Ocb
         app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat` WHERE `cari_id` = ? AND `yon` = 'tahsilat' AND `odeme_turu` IN ('cek','senet') AND `cek_durum` IN ('portfoyde','tahsilde')", cariId);
 
     /// <summary>Cari risk durumu: kara liste, limit aşımı, limite yaklaşma ve gecikmiş bakiye.</summary>
-    public static Risk CariRisk(Uygulama app, CY.Veri.Kayit? cari, decimal ek = 0m, long? haricId = null)
+    public static Risk CariRisk(Uygulama app, Kayit? cari, decimal ek = 0m, long? haricId = null)
     {
         var r = new Risk { Ek = ek, Toplam = ek };
         if (cari == null) return r;
@@ -1672,13 +1672,13 @@ public static class Ocb
         Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(CASE WHEN `fiyat_birimi` = 'm3' THEN `m3` ELSE `net_ton` END),0) FROM `tartim` WHERE `sozlesme_id` = ? AND `durum` IN ('tamamlandi','iptal_talebi') AND `id` <> ?", sozlesmeId, haricId ?? 0), 3);
 
     /// <summary>Satış fişinin fiyatı: tarihte geçerli aktif sözleşme (şantiyeye özel olan önce), yoksa ürün liste fiyatı.</summary>
-    public static Fiyat FiyatCoz(Uygulama app, CY.Veri.Kayit t, CY.Veri.Kayit? urun)
+    public static Fiyat FiyatCoz(Uygulama app, Kayit t, Kayit? urun)
     {
         var gun = Gun(t.MetinVeyaNull("ikinci_tartim_zamani") ?? t.MetinVeyaNull("ilk_tartim_zamani") ?? Tr.Bugun());
         if (gun.Length == 0) gun = Tr.Bugun();
         if (!t.Bos("cari_id") && !t.Bos("urun_id"))
         {
-            CY.Veri.Kayit? secilen = null;
+            Kayit? secilen = null;
             var teslim = t.MetinVeyaNull("teslim_sekli") ?? "ocak_teslim";
             var kosul = new Kosul { ["durum"] = "aktif", ["cari_id"] = t.Tam("cari_id"), ["urun_id"] = t.Tam("urun_id"), ["teslim_sekli"] = teslim };
             foreach (var s in app.Listele("sozlesme", kosul, "id DESC"))
@@ -1709,7 +1709,7 @@ public static class Ocb
     }
 
     /// <summary>Aracın azami yüklü ağırlığı: kartta yoksa dingil sayısına göre ayardan (varsayılan tablo).</summary>
-    public static long AzamiAgirlik(Uygulama app, CY.Veri.Kayit? arac)
+    public static long AzamiAgirlik(Uygulama app, Kayit? arac)
     {
         if (arac == null) return 0;
         if (arac.Tam("azami_yuklu_agirlik_kg") > 0) return arac.Tam("azami_yuklu_agirlik_kg");
@@ -1746,7 +1746,7 @@ public static class Ocb
         // The highest number with the same prefix is found by text order, which works because the
         // sequence is zero-padded to nine digits.
         var son = app.Db.DegerMetin("SELECT `irsaliye_no` FROM `tartim` WHERE `irsaliye_no` LIKE ? ORDER BY `irsaliye_no` DESC LIMIT 1", onek + "%");
-        var sira = !string.IsNullOrEmpty(son) ? CY.Veri.Cevir.Tam(son[onek.Length..]) + 1 : 1;
+        var sira = !string.IsNullOrEmpty(son) ? Cevir.Tam(son[onek.Length..]) + 1 : 1;
         return onek + sira.ToString(Inv).PadLeft(9, '0');
     }
 
@@ -1767,7 +1767,7 @@ public static class Ocb
     /// <summary>Kilitli yıla kayıt/güncelleme/silmeyi engeller.</summary>
     public static void DonemKilidiDenetle(Uygulama app, object? ruhsatId, object? tarih, string ne)
     {
-        var r = CY.Veri.Cevir.TamVeyaNull(ruhsatId);
+        var r = Cevir.TamVeyaNull(ruhsatId);
         var gun = Gun(tarih);
         if (r == null || r <= 0 || gun.Length < 4 || !int.TryParse(gun[..4], System.Globalization.NumberStyles.Integer, Inv, out var yil)) return;
         if (DonemKilidi(app, r, yil) != null)
@@ -1779,7 +1779,7 @@ public static class Ocb
     {
         if (!Yonetici(app)) throw new Hata("MAPEG dönemini yalnızca yönetici kilitleyebilir.");
         var kim = app.Kimlik.Girisli ? app.Kimlik.KullaniciAdSoyad : "Sistem";
-        app.AyarYaz(KilitAnahtari(ruhsatId, yil), CY.Veri.Tr.TarihSaatBicim(CY.Veri.Tr.Simdi()) + " · " + kim);
+        app.AyarYaz(KilitAnahtari(ruhsatId, yil), Tr.TarihSaatBicim(Tr.Simdi()) + " · " + kim);
         app.KayitEkle("donem_kilit", "ruhsat", ruhsatId, yil.ToString(Inv) + " MAPEG dönemi kilitlendi");
     }
 
