@@ -51,7 +51,7 @@ namespace OcakBasiPro
             {
                 if (e.Key != Key.Enter) return;
                 e.Handled = true;
-                hesapla.RaiseEvent(new System.Windows.RoutedEventArgs(ButtonBase.ClickEvent));
+                hesapla.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             };
             var govde = Ui.Dikey(16);
             govde.Children.Add(Ui.Uyari(

@@ -128,13 +128,13 @@ public static class KantarSayfasi
         // Indicator events can arrive on a non-UI thread, so the refresh is marshalled to the
         // dispatcher.
         void Never() { deger.Dispatcher.BeginInvoke(new Action(guncelle)); }
-        void Olay(object? s, System.EventArgs e) => Never();
+        void Olay(object? s, EventArgs e) => Never();
         baglan.Click += (_, _) =>
         {
             if (ind.Bagli) ind.Kes();
             else if (string.IsNullOrEmpty(portSecim.SeciliDeger)) app.Bildir("uyari", "Bilgisayarda seri port bulunamadı. İndikatör kablosunu takın ya da USB-seri sürücüsünü kurun; ağırlığı elle de yazabilirsiniz (gerekçe zorunlu).");
             else try { ind.Baglan(portSecim.SeciliDeger!, baud); }
-                catch (System.InvalidOperationException ex) { app.Bildir("hata", ex.Message); }
+                catch (InvalidOperationException ex) { app.Bildir("hata", ex.Message); }
         };
         guncelle();
         var sag = Ui.Yatay(8, portSecim, baglan);
@@ -192,7 +192,7 @@ public static class KantarSayfasi
     /// Weights are rounded to whole kilograms, with halves rounded away from zero; for example,
     /// 12345.5 becomes 12346. An empty box gives 0, and the save paths reject that value.
     /// </summary>
-    static long AgirlikAl(AgirlikGirdisi g) => g.Kutu.Deger is decimal d ? (long)System.Math.Round(d, 0, System.MidpointRounding.AwayFromZero) : 0;
+    static long AgirlikAl(AgirlikGirdisi g) => g.Kutu.Deger is decimal d ? (long)Math.Round(d, 0, MidpointRounding.AwayFromZero) : 0;
     static UIElement RiskRozeti(Kayit? t)
     {
         // The risk badge applies only to sales. Other movement types, or an unknown risk value,
@@ -229,7 +229,7 @@ public static class KantarSayfasi
     {
         // The wait time is given in whole minutes, rounded half away from zero. An unreadable
         // timestamp gives 0.
-        int dk = Cevir.Tarih(t["ilk_tartim_zamani"]) is System.DateTime d ? (int)System.Math.Round((Saat.Simdi - d).TotalMinutes, System.MidpointRounding.AwayFromZero) : 0;
+        int dk = Cevir.Tarih(t["ilk_tartim_zamani"]) is DateTime d ? (int)Math.Round((Saat.Simdi - d).TotalMinutes, MidpointRounding.AwayFromZero) : 0;
         string musteri = (t.Bos("cari_id") ? "—" : app.GorunumAdi("cari", t.Tam("cari_id"))) + (t.Bos("santiye_id") ? string.Empty : " · " + app.GorunumAdi("santiye", t.Tam("santiye_id")));
         var tablo = Ui.TanimListesi(
             ("Fiş", t.Metin("fis_no")),
@@ -326,7 +326,7 @@ public static class KantarSayfasi
                     // A negative risk total is read as remaining prepayment; for example, a total
                     // of -6000 at 600 per ton shows about 10.0 ton. A positive balance is clamped
                     // to 0.
-                    if (birim > 0) ipucu.Children.Add(Ui.ZenginYazi("Kalan avans ≈ ", (Tr.SayiBicim(System.Math.Max(0, -risk.Toplam) / birim, 1) + " ton", true), " (liste fiyatıyla)"));
+                    if (birim > 0) ipucu.Children.Add(Ui.ZenginYazi("Kalan avans ≈ ", (Tr.SayiBicim(Math.Max(0, -risk.Toplam) / birim, 1) + " ton", true), " (liste fiyatıyla)"));
                 }
             }
         }
@@ -394,7 +394,7 @@ public static class KantarSayfasi
         bool cikisYetki = app.Kimlik.Izin("tartim", "yaz");
         var satirlar = liste.Select(t =>
         {
-            int dk = Cevir.Tarih(t["ilk_tartim_zamani"]) is System.DateTime d ? (int)System.Math.Round((Saat.Simdi - d).TotalMinutes, System.MidpointRounding.AwayFromZero) : 0;
+            int dk = Cevir.Tarih(t["ilk_tartim_zamani"]) is DateTime d ? (int)Math.Round((Saat.Simdi - d).TotalMinutes, MidpointRounding.AwayFromZero) : 0;
             return new object[] { Ui.Kalin(t.Metin("plaka")), Ocb.Hareket.GetValueOrDefault(t.Metin("hareket_tipi"), t.Metin("hareket_tipi")),
                 t.Bos("cari_id") ? "—" : Tr.Kisalt(app.GorunumAdi("cari", t.Tam("cari_id")), 28),
                 t.Bos("urun_id") ? string.Empty : app.GorunumAdi("urun", t.Tam("urun_id")),

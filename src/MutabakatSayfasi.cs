@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
 using CY.Arayuz;
 using CY.Veri;
@@ -35,7 +36,7 @@ public static class MutabakatSayfasi
         // The default period starts at the first day of the previous month.
         var (bas, bit) = OcbArayuz.Donem(b, Ocb.Tarih(new DateTime(simdi.Year, simdi.Month, 1).AddMonths(-1)));
 
-        var sekmeSecim = Ui.Segment(Sekmeler.Select(s => (s.Etiket, s.Anahtar == sekme, (System.Action?)(() =>
+        var sekmeSecim = Ui.Segment(Sekmeler.Select(s => (s.Etiket, s.Anahtar == sekme, (Action?)(() =>
         {
             b.Parametreler["sekme"] = s.Anahtar;
             // The period is carried over when switching tabs, so the chosen dates survive the
@@ -57,7 +58,7 @@ public static class MutabakatSayfasi
         if (ruhsatF != 0) zKosul["ruhsat_id"] = ruhsatF;
 
         var iptalKutucugu = Ui.Buton("Şüpheli tartım raporu", "hayalet", "uyari", () => Gezgin.Rapor("supheli-tartim", new { bas, bit }));
-        var eylemler = new List<System.Windows.UIElement> { iptalKutucugu };
+        var eylemler = new List<UIElement> { iptalKutucugu };
         switch (sekme)
         {
             // Only the chain tab contributes an extra action, the export button, placed before the
@@ -72,9 +73,9 @@ public static class MutabakatSayfasi
         return icerikKapsayici;
     }
 
-    static System.Windows.UIElement FisBag(Kayit t) => Ui.Baglanti(t.Metin("fis_no"), () => Gezgin.Ac("tartim", t.Id));
+    static UIElement FisBag(Kayit t) => Ui.Baglanti(t.Metin("fis_no"), () => Gezgin.Ac("tartim", t.Id));
 
-    static System.Windows.UIElement Zincir(Uygulama app, SayfaBaglami b, System.Windows.Controls.Panel govde, Kosul zKosul, long ruhsatF, string bas, string bit)
+    static UIElement Zincir(Uygulama app, SayfaBaglami b, Panel govde, Kosul zKosul, long ruhsatF, string bas, string bit)
     {
         string Oran(decimal on, decimal or) => or > 0 ? "%" + Tr.SayiBicim(on / or * 100, 1) : "—";
 
@@ -84,7 +85,7 @@ public static class MutabakatSayfasi
         var ist = new List<object[]>();
         var hazir = new List<long>();
 
-        void Rr(string tur, string renk, System.Windows.UIElement belge, string tarih, string cari, string aciklama)
+        void Rr(string tur, string renk, UIElement belge, string tarih, string cari, string aciklama)
             => ist.Add(new object[]
             {
                 Ui.Rozet(tur, renk, true),
@@ -164,7 +165,7 @@ public static class MutabakatSayfasi
             else if (Math.Abs(tartimGercek - kalemMiktar) > 0.01m) Rr("Fatura – tartım farkı", "kirmizi", baglanti, Tr.TarihBicim(f["fatura_tarihi"]), app.GorunumAdi("cari", f.Tam("cari_id")), "Kalem miktarı " + Tr.SayiBicim(kalemMiktar, 3) + ", bağlı tartımlar " + Tr.SayiBicim(tartimGercek, 3) + " (fark " + Tr.SayiBicim(kalemMiktar - tartimGercek, 3) + ").");
         }
 
-        govde.Children.Add(Ui.DengeliIzgara(new System.Windows.UIElement[]
+        govde.Children.Add(Ui.DengeliIzgara(new UIElement[]
         {
             Ui.Istatistik("Tartım (T)", Tr.SayiBicim(Ton, 1) + " ton", "terazi", "mavi", T + " çıkış seferi"),
             Ui.Istatistik("İrsaliyeli (İ)", Tr.SayiBicim(Irs, 1) + " ton", "belge", I == T ? "yesil" : "kirmizi", "T − İ = " + Tr.SayiBicim(Ton - Irs, 1) + " ton"),
@@ -172,7 +173,7 @@ public static class MutabakatSayfasi
             Ui.Istatistik("Faturalı satış (F)", Tr.SayiBicim(Fat, 1) + " ton", "fis", H == F ? "yesil" : "sari", "Satış " + Tr.SayiBicim(Sat, 1) + " ton · faturasız " + Tr.SayiBicim(Sat - Fat, 1)),
         }, 4, 16, 220));
 
-        var hazirSecici = new List<System.Windows.UIElement>();
+        var hazirSecici = new List<UIElement>();
         if (hazir.Count > 0 && app.Kimlik.Izin("tartim", "yaz")) hazirSecici.Add(Ui.Buton(hazir.Count + " irsaliyeyi \"aktarıldı\" işaretle", "ikincil", "onay", () =>
         {
             int n = 0;
@@ -211,7 +212,7 @@ public static class MutabakatSayfasi
     /// </summary>
     static void EIrsaliyeVerisi(Uygulama app, Kosul zKosul, string bas, string bit)
     {
-        var satirlar = new List<System.Collections.Generic.IReadOnlyList<object>>();
+        var satirlar = new List<IReadOnlyList<object>>();
         // Exports the same states that the mark-as-transferred button accepts, so every exported
         // row can later be marked.
         foreach (var t in app.Listele("tartim", Kosul.Birlestir(new Kosul { ["hareket_tipi"] = Ocb.Cikis, ["durum"] = Ocb.Tamam, ["e_irsaliye_durum"] = new[] { "hazir", "reddedildi" } }, zKosul), "ikinci_tartim_zamani ASC"))
@@ -242,7 +243,7 @@ public static class MutabakatSayfasi
     /// Üretim–satış–stok sekmesi: ürün bazında beklenen = dönem başı + üretim/açılış + giriş + düzeltme − tüketim − satış −
     /// iç kullanım − transfer; dönem sonu = beklenen + sayım farkı. Ölçülen stokla tutmayan ürün işaretlenir.
     /// </summary>
-    static void Stok(Uygulama app, System.Windows.Controls.Panel govde, long ruhsatF, string bas, string bit)
+    static void Stok(Uygulama app, Panel govde, long ruhsatF, string bas, string bit)
     {
         string S1(decimal v) => Tr.SayiBicim(v, 1);
         // The opening stock is the balance at the end of the day before the period, so movements
@@ -278,7 +279,7 @@ public static class MutabakatSayfasi
             // is money, not tonnes.
             for (int i = 0; i < toplamlar.Length; i++) toplamlar[i] += toplamlarYeni[i];
             var oran = u.Ondalik("yigin_yogunlugu");
-            System.Windows.UIElement adBicimi = !tutar
+            UIElement adBicimi = !tutar
                 ? Ui.Yatay(6, Ui.Baglanti(u.Metin("ad"), () => Gezgin.Ac("urun", u.Id)), Ui.Rozet("Kontrol farkı", "kirmizi", true))
                 : Ui.Baglanti(u.Metin("ad"), () => Gezgin.Ac("urun", u.Id));
             satirlar.Add(new object[]
@@ -310,7 +311,7 @@ public static class MutabakatSayfasi
     /// Ocak dengesi: aylık patlatılan, kırıcıya beslenen, üretilen ve sevk edilen tonların karşılaştırması. Patlatılan ton
     /// atım kartındaki delik planından hesaplanan tahmindir.
     /// </summary>
-    static void Ocak(Uygulama app, System.Windows.Controls.Panel govde, long ruhsatF, string bas, string bit)
+    static void Ocak(Uygulama app, Panel govde, long ruhsatF, string bas, string bit)
     {
         // Adds the licence filter as a trailing SQL fragment. S() must append the matching
         // parameter in the same position.
@@ -391,7 +392,7 @@ public static class MutabakatSayfasi
         if (ruhsatF != 0) tuvenanKosul["ruhsat_id"] = ruhsatF;
         var tuvenanStok = app.Listele("urun", tuvenanKosul).Sum(u => Ocb.UrunStok(app, u.Id, bit));
 
-        govde.Children.Add(Ui.DengeliIzgara(new System.Windows.UIElement[]
+        govde.Children.Add(Ui.DengeliIzgara(new UIElement[]
         {
             Ui.Istatistik("Patlatılan (tahmini)", Tr.SayiBicim(patlatma, 0) + " ton", "alev", "turuncu", atim + " atım · delik planından"),
             Ui.Istatistik("Kırıcıya beslenen", Tr.SayiBicim(beslenen, 0) + " ton", "fabrika", "mavi", "Tüvenan stoğu: " + Tr.SayiBicim(tuvenanStok, 0) + " ton"),
@@ -407,7 +408,7 @@ public static class MutabakatSayfasi
         govde.Children.Add(Ui.Ipucu("Patlatılan ton, atım kartındaki delik planından (delik × dilim × aralık × basamak × kaya yoğunluğu) hesaplanan tahmindir. Beslenen tüvenan girilmeyen vardiyalarda varsayılan verimle tahmin edilir."));
     }
 
-    static void Dara(Uygulama app, SayfaBaglami b, System.Windows.Controls.Panel govde, Kosul zKosul, long ruhsatF, string bas, string bit)
+    static void Dara(Uygulama app, SayfaBaglami b, Panel govde, Kosul zKosul, long ruhsatF, string bas, string bit)
     {
         bool para = Ocb.ParaGorur(app);
         // İnceleme bekleyenler önce, sonra en yeni fişler.
@@ -439,7 +440,7 @@ public static class MutabakatSayfasi
                 k = Math.Abs(t.Ondalik("dara_sapma_kg")) / 1000m * t.Ondalik("mal_tutari") / t.Ondalik("net_ton");
                 olasiKayip += k;
             }
-            System.Windows.UIElement incHucre;
+            UIElement incHucre;
             if (ds == "bekliyor" && inceleyen)
             {
                 var sonuc = Ui.Secim(null, [new SecimOgesi("sorun_yok", "Sorun yok"), new SecimOgesi("kayip_tespit", "Kayıp tespit")], "sorun_yok");
@@ -503,7 +504,7 @@ public static class MutabakatSayfasi
             })
             .ToList();
 
-        govde.Children.Add(Ui.DengeliIzgara(new System.Windows.UIElement[]
+        govde.Children.Add(Ui.DengeliIzgara(new UIElement[]
         {
             Ui.Istatistik("Şüpheli fiş", fisler.Count.ToString(Inv), "uyari", fisler.Count > 0 ? "kirmizi" : "yesil", Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit)),
             Ui.Istatistik("İnceleme bekleyen", inceleme["bekliyor"].ToString(Inv), "saat", inceleme["bekliyor"] > 0 ? "turuncu" : "yesil"),

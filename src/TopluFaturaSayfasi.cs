@@ -17,7 +17,7 @@ public static class TopluFaturaSayfasi
 {
     private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
-    public static object Ciz(CY.Veri.Uygulama app, CY.Veri.SayfaBaglami b)
+    public static object Ciz(Uygulama app, SayfaBaglami b)
     {
         // "hakedis" dışındaki her değer, boş değer dahil, satış sekmesi olarak yorumlanır.
         var sekme = Ocb.Metin(b.Al("sekme", null)) == "hakedis" ? "hakedis" : "satis";
@@ -46,7 +46,7 @@ public static class TopluFaturaSayfasi
         return sayfa;
     }
 
-    private static void Git(CY.Veri.SayfaBaglami b, string sekme)
+    private static void Git(SayfaBaglami b, string sekme)
     {
         // Sekme değişince dönem, cari ve gecikmiş süzgeçleri temizlenir; yeni sekme varsayılan
         // döneme döner.
@@ -56,7 +56,7 @@ public static class TopluFaturaSayfasi
     }
 
     // --- Satış ---
-    private static void Satis(CY.Veri.Uygulama app, CY.Veri.SayfaBaglami b, Panel govde, string bas, string bit)
+    private static void Satis(Uygulama app, SayfaBaglami b, Panel govde, string bas, string bit)
     {
         var kesim = (int)Ocb.AyarTam(app, "fatura_kesim_gun", 7);
         // Sayısal olmayan ya da hiç verilmemiş cari parametresi 0 sayılır, bu da "tüm müşteriler"
@@ -238,7 +238,7 @@ public static class TopluFaturaSayfasi
     }
 
     // --- Hakediş ---
-    private static void Hakedis(CY.Veri.Uygulama app, CY.Veri.SayfaBaglami b, Panel govde, string bas, string bit)
+    private static void Hakedis(Uygulama app, SayfaBaglami b, Panel govde, string bas, string bit)
     {
         var nakFiltre = Cevir.SayisalMi(Ocb.Metin(b.Al("nakliyeci"))) ? Cevir.Tam(Ocb.Metin(b.Al("nakliyeci"))) : 0L;
         var kosul = new Kosul
@@ -295,7 +295,7 @@ public static class TopluFaturaSayfasi
         }
 
         var nak = app.Bul("cari", nakFiltre);
-        var secimler = new List<(CheckBox Kutu, CY.Veri.Kayit T)>();
+        var secimler = new List<(CheckBox Kutu, Kayit T)>();
         var satirlar = tartimlar.Select(t =>
         {
             var kutu = new CheckBox { IsChecked = true, ToolTip = "Seç" };
@@ -370,7 +370,7 @@ public static class TopluFaturaSayfasi
     }
 
     // --- e-Fatura aktarım verisi ---
-    private static void EFaturaVerisi(CY.Veri.Uygulama app)
+    private static void EFaturaVerisi(Uygulama app)
     {
         // Uygulamadaki birim adlarını dışa aktarımda kullanılan birim kodlarına eşler.
         var birim = new Dictionary<string, string>
@@ -430,6 +430,6 @@ public static class TopluFaturaSayfasi
         public string Anahtar = string.Empty;
         public int Gun;
         public decimal NetTon, M3, Mal, Nakliye, Kdv, Genel;
-        public List<CY.Veri.Kayit> Tartimlar = new();
+        public List<Kayit> Tartimlar = new();
     }
 }
