@@ -115,43 +115,43 @@ public static class OcbBelgeler
         var firma = app.Ayar("firma_adi") ?? string.Empty;
 
         var gonderen = new List<(string, string)>();
-        fc(gonderen, "", firma);
-        fc(gonderen, "Adres", app.Ayar("firma_adres"));
-        fc(gonderen, "Vergi dairesi / no", ((app.Ayar("firma_vergi_dairesi") ?? string.Empty) + " " + (app.Ayar("firma_vergi_no") ?? string.Empty)).Trim());
-        fc(gonderen, "Sevk yeri (ocak)", ruhsat is null ? null : ruhsat.Metin("ad") + (ruhsat.Bos("koy_mevki") ? string.Empty : " — " + ruhsat.Metin("koy_mevki")) + " " + fd(ruhsat));
-        fc(gonderen, "Ruhsat no", ruhsat?.Metin("ruhsat_no"));
+        DoluysaEkle(gonderen, "", firma);
+        DoluysaEkle(gonderen, "Adres", app.Ayar("firma_adres"));
+        DoluysaEkle(gonderen, "Vergi dairesi / no", ((app.Ayar("firma_vergi_dairesi") ?? string.Empty) + " " + (app.Ayar("firma_vergi_no") ?? string.Empty)).Trim());
+        DoluysaEkle(gonderen, "Sevk yeri (ocak)", ruhsat is null ? null : ruhsat.Metin("ad") + (ruhsat.Bos("koy_mevki") ? string.Empty : " — " + ruhsat.Metin("koy_mevki")) + " " + IlceIl(ruhsat));
+        DoluysaEkle(gonderen, "Ruhsat no", ruhsat?.Metin("ruhsat_no"));
 
         var alici = new List<(string, string)>();
         if (cari is not null)
         {
-            fc(alici, "Ünvan", cari.Metin("unvan"));
-            fc(alici, "VKN / TCKN", cari.Metin("vkn_tckn"));
-            fc(alici, "Vergi dairesi", cari.Metin("vergi_dairesi"));
-            fc(alici, "Adres", (cari.Metin("adres") + " " + fd(cari)).Trim());
+            DoluysaEkle(alici, "Ünvan", cari.Metin("unvan"));
+            DoluysaEkle(alici, "VKN / TCKN", cari.Metin("vkn_tckn"));
+            DoluysaEkle(alici, "Vergi dairesi", cari.Metin("vergi_dairesi"));
+            DoluysaEkle(alici, "Adres", (cari.Metin("adres") + " " + IlceIl(cari)).Trim());
         }
         else
         {
-            fc(alici, "", firma);
-            fc(alici, "Açıklama", Ocb.Hareket.GetValueOrDefault(t.Metin("hareket_tipi"), t.Metin("hareket_tipi")));
+            DoluysaEkle(alici, "", firma);
+            DoluysaEkle(alici, "Açıklama", Ocb.Hareket.GetValueOrDefault(t.Metin("hareket_tipi"), t.Metin("hareket_tipi")));
         }
         b.IkiSutun(
             sol => sol.Kutu("Gönderen", k => k.TanimTablosu(gonderen)),
             sag => sag.Kutu("Alıcı", k => k.TanimTablosu(alici)));
 
         var irs = new List<(string, string)>();
-        fc(irs, "İrsaliye no", t.Bos("irsaliye_no") ? "—" : t.Metin("irsaliye_no"));
-        fc(irs, "Düzenleme tarihi", Tr.TarihBicim(t.Bos("irsaliye_tarihi") ? t["ikinci_tartim_zamani"] : t["irsaliye_tarihi"]));
-        fc(irs, "Fiili sevk tarihi ve saati", Tr.TarihSaatBicim(t["ikinci_tartim_zamani"]));
-        fc(irs, "Teslim şekli", t.Metin("hareket_tipi") == "satis" ? app.Goster("tartim", "teslim_sekli", t["teslim_sekli"]) : null);
+        DoluysaEkle(irs, "İrsaliye no", t.Bos("irsaliye_no") ? "—" : t.Metin("irsaliye_no"));
+        DoluysaEkle(irs, "Düzenleme tarihi", Tr.TarihBicim(t.Bos("irsaliye_tarihi") ? t["ikinci_tartim_zamani"] : t["irsaliye_tarihi"]));
+        DoluysaEkle(irs, "Fiili sevk tarihi ve saati", Tr.TarihSaatBicim(t["ikinci_tartim_zamani"]));
+        DoluysaEkle(irs, "Teslim şekli", t.Metin("hareket_tipi") == "satis" ? app.Goster("tartim", "teslim_sekli", t["teslim_sekli"]) : null);
         // Sevk adresi alıcının şantiyesidir; ruhsatın kendi ocak adresi
         // “Sevk yeri (ocak)” satırında gönderen tarafında zaten basılıyor.
-        fc(irs, "Sevk adresi (şantiye)", santiye is null ? null : santiye.Metin("ad") + (santiye.Bos("adres") ? string.Empty : " — " + santiye.Metin("adres")) + " " + fd(santiye));
-        fc(irs, "Şantiye şefi", santiye?.Metin("santiye_sefi"));
-        fc(irs, "İhale kayıt no", santiye?.Metin("ihale_kayit_no"));
-        fc(irs, "Araç plakası", t.Metin("plaka"));
-        fc(irs, "Şoför", (t.Metin("sofor_adi") + (t.Bos("sofor_telefon") ? string.Empty : " · " + Tr.TelefonBicim(t.Metin("sofor_telefon")))).Trim());
-        fc(irs, "Taşıyan", t.Bos("nakliyeci_id") ? null : app.GorunumAdi("cari", t.Tam("nakliyeci_id")));
-        fc(irs, "Kantar fişi", t.Metin("fis_no"));
+        DoluysaEkle(irs, "Sevk adresi (şantiye)", santiye is null ? null : santiye.Metin("ad") + (santiye.Bos("adres") ? string.Empty : " — " + santiye.Metin("adres")) + " " + IlceIl(santiye));
+        DoluysaEkle(irs, "Şantiye şefi", santiye?.Metin("santiye_sefi"));
+        DoluysaEkle(irs, "İhale kayıt no", santiye?.Metin("ihale_kayit_no"));
+        DoluysaEkle(irs, "Araç plakası", t.Metin("plaka"));
+        DoluysaEkle(irs, "Şoför", (t.Metin("sofor_adi") + (t.Bos("sofor_telefon") ? string.Empty : " · " + Tr.TelefonBicim(t.Metin("sofor_telefon")))).Trim());
+        DoluysaEkle(irs, "Taşıyan", t.Bos("nakliyeci_id") ? null : app.GorunumAdi("cari", t.Tam("nakliyeci_id")));
+        DoluysaEkle(irs, "Kantar fişi", t.Metin("fis_no"));
         b.Kutu("Sevk irsaliyesi", k => k.TanimTablosu(irs, 2));
 
         var maddeAdi = urun?.Metin("ad") ?? string.Empty;
@@ -166,10 +166,10 @@ public static class OcbBelgeler
         var notlar = new List<string> { "Brüt " + Tr.SayiBicim(t["brut_kg"], 0) + " kg · dara " + Tr.SayiBicim(t["dara_kg"], 0) + " kg · net " + Tr.SayiBicim(t["net_kg"], 0) + " kg (kantar fişi " + K(t.Metin("fis_no")) + ")." };
         if (urun is not null && urun.Ondalik("yigin_yogunlugu") > 0m)
             notlar.Add("Hacim, yığın yoğunluğu " + Tr.SayiBicim(urun["yigin_yogunlugu"], 2) + " t/m³ ile hesaplanmıştır.");
-        var esi = t.Metin("e_irsaliye_durum");
-        if (esi is "aktarildi" or "onaylandi")
+        var eIrsaliye = t.Metin("e_irsaliye_durum");
+        if (eIrsaliye is "aktarildi" or "onaylandi")
             notlar.Add("Bu çıktı e-İrsaliye bilgi föyüdür" + (t.Bos("e_irsaliye_ettn") ? string.Empty : " — ETTN: " + K(t.Metin("e_irsaliye_ettn"))) + ". Resmi belge e-İrsaliye entegratöründe düzenlenmiştir.");
-        else if (esi == "hazir")
+        else if (eIrsaliye == "hazir")
             notlar.Add("e-İrsaliye entegratöre henüz aktarılmadı; aktarım sonrası ETTN bu belgeye işlenir.");
         b.Not(string.Join("\n", notlar));
 
@@ -314,6 +314,6 @@ public static class OcbBelgeler
 
     // ------------------------------------------------------------------ yardımcılar
 
-    internal static void fc(List<(string, string)> l, string et, string? d) { if (!string.IsNullOrWhiteSpace(d)) l.Add((et, BelgeBicim.Kacis(d!))); }
-    internal static string fd(Kayit? k) => k is null ? string.Empty : (k.Metin("ilce") + " / " + k.Metin("il")).Trim(' ', '/');
+    internal static void DoluysaEkle(List<(string, string)> l, string et, string? d) { if (!string.IsNullOrWhiteSpace(d)) l.Add((et, BelgeBicim.Kacis(d!))); }
+    internal static string IlceIl(Kayit? k) => k is null ? string.Empty : (k.Metin("ilce") + " / " + k.Metin("il")).Trim(' ', '/');
 }
