@@ -35,9 +35,9 @@ public static class KantarSayfasi
     /// TextBlock it finds. It returns false when there is none, so the caller can fall back to
     /// replacing the content with plain text.
     /// </summary>
-    internal static bool fg(object o, string m) { if (o is TextBlock t) { t.Text = m; return true; }
-        if (o is Panel p) { foreach (var c in p.Children) if (fg(c, m)) return true; return false; }
-        if (o is Decorator d) return fg(d.Child, m); return false; }
+    internal static bool YaziyiDegistir(object o, string m) { if (o is TextBlock t) { t.Text = m; return true; }
+        if (o is Panel p) { foreach (var c in p.Children) if (YaziyiDegistir(c, m)) return true; return false; }
+        if (o is Decorator d) return YaziyiDegistir(d.Child, m); return false; }
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
         // The indicator's shared parsing and stability settings are reloaded from the program
@@ -127,8 +127,8 @@ public static class KantarSayfasi
         deger.Unloaded += (_, _) => { ind.Degisti -= Olay; };
         // Indicator events can arrive on a non-UI thread, so the refresh is marshalled to the
         // dispatcher.
-        void Never() { deger.Dispatcher.BeginInvoke(new Action(guncelle)); }
-        void Olay(object? s, EventArgs e) => Never();
+        void ArayuzdeGuncelle() { deger.Dispatcher.BeginInvoke(new Action(guncelle)); }
+        void Olay(object? s, EventArgs e) => ArayuzdeGuncelle();
         baglan.Click += (_, _) =>
         {
             if (ind.Bagli) ind.Kes();
@@ -139,14 +139,14 @@ public static class KantarSayfasi
         guncelle();
         var sag = Ui.Yatay(8, portSecim, baglan);
         sag.VerticalAlignment = VerticalAlignment.Center;
-        var temiz = Ui.Dikey(8, rozetler, Ui.Ipucu($"RS232 / USB-seri indikatör seçilen COM portundan doğrudan okunur (baud {baud}, ağırlık deseni ve kararlılık Ayarlar › Program ayarlarında). Kararlı okuma yokken \"Tart\" düğmesi pasiftir. Bağlantı yoksa ağırlığı elle yazın: gerekçe zorunludur, fiş şüpheli işaretlenir."));
-        temiz.VerticalAlignment = VerticalAlignment.Center;
+        var orta = Ui.Dikey(8, rozetler, Ui.Ipucu($"RS232 / USB-seri indikatör seçilen COM portundan doğrudan okunur (baud {baud}, ağırlık deseni ve kararlılık Ayarlar › Program ayarlarında). Kararlı okuma yokken \"Tart\" düğmesi pasiftir. Bağlantı yoksa ağırlığı elle yazın: gerekçe zorunludur, fiş şüpheli işaretlenir."));
+        orta.VerticalAlignment = VerticalAlignment.Center;
         var satir = new Grid();
         satir.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         satir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         satir.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        temiz.Margin = new Thickness(20, 0, 20, 0); Grid.SetColumn(temiz, 1); Grid.SetColumn(sag, 2);
-        satir.Children.Add(kart); satir.Children.Add(temiz); satir.Children.Add(sag);
+        orta.Margin = new Thickness(20, 0, 20, 0); Grid.SetColumn(orta, 1); Grid.SetColumn(sag, 2);
+        satir.Children.Add(kart); satir.Children.Add(orta); satir.Children.Add(sag);
         return Ui.Kart(satir, "Kantar göstergesi");
     }
     /// <summary>İndikatörden kararlı ağırlık gelince elle yazılmamış alanları otomatik doldurur; tart düğmelerini kararlılığa göre etkinleştirir.</summary>
@@ -170,7 +170,7 @@ public static class KantarSayfasi
     static void DugmeMetni(Button dugme, string metin)
     {
         // İçerik ikon+metin ise yalnız yazı değişir; aksi hâlde düz metin.
-        if (!fg(dugme.Content, metin)) dugme.Content = metin;
+        if (!YaziyiDegistir(dugme.Content, metin)) dugme.Content = metin;
     }
     static (UIElement Alan, AgirlikGirdisi Girdi) AgirlikAlani(string etiket, List<AgirlikGirdisi> girdiler, List<Button> dugmeler)
     {
@@ -297,7 +297,7 @@ public static class KantarSayfasi
                 var son = seferler[0];
                 // Blank fields from the vehicle's most recent completed trip are copied into the
                 // defaults, so a returning truck starts with its last customer, product and route.
-                foreach (string sira in new[] { "hareket_tipi", "cari_id", "santiye_id", "urun_id", "teslim_sekli", "nakliyeci_id", "ruhsat_id" }) if (!Cevir.NullVeyaBos(son[sira])) varsayilan[sira] = son[sira];
+                foreach (string alan in new[] { "hareket_tipi", "cari_id", "santiye_id", "urun_id", "teslim_sekli", "nakliyeci_id", "ruhsat_id" }) if (!Cevir.NullVeyaBos(son[alan])) varsayilan[alan] = son[alan];
                 ipucu.Children.Add(Ui.Ipucu("Son seferler: " + string.Join(" · ", seferler.Select(s => Tr.TarihBicim(s["ikinci_tartim_zamani"]) + " " + (s.Bos("cari_id") ? string.Empty : Tr.Kisalt(app.GorunumAdi("cari", s.Tam("cari_id")), 22)) + " / " + (s.Bos("urun_id") ? string.Empty : app.GorunumAdi("urun", s.Tam("urun_id")))))));
             }
             int? gun = arac.Bos("sabit_dara_tarihi") ? null : Ocb.GunFark(arac["sabit_dara_tarihi"], Tr.Bugun());
