@@ -57,8 +57,8 @@ public static class MutabakatSayfasi
         var zKosul = new Kosul { ["ikinci_tartim_zamani >="] = bas + " 00:00:00", ["ikinci_tartim_zamani <="] = bit + " 23:59:59" };
         if (ruhsatF != 0) zKosul["ruhsat_id"] = ruhsatF;
 
-        var iptalKutucugu = Ui.Buton("Şüpheli tartım raporu", "hayalet", "uyari", () => Gezgin.Rapor("supheli-tartim", new { bas, bit }));
-        var eylemler = new List<UIElement> { iptalKutucugu };
+        var supheliRaporu = Ui.Buton("Şüpheli tartım raporu", "hayalet", "uyari", () => Gezgin.Rapor("supheli-tartim", new { bas, bit }));
+        var eylemler = new List<UIElement> { supheliRaporu };
         switch (sekme)
         {
             // Only the chain tab contributes an extra action, the export button, placed before the
@@ -82,11 +82,11 @@ public static class MutabakatSayfasi
         var tartimlar = app.Listele("tartim", Kosul.Birlestir(new Kosul { ["hareket_tipi"] = Ocb.Cikis, ["durum"] = Ocb.Tamam }, zKosul), "ikinci_tartim_zamani ASC");
         var T = 0; var I = 0; var E = 0; var F = 0; var H = 0;
         decimal Ton = 0, Irs = 0, Eirs = 0, Fat = 0, Sat = 0;
-        var ist = new List<object[]>();
+        var istisnalar = new List<object[]>();
         var hazir = new List<long>();
 
-        void Rr(string tur, string renk, UIElement belge, string tarih, string cari, string aciklama)
-            => ist.Add(new object[]
+        void Istisna(string tur, string renk, UIElement belge, string tarih, string cari, string aciklama)
+            => istisnalar.Add(new object[]
             {
                 Ui.Rozet(tur, renk, true),
                 belge, tarih, cari, aciklama,
@@ -94,7 +94,7 @@ public static class MutabakatSayfasi
 
         // Satış faturası yaşı için VUK ayarı (fatura_kesim_gun); varsayılan 7 gün.
         var vukGun = (int)Ocb.AyarTam(app, "fatura_kesim_gun", 7);
-        var istenmeyen = Tr.TarihEkle(Tr.Bugun(), -vukGun, "day");
+        var faturaSiniri = Tr.TarihEkle(Tr.Bugun(), -vukGun, "day");
 
         foreach (var tt in tartimlar)
         {
@@ -106,24 +106,24 @@ public static class MutabakatSayfasi
             var saat = Tr.TarihSaatBicim(tt["ikinci_tartim_zamani"]);
 
             if (Ocb.Metin(tt["irsaliye_no"]).Length > 0) { I++; Irs += ton; }
-            else Rr("İrsaliyesiz", "kirmizi", FisBag(tt), saat, karsi, "Tamamlanmış çıkış tartımının irsaliyesi yok.");
+            else Istisna("İrsaliyesiz", "kirmizi", FisBag(tt), saat, karsi, "Tamamlanmış çıkış tartımının irsaliyesi yok.");
 
-            var ds = tt.Metin("e_irsaliye_durum");
+            var eIrsaliye = tt.Metin("e_irsaliye_durum");
             // Only aktarildi or onaylandi count toward E. Rejected and ready notes both go into
             // the list that the bulk button marks.
-            if (ds is "aktarildi" or "onaylandi") { E++; Eirs += ton; }
-            else if (ds == "reddedildi")
+            if (eIrsaliye is "aktarildi" or "onaylandi") { E++; Eirs += ton; }
+            else if (eIrsaliye == "reddedildi")
             {
-                Rr("e-İrsaliye reddedildi", "kirmizi", FisBag(tt), saat, karsi, "GİB / entegratör reddetti; düzeltip yeniden gönderin.");
+                Istisna("e-İrsaliye reddedildi", "kirmizi", FisBag(tt), saat, karsi, "GİB / entegratör reddetti; düzeltip yeniden gönderin.");
                 hazir.Add(tt.Id);
             }
-            else if (ds == "hazir")
+            else if (eIrsaliye == "hazir")
             {
                 hazir.Add(tt.Id);
                 // A ready note is flagged only after its dispatch day has passed. Same-day notes
                 // are still added to the pending list but are not listed as exceptions. The
                 // ordinal comparison relies on "yyyy-MM-dd" strings.
-                if (string.CompareOrdinal(Ocb.Gun(tt["ikinci_tartim_zamani"]), Tr.Bugun()) < 0) Rr("e-İrsaliye aktarılmadı", "turuncu", FisBag(tt), saat, karsi, "Sevk günü geçti, e-İrsaliye entegratöre aktarılmadı.");
+                if (string.CompareOrdinal(Ocb.Gun(tt["ikinci_tartim_zamani"]), Tr.Bugun()) < 0) Istisna("e-İrsaliye aktarılmadı", "turuncu", FisBag(tt), saat, karsi, "Sevk günü geçti, e-İrsaliye entegratöre aktarılmadı.");
             }
 
             if (tt.Metin("hareket_tipi") == "satis")
@@ -136,17 +136,17 @@ public static class MutabakatSayfasi
                     // Invoice age is counted from the dispatch note date, or from the weighing
                     // time when that date is missing, against today minus vukGun. The message,
                     // however, reports days since the weighing.
-                    if (string.CompareOrdinal(Ocb.Gun(irsTarihi is { Length: > 0 } ? irsTarihi : tt.Metin("ikinci_tartim_zamani")), istenmeyen) < 0)
-                        Rr("Faturasız irsaliye", "kirmizi", FisBag(tt), saat, karsi, Ocb.GunFark(Ocb.Gun(tt["ikinci_tartim_zamani"]), Tr.Bugun()) + " gündür faturalanmadı (VUK " + vukGun + " gün).");
+                    if (string.CompareOrdinal(Ocb.Gun(irsTarihi is { Length: > 0 } ? irsTarihi : tt.Metin("ikinci_tartim_zamani")), faturaSiniri) < 0)
+                        Istisna("Faturasız irsaliye", "kirmizi", FisBag(tt), saat, karsi, Ocb.GunFark(Ocb.Gun(tt["ikinci_tartim_zamani"]), Tr.Bugun()) + " gündür faturalanmadı (VUK " + vukGun + " gün).");
                 }
-                if (tt.Tam("kilitli") != 0) Rr("Kilitli fiş", "turuncu", FisBag(tt), saat, karsi, "Basım kilidi: " + tt.Metin("kilit_nedeni") + " — yönetici onayı bekliyor.");
+                if (tt.Tam("kilitli") != 0) Istisna("Kilitli fiş", "turuncu", FisBag(tt), saat, karsi, "Basım kilidi: " + tt.Metin("kilit_nedeni") + " — yönetici onayı bekliyor.");
             }
-            if (tt.Metin("durum") == "iptal_talebi") Rr("İptal talebi", "sari", FisBag(tt), saat, karsi, "Yönetici onayı bekliyor: " + Tr.Kisalt(tt.Metin("iptal_gerekcesi"), 80));
+            if (tt.Metin("durum") == "iptal_talebi") Istisna("İptal talebi", "sari", FisBag(tt), saat, karsi, "Yönetici onayı bekliyor: " + Tr.Kisalt(tt.Metin("iptal_gerekcesi"), 80));
         }
         // Cancelled slips that still have an invoice are not part of the main loop, because that
         // loop only reads completed slips, so they are queried separately.
         foreach (var ti in app.Listele("tartim", Kosul.Birlestir(new Kosul { ["durum"] = "iptal", ["fatura_id !="] = null }, zKosul)))
-            Rr("İptal fişe bağlı fatura", "kirmizi", FisBag(ti), Tr.TarihSaatBicim(ti["ikinci_tartim_zamani"]), ti.Bos("cari_id") ? string.Empty : app.GorunumAdi("cari", ti.Tam("cari_id")), "İptal edilen fiş bir faturaya bağlı.");
+            Istisna("İptal fişe bağlı fatura", "kirmizi", FisBag(ti), Tr.TarihSaatBicim(ti["ikinci_tartim_zamani"]), ti.Bos("cari_id") ? string.Empty : app.GorunumAdi("cari", ti.Tam("cari_id")), "İptal edilen fiş bir faturaya bağlı.");
 
         var fKosul = new Kosul { ["tur"] = "satis", ["durum !="] = "iptal", ["fatura_tarihi >="] = bas, ["fatura_tarihi <="] = bit };
         if (ruhsatF != 0) fKosul["ruhsat_id"] = ruhsatF;
@@ -161,8 +161,8 @@ public static class MutabakatSayfasi
             var kalemMiktar = app.Kalemler("fatura", f.Id).Where(k => !k.Bos("urun_id") && k.Metin("birim") is "ton" or "m3").Sum(k => k.Ondalik("miktar"));
             var baglanti = Ui.Baglanti(f.Metin("no"), () => Gezgin.Ac("fatura", f.Id));
             // A tolerance of 0.01 absorbs rounding between line quantities and weighed amounts.
-            if (bagli.Count == 0) Rr("Tartımsız fatura", "mor", baglanti, Tr.TarihBicim(f["fatura_tarihi"]), app.GorunumAdi("cari", f.Tam("cari_id")), "Satış faturasına bağlı kantar fişi yok.");
-            else if (Math.Abs(tartimGercek - kalemMiktar) > 0.01m) Rr("Fatura – tartım farkı", "kirmizi", baglanti, Tr.TarihBicim(f["fatura_tarihi"]), app.GorunumAdi("cari", f.Tam("cari_id")), "Kalem miktarı " + Tr.SayiBicim(kalemMiktar, 3) + ", bağlı tartımlar " + Tr.SayiBicim(tartimGercek, 3) + " (fark " + Tr.SayiBicim(kalemMiktar - tartimGercek, 3) + ").");
+            if (bagli.Count == 0) Istisna("Tartımsız fatura", "mor", baglanti, Tr.TarihBicim(f["fatura_tarihi"]), app.GorunumAdi("cari", f.Tam("cari_id")), "Satış faturasına bağlı kantar fişi yok.");
+            else if (Math.Abs(tartimGercek - kalemMiktar) > 0.01m) Istisna("Fatura – tartım farkı", "kirmizi", baglanti, Tr.TarihBicim(f["fatura_tarihi"]), app.GorunumAdi("cari", f.Tam("cari_id")), "Kalem miktarı " + Tr.SayiBicim(kalemMiktar, 3) + ", bağlı tartımlar " + Tr.SayiBicim(tartimGercek, 3) + " (fark " + Tr.SayiBicim(kalemMiktar - tartimGercek, 3) + ").");
         }
 
         govde.Children.Add(Ui.DengeliIzgara(new UIElement[]
@@ -200,7 +200,7 @@ public static class MutabakatSayfasi
 
         var sutunlar = new[] { new TabloSutunu("Tür"), new TabloSutunu("Belge"), new TabloSutunu("Tarih"), new TabloSutunu("Cari", Genis: "1.4*"), new TabloSutunu("Açıklama", Genis: "2.4*", Wrap: true) };
         // At most 200 exceptions are rendered, while the card title still shows the full count.
-        govde.Children.Add(Ui.Kart(Ui.Tablo(sutunlar, ist.Take(200), boşMetin: "Bu dönemde zincirde istisna yok: her tartımın irsaliyesi, e-İrsaliyesi ve faturası tamam."), "İstisnalar (" + ist.Count + ")", hazirSecici.Count > 0 ? hazirSecici[0] : null));
+        govde.Children.Add(Ui.Kart(Ui.Tablo(sutunlar, istisnalar.Take(200), boşMetin: "Bu dönemde zincirde istisna yok: her tartımın irsaliyesi, e-İrsaliyesi ve faturası tamam."), "İstisnalar (" + istisnalar.Count + ")", hazirSecici.Count > 0 ? hazirSecici[0] : null));
 
         govde.Children.Add(Ui.Ipucu("e-İrsaliye ve e-Fatura doğrudan GİB'e gönderilmez: hazır veri entegratörün toplu yükleme ekranına aktarılır, ardından fişler \"aktarıldı\" işaretlenir ve ETTN fişe işlenir."));
         // The returned button is put first in the page actions by Ciz.
@@ -248,7 +248,7 @@ public static class MutabakatSayfasi
         string S1(decimal v) => Tr.SayiBicim(v, 1);
         // The opening stock is the balance at the end of the day before the period, so movements
         // dated on bas are not counted twice.
-        string a = Tr.TarihEkle(bas, -1, "day");
+        string oncekiGun = Tr.TarihEkle(bas, -1, "day");
         bool para = Ocb.ParaGorur(app);
         decimal tol = Ocb.AyarOndalik(app, "sayim_tolerans", 5m);
         var satirlar = new List<object[]>();
@@ -257,7 +257,7 @@ public static class MutabakatSayfasi
         if (ruhsatF != 0) kosul["ruhsat_id"] = ruhsatF;
         foreach (var u in app.Listele("urun", kosul, "ruhsat_id ASC, siralama ASC"))
         {
-            var acilis = Ocb.UrunStok(app, u.Id, a);
+            var acilis = Ocb.UrunStok(app, u.Id, oncekiGun);
             var hareketler = Ocb.StokBilesenleri(app, u.Id, bas, bit);
             var beklenen = acilis + hareketler.Acilis + hareketler.Uretim + hareketler.Giris + hareketler.Duzeltme - hareketler.TuvenanTuketim - hareketler.Satis - hareketler.IcKullanim - hareketler.Transfer;
             var beklenenKapanis = beklenen + hareketler.Sayim;
@@ -268,7 +268,7 @@ public static class MutabakatSayfasi
             // The "Kontrol farkı" badge appears when measured stock at bit differs from the
             // computed closing by 0.01 or more. That means the movement components do not
             // reconcile.
-            bool tutar = Math.Abs(Ocb.UrunStok(app, u.Id, bit) - beklenenKapanis) < 0.01m;
+            bool tutarli = Math.Abs(Ocb.UrunStok(app, u.Id, bit) - beklenenKapanis) < 0.01m;
             var toplamlarYeni = new[]
             {
                 acilis, hareketler.Uretim + hareketler.Acilis, hareketler.Giris,
@@ -278,8 +278,8 @@ public static class MutabakatSayfasi
             // toplamlarYeni must keep the same 12-slot order as toplamSatiri reads them. Slot 10
             // is money, not tonnes.
             for (int i = 0; i < toplamlar.Length; i++) toplamlar[i] += toplamlarYeni[i];
-            var oran = u.Ondalik("yigin_yogunlugu");
-            UIElement adBicimi = !tutar
+            var yogunluk = u.Ondalik("yigin_yogunlugu");
+            UIElement adBicimi = !tutarli
                 ? Ui.Yatay(6, Ui.Baglanti(u.Metin("ad"), () => Gezgin.Ac("urun", u.Id)), Ui.Rozet("Kontrol farkı", "kirmizi", true))
                 : Ui.Baglanti(u.Metin("ad"), () => Gezgin.Ac("urun", u.Id));
             satirlar.Add(new object[]
@@ -292,7 +292,7 @@ public static class MutabakatSayfasi
                     ? Ui.Yatay(4, Ui.Yazi(S1(hareketler.Sayim), false, 13, false, false), Ui.Rozet("%" + Tr.SayiBicim(pay, 1), Math.Abs(pay) > tol ? "kirmizi" : "gri", true))
                     : "—",
                 para ? Tr.ParaBicim(farkTl) : "—", Ui.Kalin(S1(beklenenKapanis)),
-                oran > 0 ? Tr.SayiBicim(beklenenKapanis / oran, 0) : "—",
+                yogunluk > 0 ? Tr.SayiBicim(beklenenKapanis / yogunluk, 0) : "—",
             });
         }
         var sutunlar = new[] { new TabloSutunu("Ürün", false, "2*", 170), new TabloSutunu("Dönem başı", true), new TabloSutunu("Üretim / açılış", true),
@@ -357,13 +357,13 @@ public static class MutabakatSayfasi
         var grafik = new List<(string, double)>();
         // Dictionary enumeration follows insertion order here because entries are only added,
         // never removed. That keeps the table and chart rows chronological.
-        foreach (var (anahtarAyl, d) in ay)
+        foreach (var (ayAnahtari, d) in ay)
         {
             // Yield is null when nothing was fed, so it shows "—" instead of dividing by zero.
             // Example: 900 produced out of 1,000 fed gives 90%, which is green against the default
             // threshold of 85. Above 100% is coloured purple.
             var verim = d.Beslenen > 0 ? (decimal?)(d.Uretilen / d.Beslenen * 100) : null;
-            var etiket = Tr.AyAdi(int.Parse(anahtarAyl[5..], Inv)) + " " + anahtarAyl[..4];
+            var etiket = Tr.AyAdi(int.Parse(ayAnahtari[5..], Inv)) + " " + ayAnahtari[..4];
             grafik.Add((etiket, (double)Ocb.Yuvarla(d.Uretilen, 0)));
             satirlar.Add(new object[]
             {
@@ -425,11 +425,11 @@ public static class MutabakatSayfasi
         var satirlar = new List<object[]>();
         foreach (var t in fisler)
         {
-            var ds = t.Metin("supheli_inceleme");
+            var incelemeDurumu = t.Metin("supheli_inceleme");
             // Review states outside the three seeded keys are still counted, with
             // GetValueOrDefault starting them at 0. Only the three seeded keys are read later, so
             // those keys always exist.
-            inceleme[ds] = inceleme.GetValueOrDefault(ds) + 1;
+            inceleme[incelemeDurumu] = inceleme.GetValueOrDefault(incelemeDurumu) + 1;
             decimal k = 0m;
             if (t.Metin("supheli_nedenleri").Contains("dara_sapmasi", StringComparison.Ordinal) && t.Ondalik("net_ton") > 0 && t.Ondalik("mal_tutari") > 0)
             {
@@ -441,7 +441,7 @@ public static class MutabakatSayfasi
                 olasiKayip += k;
             }
             UIElement incHucre;
-            if (ds == "bekliyor" && inceleyen)
+            if (incelemeDurumu == "bekliyor" && inceleyen)
             {
                 var sonuc = Ui.Secim(null, [new SecimOgesi("sorun_yok", "Sorun yok"), new SecimOgesi("kayip_tespit", "Kayıp tespit")], "sorun_yok");
                 sonuc.Width = 130;
@@ -474,8 +474,8 @@ public static class MutabakatSayfasi
             }
             else
                 incHucre = t.Bos("inceleme_notu")
-                    ? Ui.SecimRozeti(app, "tartim", "supheli_inceleme", ds)
-                    : Ui.IkiSatir(app.Goster("tartim", "supheli_inceleme", ds), Tr.Kisalt(t.Metin("inceleme_notu"), 90), false);
+                    ? Ui.SecimRozeti(app, "tartim", "supheli_inceleme", incelemeDurumu)
+                    : Ui.IkiSatir(app.Goster("tartim", "supheli_inceleme", incelemeDurumu), Tr.Kisalt(t.Metin("inceleme_notu"), 90), false);
             satirlar.Add(new object[]
             {
                 FisBag(t), Tr.TarihSaatBicim(t["ikinci_tartim_zamani"]), Ui.Kalin(t.Metin("plaka")),
