@@ -61,7 +61,7 @@ public static class OcbRaporlar
                 }
             }
         }
-        var konturler = kantarci.Select(d =>
+        var kantarciSatirlari = kantarci.Select(d =>
         {
             // Suspicious share as a percentage; above 10 shows red, above 5 yellow, else green.
             decimal oran = d.Fis > 0 ? (decimal)d.Supheli / d.Fis * 100 : 0;
@@ -89,7 +89,7 @@ public static class OcbRaporlar
             Ui.Izgara([
                 Ui.Kart(Ui.Tablo(
                     [new("Kantarcı", false, "2*"), new("Fiş", true), new("Şüpheli", true), new("Oran")],
-                    konturler, boşMetin: "Kayıt yok."), "Kantarcı bazında"),
+                    kantarciSatirlari, boşMetin: "Kayıt yok."), "Kantarcı bazında"),
                 Ui.Kart(Ui.Tablo([new("Neden", false, "*"), new("Adet", true)], nedenler, boşMetin: "Şüpheli fiş yok."), "Neden bazında"),
                 Ui.Kart(Ui.Tablo([new("Plaka", false, "*"), new("Şüpheli", true)], plakalar, boşMetin: "Şüpheli fiş yok."),
                     "En çok işaretlenen plakalar")], 3, 16, 300));
@@ -209,10 +209,9 @@ public static class OcbRaporlar
     {
         // Default period starts on the first day of the month two months back, giving the current
         // month plus two full previous ones.
-        var bas = Ocb.Tarih(new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1).AddMonths(-2));
-        // The period start chosen on the page replaces the default; the name avoids clashing with
-        // the default variable above.
-        var (_bas, bit) = OcbArayuz.Donem(b, bas);
+        var varsayilanBas = Ocb.Tarih(new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1).AddMonths(-2));
+        // The period start chosen on the page replaces the default.
+        var (bas, bit) = OcbArayuz.Donem(b, varsayilanBas);
 
         // Stock cards show current depot stock for every type regardless of the chosen period.
         var kartlar = Ocb.Patlayici.Select(x => Ui.Istatistik(x.Value.Ad,
@@ -229,7 +228,7 @@ public static class OcbRaporlar
         // Ordering by id after time keeps same-second movements in insertion order, so the
         // after-movement stock column reads as a running ledger.
         var hareketler = app.Listele("patlayici_hareket",
-            new Kosul { ["tarih_saat >="] = _bas + " 00:00:00", ["tarih_saat <="] = bit + " 23:59:59" }, "tarih_saat ASC, id ASC");
+            new Kosul { ["tarih_saat >="] = bas + " 00:00:00", ["tarih_saat <="] = bit + " 23:59:59" }, "tarih_saat ASC, id ASC");
         var satirlar = hareketler.Select(x => (object[])[
             Ui.Baglanti(x.Metin("hareket_no"), () => Gezgin.Ac("patlayici_hareket", x.Id)),
             Tr.TarihSaatBicim(x["tarih_saat"]), turAd.GetValueOrDefault(x.Metin("tur"), x.Metin("tur")),
@@ -248,7 +247,7 @@ public static class OcbRaporlar
         };
 
         Yigin ic = Ui.Dikey(16,
-            Ui.Kart(OcbArayuz.DonemCubugu(b, _bas, bit)),
+            Ui.Kart(OcbArayuz.DonemCubugu(b, bas, bit)),
             Ui.DengeliIzgara(kartlar),
             Ui.Kart(Ui.GenisTablo(Ui.Tablo(sutunlar, satirlar, boşMetin: "Bu dönemde defter hareketi yok."), 1150),
                 "Giriş-çıkış defteri (kronolojik)"),
@@ -257,7 +256,7 @@ public static class OcbRaporlar
         // The export repeats the screen columns but splits quantity and unit and keeps numbers
         // raw.
         var disa = Ui.Buton("Excel'e aktar", variant: "hayalet", ikon: "excel", tikla: () =>
-            DisaAktar.Tablo(app, "patlayici-defter-" + _bas + "-" + bit, "Patlayıcı defteri",
+            DisaAktar.Tablo(app, "patlayici-defter-" + bas + "-" + bit, "Patlayıcı defteri",
                 ["No", "Tarih", "Hareket", "Tür", "Lot / seri", "Miktar", "Birim", "Atım", "Teslim eden", "Teslim alan", "Sonraki stok"],
                 hareketler.Select(x => (IReadOnlyList<object>)[x.Metin("hareket_no"), Tr.TarihSaatBicim(x["tarih_saat"]),
                     turAd.GetValueOrDefault(x.Metin("tur"), x.Metin("tur")), Ocb.PatlayiciAdi(x.Metin("patlayici_turu")), x.Metin("lot_seri_no"),
