@@ -35,7 +35,7 @@ namespace OcakBasiPro
             SecimAlani ruhsatSecim;
             // All parameters are cleared before the three are set again, so no leftover page
             // parameter survives a recalculation or a tab switch.
-            void YenileKart(long r, int yyy, string s) { b.Parametreler.Clear(); b.Parametreler["ruhsat"] = r.ToString(Inv); b.Parametreler["yil"] = yyy.ToString(Inv); b.Parametreler["sekme"] = s; b.Yenile(); }
+            void YenileKart(long r, int y, string s) { b.Parametreler.Clear(); b.Parametreler["ruhsat"] = r.ToString(Inv); b.Parametreler["yil"] = y.ToString(Inv); b.Parametreler["sekme"] = s; b.Yenile(); }
             var yilKutu = Ui.Metin(null, yil.ToString(Inv), "Yıl", false, null);
             yilKutu.Width = 90;
             Button hesapla;
@@ -61,7 +61,7 @@ namespace OcakBasiPro
             var ruhsatAdi = ruhsatlar.First(r => r.Id == rid).Metin("ad");
             if (sekme == "mapeg") return Mapeg(app, b, govde, rid, yil, ruhsatAdi);
             var d = Ocb.DevletHakki(app, rid, yil);
-            var h = d.Ruhsat;
+            var ruhsat = d.Ruhsat;
             // Supervisors ("nezaretci") see amounts even without money permission. For everyone
             // else, every amount shows as a dash.
             var paraGorur = Ocb.ParaGorur(app) || app.Kimlik.Rol == "nezaretci";
@@ -72,7 +72,7 @@ namespace OcakBasiPro
                 Ui.Istatistik("Ortalama ocak başı birim", P(d.OrtBirim), "yuzde", d.OrtBirim < d.Asgari ? "kirmizi" : "yesil", "Asgari " + P(d.Asgari) + (d.AsgariTahmini ? " (tahmini)" : string.Empty)),
                 Ui.Istatistik("Matrah", P(d.Matrah), "hesap", "mor", "Birim " + P(d.MatrahBirim) + "/ton"),
                 Ui.Istatistik("Devlet hakkı + ek pay", P(d.Odenecek), "para", "turuncu", "%" + Tr.SayiKisa(d.Oran, 4) + " + ek pay %" + Tr.SayiKisa(d.EkOran, 4)),
-                Ui.Istatistik("Kalan (ödenen sonrası)", P(d.Kalan), "cuzdan", d.Kalan > 0.01m ? "kirmizi" : "yesil", "Ödenen " + P(d.Odenen) + " · son tarih " + (h.Bos("devlet_hakki_odeme_son") ? "—" : Tr.TarihBicim(h["devlet_hakki_odeme_son"]))),
+                Ui.Istatistik("Kalan (ödenen sonrası)", P(d.Kalan), "cuzdan", d.Kalan > 0.01m ? "kirmizi" : "yesil", "Ödenen " + P(d.Odenen) + " · son tarih " + (ruhsat.Bos("devlet_hakki_odeme_son") ? "—" : Tr.TarihBicim(ruhsat["devlet_hakki_odeme_son"]))),
             }, 5, 16, 190));
             var rows = new List<object[]>();
             for (var i = 1; i <= 12; i++)
@@ -113,10 +113,10 @@ namespace OcakBasiPro
             if (app.Kimlik.Izin("tahsilat", "yaz"))
                 odemeButonu = Ui.Buton("Ödeme kaydet", "ikincil", "ekle", () => { if (Gezgin.YeniKayit("tahsilat", new { yon = "odeme", odeme_konusu = "devlet_hakki", ruhsat_id = rid, beyan_yili = yil.ToString(Inv) }) != null) b.Yenile(); });
             var tarihler = Ui.TanimListesi(
-                ("Devlet hakkı ödeme son tarihi", h.Bos("devlet_hakki_odeme_son") ? "—" : Tr.TarihBicim(h["devlet_hakki_odeme_son"])),
-                ("MAPEG faaliyet raporu son tarihi", h.Bos("mapeg_rapor_son") ? "—" : Tr.TarihBicim(h["mapeg_rapor_son"])),
-                ("Ruhsat / işletme izni bitişi", (h.Bos("ruhsat_bitis") ? "—" : Tr.TarihBicim(h["ruhsat_bitis"])) + " / " + (h.Bos("isletme_izni_bitis") ? "—" : Tr.TarihBicim(h["isletme_izni_bitis"]))),
-                ("Maden grubu / alan", app.Goster("ruhsat", "maden_grubu", h["maden_grubu"]) + " · " + app.Goster("ruhsat", "alan_durumu", h["alan_durumu"])),
+                ("Devlet hakkı ödeme son tarihi", ruhsat.Bos("devlet_hakki_odeme_son") ? "—" : Tr.TarihBicim(ruhsat["devlet_hakki_odeme_son"])),
+                ("MAPEG faaliyet raporu son tarihi", ruhsat.Bos("mapeg_rapor_son") ? "—" : Tr.TarihBicim(ruhsat["mapeg_rapor_son"])),
+                ("Ruhsat / işletme izni bitişi", (ruhsat.Bos("ruhsat_bitis") ? "—" : Tr.TarihBicim(ruhsat["ruhsat_bitis"])) + " / " + (ruhsat.Bos("isletme_izni_bitis") ? "—" : Tr.TarihBicim(ruhsat["isletme_izni_bitis"]))),
+                ("Maden grubu / alan", app.Goster("ruhsat", "maden_grubu", ruhsat["maden_grubu"]) + " · " + app.Goster("ruhsat", "alan_durumu", ruhsat["alan_durumu"])),
                 ("MAPEG dönem kilidi", (Ocb.DonemKilidi(app, rid, yil) is { } k ? "Kilitli (" + k + ")" : "Açık")));
             govde.Children.Add(Ui.Izgara(new UIElement[]
             {
@@ -128,17 +128,17 @@ namespace OcakBasiPro
             }, 2, 16, 380));
             // The lease section is shown only for licences run under the "rodovans" operating
             // type.
-            if (h.Metin("isletme_sekli") == "rodovans")
+            if (ruhsat.Metin("isletme_sekli") == "rodovans")
                 govde.Children.Add(Rodovans(app, b, d, rid, yil, P));
             return new SayfaIcerigi(govde) { Aksiyonlar = { Ui.Buton("MAPEG veri paketi", "hayalet", "arsiv", () => YenileKart(rid, yil, "mapeg")) } };
         }
 
         private static UIElement Rodovans(Uygulama app, SayfaBaglami b, Ocb.DhSonuc d, long rid, int yil, Func<decimal, string> p)
         {
-            var h = d.Ruhsat;
-            var iki = new Dictionary<string, Kayit>();
+            var ruhsat = d.Ruhsat;
+            var faturalar = new Dictionary<string, Kayit>();
             foreach (var f in app.Listele("fatura", new Kosul { ["tur"] = "rodovans", ["ruhsat_id"] = rid, ["durum !="] = "iptal" }))
-                if (!f.Bos("donem_bas")) iki[f.Metin("donem_bas").Substring(0, 7)] = f;
+                if (!f.Bos("donem_bas")) faturalar[f.Metin("donem_bas").Substring(0, 7)] = f;
             var aySecenek = new List<SecimOgesi>();
             var rows = new List<object[]>();
             for (var i = 1; i <= 12; i++)
@@ -149,7 +149,7 @@ namespace OcakBasiPro
                 if (r.SatisTon + r.IcTon <= 0) continue;
                 // f stays null when no invoice exists for this month; only those months are
                 // offered for a new draft.
-                iki.TryGetValue(yil.ToString(Inv) + "-" + i.ToString("00", Inv), out var f);
+                faturalar.TryGetValue(yil.ToString(Inv) + "-" + i.ToString("00", Inv), out var f);
                 if (f == null) aySecenek.Add(new SecimOgesi(i.ToString(Inv), Ocb.AyAdlari[i]));
                 rows.Add(new object[]
                 {
@@ -161,8 +161,8 @@ namespace OcakBasiPro
             var govde = Ui.Dikey(12,
                 Ui.Izgara(new UIElement[]
                 {
-                    Ui.Istatistik("Yıllık rödovans (ton × birim)", p(d.Rodovans), "hesap", "turkuaz", Tr.ParaBicim(h["rodovans_birim_ton"], "₺") + "/ton"),
-                    Ui.Istatistik("Yıllık asgari garanti", p(h.Ondalik("rodovans_asgari_yillik")), "kalkan", "mor"),
+                    Ui.Istatistik("Yıllık rödovans (ton × birim)", p(d.Rodovans), "hesap", "turkuaz", Tr.ParaBicim(ruhsat["rodovans_birim_ton"], "₺") + "/ton"),
+                    Ui.Istatistik("Yıllık asgari garanti", p(ruhsat.Ondalik("rodovans_asgari_yillik")), "kalkan", "mor"),
                     Ui.Istatistik("Asgariye kalan fark", p(d.RodovansFark), "uyari", d.RodovansFark > 0 ? "turuncu" : "yesil", "Yıl sonunda fark faturası"),
                 }, 3, 16, 200),
                 Ui.Tablo(
@@ -182,7 +182,7 @@ namespace OcakBasiPro
                     if (KayitIslemleri.Dene(app, () => fid = RodovansFaturasi(app, rid, yil, (int)Cevir.Tam(aySecim.SeciliDeger)))) { KayitIslemleri.Duyur("fatura"); Gezgin.Ac("fatura", fid); }
                 })));
             }
-            return Ui.Kart(govde, "Rödovans — ruhsat sahibi: " + (h.Bos("ruhsat_sahibi_cari_id") ? "—" : app.GorunumAdi("cari", h.Tam("ruhsat_sahibi_cari_id"))));
+            return Ui.Kart(govde, "Rödovans — ruhsat sahibi: " + (ruhsat.Bos("ruhsat_sahibi_cari_id") ? "—" : app.GorunumAdi("cari", ruhsat.Tam("ruhsat_sahibi_cari_id"))));
         }
 
         /// <summary>Ruhsat sahibine taslak rödovans faturası (ay satışı × birim, KDV hariç).</summary>
@@ -217,7 +217,7 @@ namespace OcakBasiPro
             // yyyy-MM-dd strings: for a March invoice drafted on 15 May the date becomes 3 April,
             // and for the current month today's date is kept.
             var fatTarih = new[] { Tr.Bugun(), Tr.TarihEkle(bitStr, 3, "day") }.Min(StringComparer.Ordinal);
-            var no = app.Kaydet("fatura", new Kayit
+            var id = app.Kaydet("fatura", new Kayit
             {
                 ["tur"] = "rodovans",
                 ["cari_id"] = ruhsat.Tam("ruhsat_sahibi_cari_id"),
@@ -239,7 +239,7 @@ namespace OcakBasiPro
                 },
             });
             app.Bildir("basari", donemAd + " rödovans faturası taslağı oluşturuldu; ruhsat sahibinden gelecek faturayla karşılaştırıp onaylayın.");
-            return no;
+            return id;
         }
 
         /// <summary>Devlet hakkı ön hesabını tüm aylar ve yıllık toplamla (rödovans dahil) Excel'e verir.</summary>

@@ -321,7 +321,7 @@ public static class Ocb
         var elFiyat = AyarOndalik(app, "elektrik_kwh_fiyat", 3.2m);
         var personel = AyarOndalik(app, "aylik_personel_gideri", 0m);
         // Devlet hakkı yıl hesabının ilgili ay satırından alınır; her yıl bir kez hesaplanır
-        var dhCount = new Dictionary<int, DhSonuc>();
+        var dhYillari = new Dictionary<int, DhSonuc>();
         var ay = basAy;
         // Months are yyyy-MM text, so ordinal comparison orders them correctly.
         while (string.CompareOrdinal(ay, bitAy) <= 0)
@@ -339,7 +339,7 @@ public static class Ocb
             m.Patlatma = db.DegerOndalik("SELECT COALESCE(SUM(`toplam_maliyet`),0) FROM `patlatma` WHERE `ruhsat_id` = ? AND `durum` <> 'plan' AND `tarih_saat` >= ? AND `tarih_saat` <= ?", ruhsatId, bas + " 00:00:00", bit + " 23:59:59");
             m.Rodovans = db.DegerOndalik("SELECT COALESCE(SUM(`ara_toplam` - COALESCE(`iskonto`,0)),0) FROM `fatura` WHERE `ruhsat_id` = ? AND `tur` = 'rodovans' AND `durum` = 'onaylandi' AND `donem_bas` >= ? AND `donem_bas` <= ?", ruhsatId, bas, bit);
             var yil = ayinSonu.Year;
-            if (!dhCount.TryGetValue(yil, out var dhYil)) dhCount[yil] = dhYil = DevletHakki(app, ruhsatId, yil);
+            if (!dhYillari.TryGetValue(yil, out var dhYil)) dhYillari[yil] = dhYil = DevletHakki(app, ruhsatId, yil);
             // Monthly cost uses that month's royalty plus surcharge, not the year-end figure.
             m.DevletHakki = dhYil.Aylar[ayinSonu.Month].Toplam; // o ayın hakkı (Dh+Ek)
             var ts = db.Satir("SELECT COALESCE(SUM(`net_ton`),0) AS ton, COALESCE(SUM(`ocak_basi_tutar`),0) AS ocak FROM `tartim` WHERE `ruhsat_id` = ? AND `hareket_tipi` = 'satis' AND `durum` IN ('tamamlandi','iptal_talebi') AND `ikinci_tartim_zamani` >= ? AND `ikinci_tartim_zamani` <= ?", ruhsatId, bas + " 00:00:00", bit + " 23:59:59");
@@ -1517,10 +1517,10 @@ public static class Ocb
     /// <summary>İki tarih/zaman arasındaki gün farkı (ilk 10 hane okunur); okunamazsa 0.</summary>
     public static int GunFark(object? a, object? b)
     {
-        var da = Tr.TarihCoz(Gun(a));
-        var db_ = Tr.TarihCoz(Gun(b));
+        var tarihA = Tr.TarihCoz(Gun(a));
+        var tarihB = Tr.TarihCoz(Gun(b));
         // Differences are whole calendar days; an unreadable date gives 0.
-        return da is null || db_ is null ? 0 : (int)Math.Round((db_.Value.Date - da.Value.Date).TotalDays, MidpointRounding.AwayFromZero);
+        return tarihA is null || tarihB is null ? 0 : (int)Math.Round((tarihB.Value.Date - tarihA.Value.Date).TotalDays, MidpointRounding.AwayFromZero);
     }
     public static string Tarih(DateTime t) => t.ToString("yyyy-MM-dd", Inv);
 
