@@ -253,7 +253,7 @@ namespace OcakBasiPro
             int sapma = app.Say("makine_kayit", new Kosul { ["sapma"] = 1, ["tarih >="] = ":-30gun" });
             panel.Children.Add(Ui.Yatay(6, Ui.Rozet(arizali.ToString(Inv) + " açık arıza", arizali > 0 ? "kirmizi" : "gri", true), Ui.Rozet(sapma.ToString(Inv) + " yakıt sapması (30 gün)", sapma > 0 ? "turuncu" : "gri", true)));
             var patlayici = new List<object>();
-            foreach (KeyValuePair<string, (string ad, string birim, string sinif)> p in Ocb.Patlayici)
+            foreach (KeyValuePair<string, (string ad, string birim, string grup)> p in Ocb.Patlayici)
             {
                 decimal net = Ocb.PatlayiciStok(app, null, p.Key);
                 // Storage balances that round to zero are hidden, so a depot with only such items

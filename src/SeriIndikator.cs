@@ -242,11 +242,11 @@ public sealed class SeriIndikator
 
         // Satırda ek bir kararlılık şartı aranıyorsa o da sağlanmalı;
         // desen geçersizse şart yok sayılır.
-        bool terazKarari = true;
+        bool teraziKarari = true;
         if (KararliDesen.Length > 0)
         {
-            try { terazKarari = Regex.IsMatch(satir, KararliDesen); }
-            catch (ArgumentException) { terazKarari = true; }
+            try { teraziKarari = Regex.IsMatch(satir, KararliDesen); }
+            catch (ArgumentException) { teraziKarari = true; }
         }
 
         lock (_kilit)
@@ -261,7 +261,7 @@ public sealed class SeriIndikator
             // spread of 20, which counts as stable.
             Kararli = _okumalar.Count >= pencere &&
                       _okumalar.Max() - _okumalar.Min() <= Bolunu &&
-                      terazKarari;
+                      teraziKarari;
         }
 
         // A step of zero or less would divide by zero, so rounding falls back to whole units.

@@ -23,7 +23,7 @@ public static class TopluFaturaSayfasi
         var sekme = Ocb.Metin(b.Al("sekme", null)) == "hakedis" ? "hakedis" : "satis";
         // Dönem seçilmemişse varsayılan başlangıç bugünden 60 gün öncesidir.
         var (bas, bit) = OcbArayuz.Donem(b, Ocb.GunEkle(-60));
-        var e_belge = Ui.Buton("e-Fatura hazır verisi", "hayalet", "indir", () => EFaturaVerisi(app),
+        var eBelge = Ui.Buton("e-Fatura hazır verisi", "hayalet", "indir", () => EFaturaVerisi(app),
             "Onaylanmış, entegratöre henüz aktarılmamış satış ve iade faturaları");
 
         var govde = Ui.Dikey(16,
@@ -42,7 +42,7 @@ public static class TopluFaturaSayfasi
         }
 
         var sayfa = new SayfaIcerigi(govde);
-        sayfa.Aksiyonlar.Add(e_belge);
+        sayfa.Aksiyonlar.Add(eBelge);
         return sayfa;
     }
 
@@ -108,8 +108,8 @@ public static class TopluFaturaSayfasi
             var irsaliyeTarihi = ilk.MetinVeyaNull("irsaliye_tarihi");
             // İrsaliye tarihi boşsa ikinci tartım zamanı kullanılır, böylece irsaliye tarihi
             // girilmemiş fişler de gün sayısına girer.
-            var ref_ = !string.IsNullOrEmpty(irsaliyeTarihi) ? irsaliyeTarihi : ilk.Metin("ikinci_tartim_zamani");
-            g.Gun = Ocb.GunFark(Ocb.Gun(ref_), Tr.Bugun());
+            var referans = !string.IsNullOrEmpty(irsaliyeTarihi) ? irsaliyeTarihi : ilk.Metin("ikinci_tartim_zamani");
+            g.Gun = Ocb.GunFark(Ocb.Gun(referans), Tr.Bugun());
             g.NetTon = g.Tartimlar.Sum(t => t.Ondalik("net_ton"));
             g.M3 = g.Tartimlar.Sum(t => t.Ondalik("m3"));
             g.Mal = g.Tartimlar.Sum(t => t.Ondalik("mal_tutari"));
@@ -309,11 +309,11 @@ public static class TopluFaturaSayfasi
                 Tr.SayiBicim(t["net_ton"], 3), Tr.ParaBicim(t["nakliye_alis_birim"]), Tr.ParaBicim(t["hakedis_tutari"]),
             };
         }).ToList();
-        var brüt = tartimlar.Sum(t => t.Ondalik("hakedis_tutari"));
+        var brut = tartimlar.Sum(t => t.Ondalik("hakedis_tutari"));
         var kdvOran = Ocb.AyarOndalik(app, "kdv_orani", 20);
         // KDV, seçili kutulardan bağımsız olarak listelenen tüm seferlerin toplamından hesaplanır.
         // Örneğin 10.000 tutar ve %20 oranla 2.000 KDV çıkar.
-        var kdv = Ocb.Yuvarla(brüt * kdvOran / 100, 2);
+        var kdv = Ocb.Yuvarla(brut * kdvOran / 100, 2);
         var tevOran = Ocb.AyarMetin(app, "nakliye_tevkifat", "2_10");
         // Tevkifat yalnızca cari kaydında işaret açıksa uygulanır. Tanınmayan oran anahtarı 0
         // sayılır ve bu durumda tevkifat yoktur.
@@ -324,10 +324,10 @@ public static class TopluFaturaSayfasi
         govde.Children.Add(Ui.DengeliIzgara(new UIElement[]
         {
             Ui.Istatistik("Sefer", tartimlar.Count.ToString(Inv), "kamyon", "mavi"),
-            Ui.Istatistik("Hakediş (KDV hariç)", Tr.ParaBicim(brüt), "hesap", "turuncu"),
+            Ui.Istatistik("Hakediş (KDV hariç)", Tr.ParaBicim(brut), "hesap", "turuncu"),
             Ui.Istatistik("KDV / tevkifat", Tr.ParaBicim(kdv) + " / " + Tr.ParaBicim(tevTutar), "yuzde", "mor",
                 tev > 0 ? "Tevkifat " + tevOran.Replace('_', '/') : "Tevkifat yok"),
-            Ui.Istatistik("Ödenecek", Tr.ParaBicim(brüt + kdv - tevTutar), "para", "yesil"),
+            Ui.Istatistik("Ödenecek", Tr.ParaBicim(brut + kdv - tevTutar), "para", "yesil"),
         }, minGenislik: 220));
         UIElement? secili = null;
         // Düğme ancak en az bir sefer listelendiğinde ve yazma izni varsa oluşur; aksi halde kart
