@@ -19,7 +19,7 @@ public static partial class OcbDemo
     static Uygulama app = null!;
     static long r1;
     static Dictionary<string, long> urun = new();
-    static Dictionary<string, long> p = new();
+    static Dictionary<string, long> personel = new();
     static Dictionary<string, Arac> arac = new();
     static Dictionary<string, Senaryo> senaryo = new();
     static Dictionary<string, DateTime> musait = new();
@@ -138,13 +138,13 @@ public static partial class OcbDemo
         // Every party gets a phone, an address and the active flag. Only parties whose "tur" is
         // "musteri" keep their risk check. Hauliers, suppliers and the licence holder get
         // "risk_kontrolu" = 0 here, even where their own record set nothing.
-        foreach (var (anahtar, ref_k) in cariKayitlari)
+        foreach (var (anahtar, k) in cariKayitlari)
         {
-            Ekle(ref_k, new Kayit { ["telefon"] = Demo.Telefon(), ["adres"] = Demo.Adres("Bursa"), ["aktif"] = 1 });
-            if (ref_k.Metin("tur") != "musteri") Ekle(ref_k, new Kayit { ["risk_kontrolu"] = 0 });
+            Ekle(k, new Kayit { ["telefon"] = Demo.Telefon(), ["adres"] = Demo.Adres("Bursa"), ["aktif"] = 1 });
+            if (k.Metin("tur") != "musteri") Ekle(k, new Kayit { ["risk_kontrolu"] = 0 });
             // The saved id is stored under the short key. Later sections refer to parties only
             // through cariId["..."], so every key they use must appear in the list above.
-            cariId[anahtar] = app.Kaydet("cari", ref_k, null, null, S);
+            cariId[anahtar] = app.Kaydet("cari", k, null, null, S);
         }
 
         // ---- Maden ruhsatları ----
@@ -266,14 +266,14 @@ public static partial class OcbDemo
             ("serkan", new Kayit { ["ad_soyad"] = "Serkan Aydın", ["gorev"] = "nezaretci", ["ise_giris"] = Gun(-1800) }),
             ("burcu", new Kayit { ["ad_soyad"] = "Burcu Tekin", ["gorev"] = "isg_uzmani", ["ise_giris"] = Gun(-700) }),
         };
-        p = new Dictionary<string, long>();
-        foreach (var (anahtar, ref_k) in personelKayit)
+        personel = new Dictionary<string, long>();
+        foreach (var (anahtar, k) in personelKayit)
         {
             // The phone number, ID number and the health and safety-training expiry days are drawn
             // once per person. Health reports expire 15 to 360 days ahead. Safety training ranges
             // from 5 days overdue to 300 days ahead.
             string tel = Demo.Telefon(), tc = Demo.Tckn(), san = Gun((int)Demo.Sayi(15, 360)), isg = Gun((int)Demo.Sayi(-5, 300));
-            p[anahtar] = app.Kaydet("personel", Ekle(ref_k, new Kayit
+            personel[anahtar] = app.Kaydet("personel", Ekle(k, new Kayit
             { ["ruhsat_id"] = r1, ["telefon"] = tel, ["tckn"] = tc, ["saglik_raporu_bitis"] = san, ["isg_egitim_bitis"] = isg, ["aktif"] = 1 }), null, null, S);
         }
 
@@ -339,21 +339,21 @@ public static partial class OcbDemo
             ("jen", new Kayit { ["tur"] = "jenerator", ["marka_model"] = "Aksa 500 kVA jeneratör", ["model_yili"] = "2016", ["sayac_turu"] = "saat", ["guncel_sayac"] = 3410, ["normal_lt_saat"] = 75, ["bakim_periyot"] = 250, ["son_bakim_sayac"] = 3300 }),
             ("tank", new Kayit { ["tur"] = "akaryakit_tanki", ["marka_model"] = "Saha motorin tankı 30 m³", ["tank_kapasite_lt"] = 30000 }),
         };
-        var kekipman = new Dictionary<string, long>();
+        var makine = new Dictionary<string, long>();
         // The hour meters are kept for the fuel and timesheet readings built further down.
         var sayac = new Dictionary<string, decimal>();
         foreach (var (anahtar, k) in makineKayit)
         {
             // A record without "guncel_sayac" yields its default reading here.
             sayac[anahtar] = k.Ondalik("guncel_sayac");
-            kekipman[anahtar] = app.Kaydet("arac", Ekle(k, new Kayit { ["ruhsat_id"] = r1, ["aktif"] = 1 }), null, null, S);
+            makine[anahtar] = app.Kaydet("arac", Ekle(k, new Kayit { ["ruhsat_id"] = r1, ["aktif"] = 1 }), null, null, S);
         }
 
         // ---- Açılış stokları ----
         app.Kaydet("stok_fis", new Kayit
         {
             ["tur"] = "acilis", ["ruhsat_id"] = r1, ["tarih"] = Gun(-92), ["onay_durumu"] = "onaylandi",
-            ["sorumlu_id"] = p["nuri"], ["notlar"] = "Programa geçişte drone ölçümüyle açılış stoğu.",
+            ["sorumlu_id"] = personel["nuri"], ["notlar"] = "Programa geçişte drone ölçümüyle açılış stoğu.",
         }, null, new[]
         {
             new Kayit { ["urun_id"] = urun["tuv"], ["miktar_ton"] = 9500 },
@@ -380,7 +380,7 @@ public static partial class OcbDemo
         }, null, new[] { new Kayit { ["urun_id"] = urun["kk"], ["miktar_ton"] = -30, ["fark_nedeni"] = "Yağmur kaybı" } }, S);
 
         // ---- Vardiya üretimi (altı günde bir) ----
-        var m = new[] { "ariza", "elektrik", "bakim", "hava", "tuvenan_yok" };
+        var durusNedenleri = new[] { "ariza", "elektrik", "bakim", "hava", "tuvenan_yok" };
         var cikti = new (string urun, decimal pay)[]
         { ("kk", .28m), ("m1", .22m), ("m2", .18m), ("m3", .14m), ("stab", .13m), ("bal", .05m) };
         // Production is written every sixth day, from day -88 to day -4, and "sira" counts the
@@ -400,17 +400,17 @@ public static partial class OcbDemo
             decimal durus = sira != 7 ? (Demo.Olasilik(40) ? Demo.Ondalik(0.5m, 1.8m, 1) : 0m) : 2.5m;
             // The stoppage reason is "yok" only when there is no stoppage. Any other run with
             // stoppage draws a random reason, and run 7 is always "ariza".
-            string neden = !(durus > 0) ? "yok" : sira != 7 ? Demo.Sec(m) : "ariza";
+            string neden = !(durus > 0) ? "yok" : sira != 7 ? Demo.Sec(durusNedenleri) : "ariza";
             // The energy use is 1.6–2.1 kWh per produced tonne, rounded to a whole kWh. For
             // example, 620 t × 1.85 gives 1147 kWh.
             decimal kwh = Ocb.Yuvarla(uret * Demo.Ondalik(1.6m, 2.1m, 2), 0);
             app.Kaydet("stok_fis", new Kayit
             {
                 ["tur"] = "vardiya_uretim", ["ruhsat_id"] = r1, ["tarih"] = Gun(isgunu), ["vardiya"] = "tek",
-                ["tesis_id"] = kekipman["tesis"], ["tuvenan_urun_id"] = urun["tuv"],
+                ["tesis_id"] = makine["tesis"], ["tuvenan_urun_id"] = urun["tuv"],
                 ["tuvenan_beslenen_ton"] = sira % 5 != 3 ? (object)tuvenan : null,
                 ["calisma_saat"] = calisma, ["durus_saat"] = durus, ["durus_nedeni"] = neden, ["elektrik_kwh"] = kwh,
-                ["onay_durumu"] = gun < -7 ? "onaylandi" : "onay_bekliyor", ["sorumlu_id"] = p["nuri"],
+                ["onay_durumu"] = gun < -7 ? "onaylandi" : "onay_bekliyor", ["sorumlu_id"] = personel["nuri"],
                 ["notlar"] = sira != 7 ? null : "Konik kırıcı mantosu aşındı; ince ürün oranı düştü, verim düşük.",
             }, null, satirlar, S);
         }
@@ -480,7 +480,7 @@ public static partial class OcbDemo
                 var sefer = Sefer(anahtarSenaryo, aracAnahtar, zaman, new SeferAyar { Kantarci = kantarci, Kayitli = aracAnahtar == "kes101" && gun >= -9 });
                 // The vehicle is busy for 170 minutes after the second time value returned by
                 // Sefer. This stops one truck from being weighed twice in overlapping trips.
-                musait[aracAnahtar] = sefer.Item2.AddMinutes(170);
+                musait[aracAnahtar] = sefer.IkinciZaman.AddMinutes(170);
                 t = t.AddMinutes(Demo.Sayi(35, 70));
             }
         }
@@ -536,16 +536,16 @@ public static partial class OcbDemo
             var sefer = Sefer(ol.senaryo, ol.arac, zaman, ayar);
             // The review, approval and cancel-request updates are written onto the trip's weighing
             // ticket after it is created. Sefer must therefore have already saved the ticket whose
-            // id is Item1.
-            if (ol.inceleme is { } i) app.Kaydet("tartim", new Kayit { ["supheli_inceleme"] = i.durum, ["inceleme_notu"] = i.gerekce }, sefer.Item1, null, S);
-            if (ol.sonuc.onayGerekce is { } og) app.Kaydet("tartim", new Kayit { ["yonetici_onay"] = 1, ["onay_gerekcesi"] = og }, sefer.Item1, null, S);
-            if (ol.sonuc.iptalGerekce is { } ig) app.Kaydet("tartim", new Kayit { ["durum"] = "iptal_talebi", ["iptal_gerekcesi"] = ig }, sefer.Item1, null, S);
+            // id is TartimId.
+            if (ol.inceleme is { } i) app.Kaydet("tartim", new Kayit { ["supheli_inceleme"] = i.durum, ["inceleme_notu"] = i.gerekce }, sefer.TartimId, null, S);
+            if (ol.sonuc.onayGerekce is { } og) app.Kaydet("tartim", new Kayit { ["yonetici_onay"] = 1, ["onay_gerekcesi"] = og }, sefer.TartimId, null, S);
+            if (ol.sonuc.iptalGerekce is { } ig) app.Kaydet("tartim", new Kayit { ["durum"] = "iptal_talebi", ["iptal_gerekcesi"] = ig }, sefer.TartimId, null, S);
             if (ol.iptal is { } ip)
             {
                 // A cancellation is written in two steps, request first and then "iptal". Saving
                 // "iptal" directly would skip the request and leave it without its reason.
-                app.Kaydet("tartim", new Kayit { ["durum"] = "iptal_talebi", ["iptal_gerekcesi"] = ip }, sefer.Item1, null, S);
-                app.Kaydet("tartim", new Kayit { ["durum"] = "iptal" }, sefer.Item1, null, S);
+                app.Kaydet("tartim", new Kayit { ["durum"] = "iptal_talebi", ["iptal_gerekcesi"] = ip }, sefer.TartimId, null, S);
+                app.Kaydet("tartim", new Kayit { ["durum"] = "iptal" }, sefer.TartimId, null, S);
             }
         }
 
@@ -554,12 +554,12 @@ public static partial class OcbDemo
             Sefer("tuvenan", "kes101", Saat.Bugun.AddDays(Isgunu(t)).AddHours(17).AddMinutes(10 + (hno * 5)), new SeferAyar { Kantarci = kantarci1 });
 
         // Şu an kantarda ikinci tartımı bekleyen araçlar
-        foreach (var (sk, ar_, dk, ur) in new[] { ("uludag", "uhb07", 20, "m2"), ("nilufer", "abc345", 45, "stab"), ("belediye", "dh221", 95, "stab") })
+        foreach (var (sk, ar, dk, ur) in new[] { ("uludag", "uhb07", 20, "m2"), ("nilufer", "abc345", 45, "stab"), ("belediye", "dh221", 95, "stab") })
         {
             var simdi = Saat.Simdi;
             // Seconds are kept and sub-second ticks are dropped. The pending first weighings then
             // carry whole-second timestamps 20, 45 and 95 minutes ago.
-            Sefer(sk, ar_, new DateTime(simdi.Year, simdi.Month, simdi.Day, simdi.Hour, simdi.Minute, simdi.Second).AddMinutes(-dk),
+            Sefer(sk, ar, new DateTime(simdi.Year, simdi.Month, simdi.Day, simdi.Hour, simdi.Minute, simdi.Second).AddMinutes(-dk),
                 new SeferAyar { Bekliyor = true, Urun = ur, Kantarci = kantarci1 });
         }
 
@@ -583,7 +583,7 @@ public static partial class OcbDemo
         app.Kaydet("stok_fis", new Kayit
         {
             ["tur"] = "sayim", ["ruhsat_id"] = r1, ["tarih"] = sayimTarihi, ["olcum_yontemi"] = "drone",
-            ["onay_durumu"] = "onaylandi", ["sorumlu_id"] = p["serkan"], ["notlar"] = "Aylık drone yığın ölçümü (DJI Mavic 3E, fotogrametri).",
+            ["onay_durumu"] = "onaylandi", ["sorumlu_id"] = personel["serkan"], ["notlar"] = "Aylık drone yığın ölçümü (DJI Mavic 3E, fotogrametri).",
         }, null, sayimSatir, S);
 
         // ---- Satış faturaları (cari, şantiye ve yarım ay bazında) ----
@@ -700,11 +700,11 @@ public static partial class OcbDemo
         // payment is written.
         if (rodovansTon > 0)
         {
-            string f1 = Saat.Bugun.ToString("yyyy-MM", Inv);
+            string buAy = Saat.Bugun.ToString("yyyy-MM", Inv);
             long rodFatura = app.Kaydet("fatura", new Kayit
             {
                 ["tur"] = "rodovans", ["cari_id"] = cariId["sukru"], ["ruhsat_id"] = r2, ["donem_bas"] = donemBas + "-01",
-                ["donem_bit"] = donemSon, ["fatura_tarihi"] = Min(f1 + "-03", bugun), ["kdv_orani"] = 20, ["durum"] = "onaylandi",
+                ["donem_bit"] = donemSon, ["fatura_tarihi"] = Min(buAy + "-03", bugun), ["kdv_orani"] = 20, ["durum"] = "onaylandi",
                 ["notlar"] = "Rödovans sözleşmesi md. 5: ton başı 35 ₺."
             }, null, new[]
             {
@@ -714,7 +714,7 @@ public static partial class OcbDemo
             var rRodFatura = app.Bul("fatura", rodFatura)!;
             app.Kaydet("tahsilat", new Kayit
             {
-                ["yon"] = "odeme", ["tarih"] = Min(f1 + "-08", bugun), ["cari_id"] = cariId["sukru"], ["fatura_id"] = rodFatura,
+                ["yon"] = "odeme", ["tarih"] = Min(buAy + "-08", bugun), ["cari_id"] = cariId["sukru"], ["fatura_id"] = rodFatura,
                 ["odeme_turu"] = "havale_eft", ["tutar"] = rRodFatura.Ondalik("genel_toplam"), ["kasa_banka"] = "banka_2",
                 ["odeme_konusu"] = "rodovans", ["ruhsat_id"] = r2, ["aciklama"] = "Rödovans ödemesi",
             }, null, null, S);
@@ -724,7 +724,7 @@ public static partial class OcbDemo
 
         // ---- Patlayıcı alımı ----
         var patlayiciFatura = new List<Kayit>();
-        foreach (var a_ in new (int gun, string tur, decimal miktar, decimal maliyet, string lot)[]
+        foreach (var alim in new (int gun, string tur, decimal miktar, decimal maliyet, string lot)[]
         {
             (-75, "anfo", 2000m, 38.5m, "LOT-AN-2607-114"), (-75, "emulsiyon", 400m, 96m, "LOT-EM-2606-022"),
             (-75, "yemleme", 60m, 215m, "LOT-YM-2605-009"), (-75, "nonel_kapsul", 300m, 86m, "NK-26-55120"),
@@ -733,13 +733,13 @@ public static partial class OcbDemo
         {
             PatlayiciHareket(new Kayit
             {
-                ["tarih_saat"] = Gun(a_.gun) + " 10:30:00", ["tur"] = "giris_alim", ["patlayici_turu"] = a_.tur,
-                ["miktar"] = a_.miktar, ["birim_maliyet"] = a_.maliyet, ["lot_seri_no"] = a_.lot, ["tedarikci_id"] = cariId["patlayici"],
-                ["izin_belge_no"] = "Valilik satın alma izni " + yil.ToString(Inv) + "/1187", ["sevk_belge_no"] = "MPM-SVK-" + (5520m + a_.miktar).ToString("0", Inv),
+                ["tarih_saat"] = Gun(alim.gun) + " 10:30:00", ["tur"] = "giris_alim", ["patlayici_turu"] = alim.tur,
+                ["miktar"] = alim.miktar, ["birim_maliyet"] = alim.maliyet, ["lot_seri_no"] = alim.lot, ["tedarikci_id"] = cariId["patlayici"],
+                ["izin_belge_no"] = "Valilik satın alma izni " + yil.ToString(Inv) + "/1187", ["sevk_belge_no"] = "MPM-SVK-" + (5520m + alim.miktar).ToString("0", Inv),
             });
-            string birim = Ocb.Patlayici[a_.tur].Item2;
+            string birim = Ocb.Patlayici[alim.tur].Birim;
             // Units other than "adet" and "kg" are billed as "hizmet".
-            patlayiciFatura.Add(new Kayit { ["aciklama"] = Ocb.Patlayici[a_.tur].Item1 + " (" + a_.lot + ")", ["miktar"] = a_.miktar, ["birim"] = birim == "adet" ? "adet" : birim == "kg" ? "kg" : "hizmet", ["birim_fiyat"] = a_.maliyet });
+            patlayiciFatura.Add(new Kayit { ["aciklama"] = Ocb.Patlayici[alim.tur].Ad + " (" + alim.lot + ")", ["miktar"] = alim.miktar, ["birim"] = birim == "adet" ? "adet" : birim == "kg" ? "kg" : "hizmet", ["birim_fiyat"] = alim.maliyet });
         }
         // All six initial explosive receipts go onto one purchase invoice dated the same day as
         // the receipts.
@@ -764,9 +764,9 @@ public static partial class OcbDemo
             // same day. Issue is at 08:30, firing at 13:30 and return at 15:30, so the magazine
             // balance never goes below zero within the day.
             int gun = Isgunu(x.gun);
-            long patId = app.Kaydet("patlatma", new Kayit { ["basamak_kodu"] = x.basamak, ["ruhsat_id"] = r1, ["tarih_saat"] = Gun(gun) + " 13:30:00", ["delik_sayisi"] = x.delik, ["delik_capi_mm"] = 89, ["ortalama_delik_boyu_m"] = 11, ["basamak_yuksekligi_m"] = 10, ["dilim_kalinligi_m"] = 3.0m, ["delikler_arasi_m"] = 3.5m, ["kaya_yogunlugu"] = 2.65m, ["delgi_birim_m"] = 95, ["hizmet_bedeli"] = 0, ["atesleyici_id"] = p["cemal"], ["nezaretci_id"] = p["serkan"], ["guvenlik_mesafesi_m"] = 500, ["uyari_siren"] = 1, ["yol_kapatma"] = 1, ["komsu_bildirimi"] = 1, ["durum"] = "atim_yapildi" }, null, null, S);
+            long patId = app.Kaydet("patlatma", new Kayit { ["basamak_kodu"] = x.basamak, ["ruhsat_id"] = r1, ["tarih_saat"] = Gun(gun) + " 13:30:00", ["delik_sayisi"] = x.delik, ["delik_capi_mm"] = 89, ["ortalama_delik_boyu_m"] = 11, ["basamak_yuksekligi_m"] = 10, ["dilim_kalinligi_m"] = 3.0m, ["delikler_arasi_m"] = 3.5m, ["kaya_yogunlugu"] = 2.65m, ["delgi_birim_m"] = 95, ["hizmet_bedeli"] = 0, ["atesleyici_id"] = personel["cemal"], ["nezaretci_id"] = personel["serkan"], ["guvenlik_mesafesi_m"] = 500, ["uyari_siren"] = 1, ["yol_kapatma"] = 1, ["komsu_bildirimi"] = 1, ["durum"] = "atim_yapildi" }, null, null, S);
             foreach (var c in x.cikis)
-                PatlayiciHareket(new Kayit { ["tarih_saat"] = Gun(gun) + " 08:30:00", ["tur"] = "cikis_atim", ["patlayici_turu"] = c.tur, ["miktar"] = c.miktar, ["patlatma_id"] = patId, ["teslim_alan_id"] = p["cemal"], ["aciklama"] = x.basamak + " basamağı atımı" });
+                PatlayiciHareket(new Kayit { ["tarih_saat"] = Gun(gun) + " 08:30:00", ["tur"] = "cikis_atim", ["patlayici_turu"] = c.tur, ["miktar"] = c.miktar, ["patlatma_id"] = patId, ["teslim_alan_id"] = personel["cemal"], ["aciklama"] = x.basamak + " basamağı atımı" });
             foreach (var c in x.iade)
                 PatlayiciHareket(new Kayit { ["tarih_saat"] = Gun(gun) + " 15:30:00", ["tur"] = "iade_depoya", ["patlayici_turu"] = c.tur, ["miktar"] = c.miktar, ["patlatma_id"] = patId, ["aciklama"] = "Artan malzeme depoya iade" });
             // A blast with a result is closed by a second save. The third blast has no result and
@@ -785,42 +785,42 @@ public static partial class OcbDemo
             }
         }
         // Planlanmış atım
-        app.Kaydet("patlatma", new Kayit { ["basamak_kodu"] = "B5 +420", ["ruhsat_id"] = r1, ["tarih_saat"] = Gun(2) + " 13:30:00", ["delik_sayisi"] = 26, ["delik_capi_mm"] = 89, ["ortalama_delik_boyu_m"] = 11, ["basamak_yuksekligi_m"] = 10, ["dilim_kalinligi_m"] = 3.0m, ["delikler_arasi_m"] = 3.5m, ["kaya_yogunlugu"] = 2.65m, ["delgi_birim_m"] = 95, ["atesleyici_id"] = p["cemal"], ["nezaretci_id"] = p["serkan"], ["guvenlik_mesafesi_m"] = 500, ["durum"] = "plan", ["notlar"] = "Delgi tamamlandı; komşu tavuk çiftliğine atım saati bildirilecek." }, null, null, S);
+        app.Kaydet("patlatma", new Kayit { ["basamak_kodu"] = "B5 +420", ["ruhsat_id"] = r1, ["tarih_saat"] = Gun(2) + " 13:30:00", ["delik_sayisi"] = 26, ["delik_capi_mm"] = 89, ["ortalama_delik_boyu_m"] = 11, ["basamak_yuksekligi_m"] = 10, ["dilim_kalinligi_m"] = 3.0m, ["delikler_arasi_m"] = 3.5m, ["kaya_yogunlugu"] = 2.65m, ["delgi_birim_m"] = 95, ["atesleyici_id"] = personel["cemal"], ["nezaretci_id"] = personel["serkan"], ["guvenlik_mesafesi_m"] = 500, ["durum"] = "plan", ["notlar"] = "Delgi tamamlandı; komşu tavuk çiftliğine atım saati bildirilecek." }, null, null, S);
 
         // ---- Makine yakıt, bakım ve arıza kayıtları ----
         var kayitlari = new List<(string zaman, int oncelik, Kayit kopya, (decimal lt, decimal bf)? fatura)>();
         // Each tank fill carries the litres and price for its own fuel purchase invoice. That
         // invoice is written in the ordered loop below.
         foreach (var (g, lt, bf) in new[] { (-85, 7000m, 35.50m), (-60, 6000m, 36.10m), (-40, 6000m, 36.75m), (-20, 4000m, 37.40m) })
-            kayitlari.Add((Gun(g), 0, new Kayit { ["arac_id"] = kekipman["tank"], ["tur"] = "tank_dolum", ["tarih"] = Gun(g), ["yakit_lt"] = lt, ["yakit_birim_fiyat"] = bf, ["tedarikci_id"] = cariId["petrol"] }, (lt, bf)));
-        foreach (var sablon in new[] { ("eks", 28, "ismail"), ("cat", 24, "kemal"), ("volvo", 20, "fatih"), ("kayak", 45, "alirza") })
+            kayitlari.Add((Gun(g), 0, new Kayit { ["arac_id"] = makine["tank"], ["tur"] = "tank_dolum", ["tarih"] = Gun(g), ["yakit_lt"] = lt, ["yakit_birim_fiyat"] = bf, ["tedarikci_id"] = cariId["petrol"] }, (lt, bf)));
+        foreach (var (makineAnahtari, normalLtSaat, operatorAnahtari) in new[] { ("eks", 28, "ismail"), ("cat", 24, "kemal"), ("volvo", 20, "fatih"), ("kayak", 45, "alirza") })
         {
             // The hour meter starts 7.5 h above the machine's current reading and gains 18 h per
             // ten-day refuel. Readings therefore only ever increase.
-            decimal sac = sayac[sablon.Item1] + 7.5m;
-            kayitlari.Add((Gun(-94), 1, new Kayit { ["arac_id"] = kekipman[sablon.Item1], ["tur"] = "gunluk_puantaj", ["tarih"] = Gun(-94), ["sayac_degeri"] = sac, ["operator_id"] = p[sablon.Item3] }, null));
+            decimal sac = sayac[makineAnahtari] + 7.5m;
+            kayitlari.Add((Gun(-94), 1, new Kayit { ["arac_id"] = makine[makineAnahtari], ["tur"] = "gunluk_puantaj", ["tarih"] = Gun(-94), ["sayac_degeri"] = sac, ["operator_id"] = personel[operatorAnahtari] }, null));
             foreach (var g in new[] { -84, -74, -64, -54, -44, -34, -24, -14 })
             {
                 // The Volvo service is dated day -30, before the day -24 refuel. Its reading is 12
                 // h above the last refuel.
-                if (sablon.Item1 == "volvo" && g == -24)
-                    kayitlari.Add((Gun(-30), 1, new Kayit { ["arac_id"] = kekipman[sablon.Item1], ["tur"] = "bakim", ["tarih"] = Gun(-30), ["sayac_degeri"] = sac + 12, ["bakim_turu"] = "periyodik", ["durus_saat"] = 5, ["parca_iscilik_tutari"] = 18500, ["tedarikci_id"] = cariId["servis"], ["ariza_aciklama"] = "10.000 saat bakımı: motor yağı, yakıt / hava / hidrolik filtreleri, şanzıman yağı.", ["operator_id"] = p[sablon.Item3] }, null));
+                if (makineAnahtari == "volvo" && g == -24)
+                    kayitlari.Add((Gun(-30), 1, new Kayit { ["arac_id"] = makine[makineAnahtari], ["tur"] = "bakim", ["tarih"] = Gun(-30), ["sayac_degeri"] = sac + 12, ["bakim_turu"] = "periyodik", ["durus_saat"] = 5, ["parca_iscilik_tutari"] = 18500, ["tedarikci_id"] = cariId["servis"], ["ariza_aciklama"] = "10.000 saat bakımı: motor yağı, yakıt / hava / hidrolik filtreleri, şanzıman yağı.", ["operator_id"] = personel[operatorAnahtari] }, null));
                 sac += 18m;
                 // The CAT loader's last refuel uses a factor of 1.42, so it shows as
                 // overconsumption. Every other refuel uses a factor of 0.93–1.07.
-                decimal txl = sablon.Item1 == "cat" && g == -14 ? 1.42m : Demo.Ondalik(.93m, 1.07m, 2);
+                decimal carpan = makineAnahtari == "cat" && g == -14 ? 1.42m : Demo.Ondalik(.93m, 1.07m, 2);
                 // The litres are the normal rate × 18 h × factor. For example, the excavator at 28
                 // l/h × 18 × 1.00 gives 504 l.
-                kayitlari.Add((Gun(g), 2, new Kayit { ["arac_id"] = kekipman[sablon.Item1], ["tur"] = "yakit_ikmal", ["tarih"] = Gun(g), ["sayac_degeri"] = sac, ["yakit_lt"] = Ocb.Yuvarla(sablon.Item2 * 18 * txl, 0), ["kaynak_tank_id"] = kekipman["tank"], ["operator_id"] = p[sablon.Item3] }, null));
+                kayitlari.Add((Gun(g), 2, new Kayit { ["arac_id"] = makine[makineAnahtari], ["tur"] = "yakit_ikmal", ["tarih"] = Gun(g), ["sayac_degeri"] = sac, ["yakit_lt"] = Ocb.Yuvarla(normalLtSaat * 18 * carpan, 0), ["kaynak_tank_id"] = makine["tank"], ["operator_id"] = personel[operatorAnahtari] }, null));
             }
         }
         // Delgi makinesi puantajı
-        kayitlari.Add((Gun(-71), 1, new Kayit { ["arac_id"] = kekipman["delgi"], ["tur"] = "gunluk_puantaj", ["tarih"] = Gun(-71), ["sayac_degeri"] = 6252, ["operator_id"] = p["osman"] }, null));
-        kayitlari.Add((Gun(-36), 1, new Kayit { ["arac_id"] = kekipman["delgi"], ["tur"] = "gunluk_puantaj", ["tarih"] = Gun(-36), ["sayac_degeri"] = 6263.5m, ["operator_id"] = p["osman"] }, null));
-        kayitlari.Add((Gun(-6), 1, new Kayit { ["arac_id"] = kekipman["delgi"], ["tur"] = "gunluk_puantaj", ["tarih"] = Gun(-6), ["sayac_degeri"] = 6274, ["operator_id"] = p["osman"] }, null));
+        kayitlari.Add((Gun(-71), 1, new Kayit { ["arac_id"] = makine["delgi"], ["tur"] = "gunluk_puantaj", ["tarih"] = Gun(-71), ["sayac_degeri"] = 6252, ["operator_id"] = personel["osman"] }, null));
+        kayitlari.Add((Gun(-36), 1, new Kayit { ["arac_id"] = makine["delgi"], ["tur"] = "gunluk_puantaj", ["tarih"] = Gun(-36), ["sayac_degeri"] = 6263.5m, ["operator_id"] = personel["osman"] }, null));
+        kayitlari.Add((Gun(-6), 1, new Kayit { ["arac_id"] = makine["delgi"], ["tur"] = "gunluk_puantaj", ["tarih"] = Gun(-6), ["sayac_degeri"] = 6274, ["operator_id"] = personel["osman"] }, null));
         // Arızalar
-        kayitlari.Add((Gun(-41), 3, new Kayit { ["arac_id"] = kekipman["tesis"], ["tur"] = "ariza", ["tarih"] = Gun(-41), ["ariza_durumu"] = "giderildi", ["durus_saat"] = 3, ["parca_iscilik_tutari"] = 7200, ["ariza_aciklama"] = "Üst kat elek teli koptu; yedek elek takıldı.", ["operator_id"] = p["nuri"] }, null));
-        kayitlari.Add((Gun(-2), 3, new Kayit { ["arac_id"] = kekipman["eks"], ["tur"] = "ariza", ["tarih"] = Gun(-2), ["ariza_durumu"] = "acik", ["durus_saat"] = 4, ["ariza_aciklama"] = "Kova silindiri hidrolik hortumu patladı; servis parça bekliyor.", ["operator_id"] = p["ismail"], ["tedarikci_id"] = cariId["servis"] }, null));
+        kayitlari.Add((Gun(-41), 3, new Kayit { ["arac_id"] = makine["tesis"], ["tur"] = "ariza", ["tarih"] = Gun(-41), ["ariza_durumu"] = "giderildi", ["durus_saat"] = 3, ["parca_iscilik_tutari"] = 7200, ["ariza_aciklama"] = "Üst kat elek teli koptu; yedek elek takıldı.", ["operator_id"] = personel["nuri"] }, null));
+        kayitlari.Add((Gun(-2), 3, new Kayit { ["arac_id"] = makine["eks"], ["tur"] = "ariza", ["tarih"] = Gun(-2), ["ariza_durumu"] = "acik", ["durus_saat"] = 4, ["ariza_aciklama"] = "Kova silindiri hidrolik hortumu patladı; servis parça bekliyor.", ["operator_id"] = personel["ismail"], ["tedarikci_id"] = cariId["servis"] }, null));
         // The records are saved in date order, and on equal dates by priority: tank fill 0,
         // timesheet 1, refuel 2, fault 3. A refuel then never draws from the tank before that
         // day's fill. Ordinal comparison holds because the dates are yyyy-MM-dd strings.

@@ -21,10 +21,10 @@ public static partial class OcbDemo
         // The "ocb-" prefix is part of the hashed input, so identifiers change if it changes.
         string hex = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(
             System.Text.Encoding.UTF8.GetBytes("ocb-" + t))).ToLowerInvariant();
-        string p(int i) => hex.Substring(i * 4, 4);
+        string parca(int i) => hex.Substring(i * 4, 4);
         // Splits the 32 hex chars into 8-4-4-4-12 groups, so the result always has the
         // 36-character GUID layout.
-        return p(0) + p(1) + "-" + p(2) + "-" + p(3) + "-" + p(4) + "-" + p(5) + p(6) + p(7);
+        return parca(0) + parca(1) + "-" + parca(2) + "-" + parca(3) + "-" + parca(4) + "-" + parca(5) + parca(6) + parca(7);
     }
 
     static string Min(string a, string b) => string.CompareOrdinal(a, b) <= 0 ? a : b;
