@@ -57,7 +57,7 @@ namespace OcakBasiPro
             govde.Children.Add(Ui.Uyari(
                 "Bu bir ön hesaptır; resmi beyan öncesi daimi nezaretçi ve mali müşavir kontrolü gerekir. Oranlar, ek pay ve asgari birim fiyat ruhsat kartından / ayarlardan gelir ve yürürlükteki mevzuata göre teyit edilmelidir.", "uyari"));
             govde.Children.Add(Ui.Kart(girdi));
-            govde.Children.Add(Ui.Segment(("Devlet hakkı ön hesabı", sekme == "hesap", (Action)(() => YenileKart(rid, yil, "hesap"))), ("MAPEG faaliyet raporu veri paketi", sekme == "mapeg", (Action)(() => YenileKart(rid, yil, "mapeg")))));
+            govde.Children.Add(Ui.Segment(("Devlet hakkı ön hesabı", sekme == "hesap", () => YenileKart(rid, yil, "hesap")), ("MAPEG faaliyet raporu veri paketi", sekme == "mapeg", () => YenileKart(rid, yil, "mapeg"))));
             var ruhsatAdi = ruhsatlar.First(r => r.Id == rid).Metin("ad");
             if (sekme == "mapeg") return Mapeg(app, b, govde, rid, yil, ruhsatAdi);
             var d = Ocb.DevletHakki(app, rid, yil);
@@ -154,7 +154,7 @@ namespace OcakBasiPro
                 rows.Add(new object[]
                 {
                     Ocb.AyAdlari[i], Tr.SayiBicim(r.SatisTon + r.IcTon, 1), p(r.Rodovans),
-                    f == null ? (object)Ui.Rozet("Faturasız", "sari") :
+                    f == null ? Ui.Rozet("Faturasız", "sari") :
                         Ui.Yatay(6, Ui.Baglanti(f.Metin("no"), () => Gezgin.Ac("fatura", f.Id)), Ui.SecimRozeti(app, "fatura", "durum", f["durum"]))
                 });
             }
@@ -269,7 +269,7 @@ namespace OcakBasiPro
             // The first entry of the package is the header row, and the rest are data rows of at
             // least four cells.
             var baslik = paket[0];
-            var rows = paket.Skip(1).Select(s => (object[])new object[] { s[0], s[1], Ui.Kalin(s[2]), s[3] }).ToList();
+            var rows = paket.Skip(1).Select(s => new object[] { s[0], s[1], Ui.Kalin(s[2]), s[3] }).ToList();
             var excel = Ui.Buton("Excel'e aktar", "ikincil", "excel", () =>
                 DisaAktar.Tablo(app, "mapeg-veri-paketi-" + Tr.KisaAdYap(ruhsatAdi) + "-" + yil.ToString(Inv), "MAPEG " + yil.ToString(Inv), baslik, paket.Skip(1).Select(s => (IReadOnlyList<object>)s.Cast<object>().ToArray())));
             var kilit = Ocb.DonemKilidi(app, rid, yil);

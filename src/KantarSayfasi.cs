@@ -222,7 +222,7 @@ public static class KantarSayfasi
             ("Brüt / dara / net", tarti),
             ("İrsaliye", son.Metin("irsaliye_no")),
             ("Risk", RiskRozeti(son)),
-            ("Dara güvenliği", son.Tam("supheli") != 0 ? OcbArayuz.NedenRozetleri(son["supheli_nedenleri"]) : (UIElement)Ui.Rozet("Temiz", "yesil")));
+            ("Dara güvenliği", son.Tam("supheli") != 0 ? OcbArayuz.NedenRozetleri(son["supheli_nedenleri"]) : Ui.Rozet("Temiz", "yesil")));
         return Ui.Kart(Ui.Dikey(12, tablo, satir), "Son fiş");
     }
     static UIElement CikisFormu(Uygulama app, SayfaBaglami b, Kayit t, List<AgirlikGirdisi> girdiler, List<Button> dugmeler, bool yazabilir)

@@ -1172,7 +1172,7 @@ public static class Ocb
         else { brut = null; dr = null; }
         t["brut_kg"] = brut;
         t["dara_kg"] = dr;
-        var net = brut != null && dr != null ? brut - dr : (long?)null;
+        var net = brut != null && dr != null ? brut - dr : null;
         // Net ağırlık pozitif olmalı
         if (tamam && net is <= 0)
             throw new Hata($"Net ağırlık sıfır ya da negatif (brüt {Tr.SayiBicim(brut, 0)} kg, dara {Tr.SayiBicim(dr, 0)} kg). Hareket tipini (boş giriş / yüklü giriş) ve ağırlıkları kontrol edin.");
@@ -1184,7 +1184,7 @@ public static class Ocb
         var yogunluk = urun?.Ondalik("yigin_yogunlugu") ?? 0m;
         // Volume uses the product's bulk density in t/m³: 24.350 t at 1.6 gives 15.22 m³; with no
         // density m3 stays null.
-        t["m3"] = net != null && yogunluk > 0 ? Yuvarla(netTon!.Value / yogunluk, 2) : (object?)null;
+        t["m3"] = net != null && yogunluk > 0 ? Yuvarla(netTon!.Value / yogunluk, 2) : null;
 
         // Elle girilen ağırlık gerekçe ve yetki ister
         var elleMi = t.Metin("ilk_kaynak") == "manuel" || dara == "anlik" && t2.HasValue && t.Metin("ikinci_kaynak") == "manuel";
@@ -1345,7 +1345,7 @@ public static class Ocb
                 // fills a missing rate.
                 if (nakliyeli && !fiyatDahil && nakliyeVarsayilan <= 0) nakliyeVarsayilan = santiye?.Ondalik("nakliye_satis_ton") ?? 0;
                 var nakTutar = nakliyeli && !fiyatDahil ? Yuvarla(t.Ondalik("net_ton") * nakliyeVarsayilan, 2) : 0;
-                t["nakliye_birim"] = nakliyeli && !fiyatDahil ? nakliyeVarsayilan : (object?)null;
+                t["nakliye_birim"] = nakliyeli && !fiyatDahil ? nakliyeVarsayilan : null;
                 var kdv = urun != null && urun["kdv_orani"] != null ? urun.Ondalik("kdv_orani") : AyarOndalik(app, "kdv_orani", 20);
                 t["kdv_orani"] = kdv;
                 t["mal_tutari"] = mal;
@@ -1364,7 +1364,7 @@ public static class Ocb
                 // freight cost, floored at 0; this value is the royalty base.
                 t["ocak_basi_tutar"] = Math.Max(0, Yuvarla(mal - nalis, 2));
                 var aliyor = !t.Bos("nakliyeci_id") && nakliyeli;
-                t["nakliye_alis_birim"] = aliyor && nalisBirim > 0 ? nalisBirim : (object?)null;
+                t["nakliye_alis_birim"] = aliyor && nalisBirim > 0 ? nalisBirim : null;
                 // Haulier pay exists only for site delivery with a haulier chosen, and is net tons
                 // times the purchase rate.
                 t["hakedis_tutari"] = aliyor && nalisBirim > 0 ? Yuvarla(t.Ondalik("net_ton") * nalisBirim, 2) : 0;
@@ -1700,7 +1700,7 @@ public static class Ocb
             {
                 var birim = secilen.Metin("fiyat_birimi");
                 return new Fiyat(secilen.Id, birim.Length > 0 ? birim : "ton", secilen.Ondalik("birim_fiyat"),
-                    !Cevir.NullVeyaBos(secilen["nakliye_birim"]) ? secilen.Ondalik("nakliye_birim") : (decimal?)null,
+                    !Cevir.NullVeyaBos(secilen["nakliye_birim"]) ? secilen.Ondalik("nakliye_birim") : null,
                     (int)secilen.Tam("fiyata_nakliye_dahil"), "sozlesme");
             }
         }

@@ -314,10 +314,8 @@ public static partial class OcbDemo
             if (a.sigorta is int si) k["sigorta_bitis"] = Gun(si);
             if (a.kBelgesi is int kb) k["k_belgesi_bitis"] = Gun(kb);
             string soforTel = Demo.Telefon();
-            // The cast to object is needed so both branches of the conditional have one type.
-            // Without it, null and a long do not unify. Company-owned trucks (sahip == null) get a
-            // null owner.
-            Ekle(k, new Kayit { ["sahip_cari_id"] = a.sahip == null ? null : (object)cariId[a.sahip], ["ruhsat_id"] = r1,
+            // Company-owned trucks (sahip == null) get a null owner.
+            Ekle(k, new Kayit { ["sahip_cari_id"] = a.sahip == null ? null : cariId[a.sahip], ["ruhsat_id"] = r1,
                 ["sofor_telefon"] = soforTel, ["sayac_turu"] = "km", ["aktif"] = 1 });
             if (a.sahip == null) Ekle(k, new Kayit { ["muayene_bitis"] = Gun(200) });
             long aid = app.Kaydet("arac", k, null, null, S);
@@ -408,7 +406,7 @@ public static partial class OcbDemo
             {
                 ["tur"] = "vardiya_uretim", ["ruhsat_id"] = r1, ["tarih"] = Gun(isgunu), ["vardiya"] = "tek",
                 ["tesis_id"] = makine["tesis"], ["tuvenan_urun_id"] = urun["tuv"],
-                ["tuvenan_beslenen_ton"] = sira % 5 != 3 ? (object)tuvenan : null,
+                ["tuvenan_beslenen_ton"] = sira % 5 != 3 ? tuvenan : null,
                 ["calisma_saat"] = calisma, ["durus_saat"] = durus, ["durus_nedeni"] = neden, ["elektrik_kwh"] = kwh,
                 ["onay_durumu"] = gun < -7 ? "onaylandi" : "onay_bekliyor", ["sorumlu_id"] = personel["nuri"],
                 ["notlar"] = sira != 7 ? null : "Konik kırıcı mantosu aşındı; ince ürün oranı düştü, verim düşük.",
