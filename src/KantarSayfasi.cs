@@ -256,13 +256,13 @@ public static class KantarSayfasi
                     var kayit = app.Bul("tartim", t.Id);
                     if (kayit is null || kayit.Metin("durum") != "ilk_tartim") throw new Hata("Çıkış tartımı yapılacak fiş bulunamadı ya da tamamlanmış.");
                     if (agirlik <= 0) throw new Hata("Ağırlık okunmadı; indikatörü bağlayın ya da ağırlığı elle yazıp gerekçe girin.");
-                    var dt = new Kayit { ["ikinci_agirlik_kg"] = agirlik, ["ikinci_kaynak"] = g.Kaynak, ["ikinci_tartim_zamani"] = Tr.Simdi() };
-                    if (g.SifirYok) dt["sifira_donmedi"] = 1;
+                    var ikinci = new Kayit { ["ikinci_agirlik_kg"] = agirlik, ["ikinci_kaynak"] = g.Kaynak, ["ikinci_tartim_zamani"] = Tr.Simdi() };
+                    if (g.SifirYok) ikinci["sifira_donmedi"] = 1;
                     string gerekce = Ocb.Metin(g.Gerekce.Deger);
                     // A new hand-entry reason is appended to the one recorded at entry, joined
                     // with " / ", so both reasons are kept.
-                    if (gerekce.Length > 0) dt["manuel_gerekce"] = ((kayit.Bos("manuel_gerekce") ? string.Empty : kayit.Metin("manuel_gerekce") + " / ") + gerekce).Trim();
-                    app.Kaydet("tartim", dt, t.Id);
+                    if (gerekce.Length > 0) ikinci["manuel_gerekce"] = ((kayit.Bos("manuel_gerekce") ? string.Empty : kayit.Metin("manuel_gerekce") + " / ") + gerekce).Trim();
+                    app.Kaydet("tartim", ikinci, t.Id);
                 })) return;
                 // The indicator is told about a weighing only after a successful save. A failed
                 // Dene returns before this point.

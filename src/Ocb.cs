@@ -196,7 +196,7 @@ public static class Ocb
             }
         }
 
-        decimal kum = 0;
+        decimal kumulatif = 0;
         var t = c.Toplam;
         var rodBirim = r.Ondalik("rodovans_birim_ton");
         for (var ay = 1; ay <= 12; ay++)
@@ -214,8 +214,8 @@ public static class Ocb
             a.Dh = Yuvarla(a.Matrah * c.Oran / 100, 2);
             a.Ek = Yuvarla(a.Dh * c.EkOran / 100, 2);
             a.Toplam = a.Dh + a.Ek;
-            kum += a.Toplam;
-            a.Kumulatif = Yuvarla(kum, 2);
+            kumulatif += a.Toplam;
+            a.Kumulatif = Yuvarla(kumulatif, 2);
             // Below-minimum is flagged only for months with sales, since empty months have an
             // average of 0.
             a.AsgariAlti = a.SatisTon > 0 && a.Ort < c.Asgari;
@@ -317,7 +317,7 @@ public static class Ocb
     public static List<MaliyetAy> TonMaliyet(Uygulama app, long ruhsatId, string basAy, string bitAy)
     {
         var db = app.Db;
-        var o = new List<MaliyetAy>();
+        var aylar = new List<MaliyetAy>();
         var elFiyat = AyarOndalik(app, "elektrik_kwh_fiyat", 3.2m);
         var personel = AyarOndalik(app, "aylik_personel_gideri", 0m);
         // Devlet hakkı yıl hesabının ilgili ay satırından alınır; her yıl bir kez hesaplanır
@@ -345,13 +345,13 @@ public static class Ocb
             var ts = db.Satir("SELECT COALESCE(SUM(`net_ton`),0) AS ton, COALESCE(SUM(`ocak_basi_tutar`),0) AS ocak FROM `tartim` WHERE `ruhsat_id` = ? AND `hareket_tipi` = 'satis' AND `durum` IN ('tamamlandi','iptal_talebi') AND `ikinci_tartim_zamani` >= ? AND `ikinci_tartim_zamani` <= ?", ruhsatId, bas + " 00:00:00", bit + " 23:59:59");
             m.SatisTon = ts?.Ondalik("ton") ?? 0;
             m.OcakBasi = ts?.Ondalik("ocak") ?? 0;
-            o.Add(m);
+            aylar.Add(m);
             // Moving to the day after month end gives the next month, crossing into January
             // correctly.
             ay = ayinSonu.AddDays(1).ToString("yyyy-MM", Inv);
         }
 
-        return o;
+        return aylar;
     }
 
     // --------------------------------------------------------------- fatura
@@ -1437,7 +1437,7 @@ public static class Ocb
         else if (t.MetinVeyaNull("supheli_inceleme") is null or "" or "gerekmez" || liste.Count > nedenler.Count) t["supheli_inceleme"] = "bekliyor";
 
         if (eski == null && t.Bos("kantarci_id")) t["kantarci_id"] = kullaniciId;
-        { var birlesik = string.Join(" · ", uyari.Distinct()); t["uyarilar"] = birlesik.Length > 0 ? Tr.AltMetin(birlesik, 0, 500) : null; }
+        var birlesik = string.Join(" · ", uyari.Distinct()); t["uyarilar"] = birlesik.Length > 0 ? Tr.AltMetin(birlesik, 0, 500) : null;
         return t;
     }
 

@@ -78,7 +78,7 @@ public static class OcbRaporlar
         // tickets regardless of how many reasons each carries.
         int toplam = kantarci.Sum(x => x.Supheli);
 
-        Yigin ic = Ui.Dikey(16,
+        return Ui.Dikey(16,
             Ui.Kart(OcbArayuz.DonemCubugu(b, bas, bit)),
             Ui.Izgara([
                 Ui.Istatistik("Tamamlanan fiş", fisler.Count.ToString(Inv), "terazi"),
@@ -93,7 +93,6 @@ public static class OcbRaporlar
                 Ui.Kart(Ui.Tablo([new("Neden", false, "*"), new("Adet", true)], nedenler, boşMetin: "Şüpheli fiş yok."), "Neden bazında"),
                 Ui.Kart(Ui.Tablo([new("Plaka", false, "*"), new("Şüpheli", true)], plakalar, boşMetin: "Şüpheli fiş yok."),
                     "En çok işaretlenen plakalar")], 3, 16, 300));
-        return ic;
     }
 
     // =====================================================================
